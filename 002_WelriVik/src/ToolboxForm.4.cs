@@ -1,0 +1,683 @@
+using System;
+using System.Web.Script.Serialization;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
+using System.Drawing.Text;
+using System.IO.Compression;
+using System.Media;
+using System.Security.Principal;
+using System.Windows.Forms;
+
+namespace WelriVik
+{
+    internal partial class ToolboxForm : System.Windows.Forms.Form
+    {
+        private void DrawTipCard(System.Drawing.Graphics g)
+        {
+            // A nearly invisible card is skipped entirely, which avoids building paths and brushes
+            // that would not show.
+            if (this.tipAlpha <= 0.05f)
+            {
+                return;
+            }
+
+            bool fr = this.theme == 1;
+            System.Drawing.Color tipShadow = fr ? ToolboxForm.C(TA(64), 2, ToolboxForm.WL_PAD, 16) : ToolboxForm.C(TA(64), 8, 4, 1);
+            System.Drawing.Color tipBg = fr ? ToolboxForm.C(TA(224), 5, 22, 25) : ToolboxForm.C(TA(224), 36, 23, 9);
+            System.Drawing.Color tipStroke = fr ? ToolboxForm.C(TA(58), 28, 78, 80) : ToolboxForm.C(TA(58), 255, 217, 141);
+            System.Drawing.Color spot = fr ? ToolboxForm.C(TA(ToolboxForm.WL_PAD), 8, 34, 37) : ToolboxForm.C(TA(ToolboxForm.WL_PAD), 236, 191, 112);
+            System.Drawing.Color topLine = fr ? ToolboxForm.C(TA(62), 190, 255, 240) : ToolboxForm.C(TA(62), 255, 236, 181);
+            System.Drawing.Color cardEdge = fr ? ToolboxForm.C(TA(122), 105, 220, 205) : ToolboxForm.C(TA(122), 245, 205, 120);
+            System.Drawing.Color detailFrame = fr ? ToolboxForm.C(TA(150), 190, 245, 230) : ToolboxForm.C(TA(150), 255, 226, 160);
+            System.Drawing.Color paper = fr ? ToolboxForm.C(TA(238), 5, 20, 22) : ToolboxForm.C(TA(238), 22, 13, 5);
+            System.Drawing.Color detailEdge = fr ? ToolboxForm.C(TA(110), 105, 225, 210) : ToolboxForm.C(TA(110), 244, 207, 132);
+            System.Drawing.Color tipTitle = fr ? ToolboxForm.C(TA(242), 238, 255, 250) : ToolboxForm.C(TA(242), 255, 247, 228);
+            System.Drawing.Color tipMeta = fr ? ToolboxForm.C(TA(165), 160, 220, 205) : ToolboxForm.C(TA(165), 232, 205, 160);
+            System.Drawing.Color badgeBg = fr ? ToolboxForm.C(TA(44), 60, 170, 150) : ToolboxForm.C(TA(44), 255, 186, 78);
+            System.Drawing.Color badgeSt = fr ? ToolboxForm.C(TA(90), 105, 225, 210) : ToolboxForm.C(TA(90), 245, 205, 120);
+            System.Drawing.Color badgeTx = fr ? ToolboxForm.C(TA(210), 220, 255, 245) : ToolboxForm.C(TA(210), 255, 233, 184);
+            System.Drawing.Color desc = fr ? ToolboxForm.C(TA(212), 200, 235, 224) : ToolboxForm.C(TA(212), 232, 219, 182);
+            // The card rises into place as it fades in. Example: at tipAlpha 0.5 it sits 5 px
+            // below TIP_Y, and at full alpha it sits at TIP_Y.
+            float rise = (float)Math.Round((1f - this.tipAlpha) * 10f);
+            System.Drawing.RectangleF tip = new System.Drawing.RectangleF(440f, ToolboxForm.TIP_Y + rise, ToolboxForm.TIP_W, ToolboxForm.TIP_H);
+            ToolboxForm.Radial(g, new System.Drawing.RectangleF(tip.X - 10f, tip.Y + 8f, tip.Width + 20f, tip.Height + 20f), tipShadow, 0);
+            System.Drawing.Drawing2D.GraphicsPath clip = ToolboxForm.RP(tip.X, tip.Y, tip.Width, tip.Height, ToolboxForm.PLAY_R);
+            ToolboxForm.Fill(g, clip, tipBg);
+            using (System.Drawing.Drawing2D.LinearGradientBrush wash = new System.Drawing.Drawing2D.LinearGradientBrush(tip, tipStroke, spot, System.Drawing.Drawing2D.LinearGradientMode.Vertical))
+            {
+                g.FillPath(wash, clip);
+            }
+            using (System.Drawing.Pen topGlow = new System.Drawing.Pen(topLine, 1.10f))
+            {
+                topGlow.StartCap = System.Drawing.Drawing2D.LineCap.Round;
+                topGlow.EndCap = System.Drawing.Drawing2D.LineCap.Round;
+                g.DrawLine(topGlow, tip.X + ToolboxForm.PANEL_R, tip.Y + 2.2f, tip.X + tip.Width - ToolboxForm.PANEL_R, tip.Y + 2.2f);
+            }
+            ToolboxForm.Stroke(g, clip, cardEdge, 1f);
+            clip.Dispose();
+            // The hovered card takes priority over the selected one. With neither set, card 0 is
+            // shown. This assumes cards is not empty.
+            int vi = this.hovered >= 0 ? this.hovered : this.tipIndex;
+            if (vi < 0)
+            {
+                vi = 0;
+            }
+
+            ToolboxForm.Card v = this.cards[vi];
+            float px = tip.X + 20f;
+            float py = tip.Y + 30f;
+            float pz = 32f;
+            string guide = "使 用 说 明";
+            float guideW;
+            ToolboxForm.TxtTracked(g, guide, this.FTipLabel, detailFrame, tip.X + 20f, tip.Y + 9f, 1.2f, out guideW);
+            System.Drawing.Drawing2D.GraphicsPath icon = ToolboxForm.RP(px, py, pz, pz, 10f);
+            ToolboxForm.Fill(g, icon, paper);
+            ToolboxForm.Stroke(g, icon, detailEdge, 0.9f);
+            if (v.Icon != null)
+            {
+                System.Drawing.Imaging.ImageAttributes fade = new System.Drawing.Imaging.ImageAttributes();
+                System.Drawing.Imaging.ColorMatrix fadeMatrix = new System.Drawing.Imaging.ColorMatrix();
+                fadeMatrix.Matrix00 = 1f;
+                fadeMatrix.Matrix11 = 1f;
+                fadeMatrix.Matrix22 = 1f;
+                // Only the alpha channel is scaled, so the icon fades together with the card while
+                // keeping its colours.
+                fadeMatrix.Matrix33 = this.tipAlpha;
+                fadeMatrix.Matrix44 = 1f;
+                fade.SetColorMatrix(fadeMatrix);
+                g.DrawImage(v.Icon, new System.Drawing.Rectangle((int)(px + 2f), (int)(py + 2f), (int)(pz - 4f), (int)(pz - 4f)), 0, 0, v.Icon.Width, v.Icon.Height,
+                    System.Drawing.GraphicsUnit.Pixel, fade);
+                fade.Dispose();
+            }
+            icon.Dispose();
+            ToolboxForm.Txt(g, v.Name, this.FTipName, tipTitle, tip.X + 62f, tip.Y + ToolboxForm.PANEL_R);
+            float nameW = ToolboxForm.TW(g, v.Name, this.FTipName);
+            ToolboxForm.Txt(g, v.Version, this.FMeta, tipMeta, tip.X + 62f + nameW + 8f, tip.Y + 32f);
+            string text = v.NoAdmin ? "无需权限" : "需管理员权限";
+            float bw = ToolboxForm.TW(g, text, this.FMeta) + 20f;
+            // The badge is right-aligned to the card's inner 20 px margin. Its width is the
+            // measured text plus 10 px of padding on each side.
+            System.Drawing.Drawing2D.GraphicsPath badge = ToolboxForm.RP(tip.X + tip.Width - 20f - bw, tip.Y + 24f, bw, 20f, 10f);
+            ToolboxForm.Fill(g, badge, badgeBg);
+            ToolboxForm.Stroke(g, badge, badgeSt, 0.8f);
+            ToolboxForm.Txt(g, text, this.FMeta, badgeTx, tip.X + tip.Width - 20f - bw + 10f, tip.Y + ToolboxForm.P_WAVE_CY);
+            badge.Dispose();
+            System.Drawing.RectangleF description = new System.Drawing.RectangleF(tip.X + 20f, tip.Y + 66f, tip.Width - 40f, 32f);
+            using (System.Drawing.SolidBrush qb = new System.Drawing.SolidBrush(desc))
+            {
+                System.Drawing.StringFormat f = new System.Drawing.StringFormat();
+                // The description box is 32 px tall. Longer text is cut with an ellipsis instead
+                // of spilling past the card.
+                f.Trimming = System.Drawing.StringTrimming.EllipsisCharacter;
+                g.DrawString(v.Desc, this.FTipBody, qb, description, f);
+                f.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Shortens s to fit maxW pixels, ending it with "…" when cut. Returns "" for null or empty
+        /// input, for maxW &lt;= 0, or when even the ellipsis is wider than maxW.
+        /// </summary>
+        private string Fit(System.Drawing.Graphics g, string s, System.Drawing.Font f, float maxW)
+        {
+            if (s == null || s.Length == 0)
+            {
+                return "";
+            }
+
+            // A zero or negative width cannot hold even the ellipsis, so the result is empty
+            // rather than a lone "…".
+            if (maxW <= 0f)
+            {
+                return "";
+            }
+
+            if (ToolboxForm.TW(g, s, f) <= maxW)
+            {
+                return s;
+            }
+
+            string e = "…";
+            float ew = ToolboxForm.TW(g, e, f);
+            if (maxW <= ew)
+            {
+                return "";
+            }
+
+            // Binary search for the longest prefix that still fits with the ellipsis appended. lo
+            // is the largest length known to fit; hi starts at Length-1 because the whole string
+            // already failed the width test above.
+            int lo = 0, hi = s.Length - 1;
+            while (lo < hi)
+            {
+                // Rounding up ((lo+hi+1)/2) keeps mid above lo, so setting lo = mid always narrows
+                // the range and the loop cannot stall. Example: lo=3, hi=4 gives mid=4, not 3.
+                int mid = (lo + hi + 1) / 2;
+                if (ToolboxForm.TW(g, s.Substring(0, mid), f) + ew <= maxW)
+                {
+                    lo = mid;
+                }
+                else
+                {
+                    hi = mid - 1;
+                }
+            }
+            // When no non-empty prefix fits beside the ellipsis, only the ellipsis is returned.
+            // This relies on the earlier maxW <= ew check, which guarantees the ellipsis alone
+            // fits.
+            if (lo <= 0)
+            {
+                return e;
+            }
+
+            return s.Substring(0, lo) + e;
+        }
+
+        private void DrawFooter(System.Drawing.Graphics g)
+        {
+            float by = 506f;
+            bool fr = this.theme == 1;
+            System.Drawing.RectangleF bar = new System.Drawing.RectangleF(434f, by - 8f, ToolboxForm.LIST_BOTTOM, ToolboxForm.P_WAVE_CY);
+            System.Drawing.Drawing2D.GraphicsPath barPath = ToolboxForm.PP(bar.X, bar.Y, bar.Width, bar.Height, 4f);
+            using (System.Drawing.Drawing2D.LinearGradientBrush barFill = new System.Drawing.Drawing2D.LinearGradientBrush(bar,
+                       fr ? ToolboxForm.C(196, 6, 34, 36) : ToolboxForm.C(196, 39, 25, 8),
+                       fr ? ToolboxForm.C(208, 2, 18, 22) : ToolboxForm.C(208, 22, 12, 3),
+                       System.Drawing.Drawing2D.LinearGradientMode.Vertical))
+            {
+                g.FillPath(barFill, barPath);
+            }
+            ToolboxForm.Stroke(g, barPath, fr ? ToolboxForm.C(95, 118, 230, 220) : ToolboxForm.C(95, 245, 205, 125), 0.8f);
+            using (System.Drawing.Pen barTop = new System.Drawing.Pen(fr ? ToolboxForm.C(85, 150, 244, 236) : ToolboxForm.C(85, 255, 229, 165), 1f))
+            {
+                g.DrawLine(barTop, bar.X + 8f, bar.Y + 2f, bar.Right - 8f, bar.Y + 2f);
+            }
+            barPath.Dispose();
+
+            // statusKind chooses the dot colour: 0, 1 and 2 have colours for each theme, and any
+            // other value falls back to one orange for both themes.
+            System.Drawing.Color sc = (this.statusKind == 0 ?
+                    (fr ? ToolboxForm.C(255, 158, 238, 228) : ToolboxForm.C(255, 235, 169, 100)) :
+                    (this.statusKind == 1 ? (fr ? ToolboxForm.C(255, 190, 250, 242) : ToolboxForm.C(255, 255, 205, 126)) :
+                    (this.statusKind == 2 ? (fr ? ToolboxForm.C(255, 120, 240, 215) : ToolboxForm.C(255, 190, 222, 142)) : ToolboxForm.C(255, 245, 151, 94))));
+            ToolboxForm.Radial(g, new System.Drawing.RectangleF(436f, by - 1f, 22f, 22f), ToolboxForm.C(70, sc.R, sc.G, sc.B), 0);
+            ToolboxForm.Fill(g, ToolboxForm.RP(443f, by + 2f, 7f, 7f, 3.5f), sc);
+
+            float textY = bar.Y + 3f;
+            string vs = "WelriVik · v2.0.2 · " + ToolboxForm.SeasonName(this.season);
+            float vw = ToolboxForm.TW(g, vs, this.FFooter);
+            float vx = ToolboxForm.HEADER_RIGHT - vw;
+            ToolboxForm.TxtMid(g, vs, this.FFooter,
+                fr ? ToolboxForm.C(245, 208, 252, 246) : ToolboxForm.C(245, 253, 240, 214), vx, textY, vw + 2f, bar.Height);
+            string infoText = this.status;
+            string subText = this.statusSub;
+            float infoX = 458f;
+            // Space for status text runs from infoX up to the version label, minus a PLAY_R
+            // margin. The version label is measured first because it sets this limit.
+            float avail = vx - ToolboxForm.PLAY_R - infoX;
+            float gap = 10f;
+            // When there is a sub-status, the sub text is shortened first so the main status stays
+            // whole. It is dropped entirely when less than 30 px would remain for it.
+            if (subText.Length > 0)
+            {
+                float needTwo = ToolboxForm.TW(g, infoText, this.FFooter) + gap + ToolboxForm.TW(g, subText, this.FFooter);
+                if (needTwo > avail)
+                {
+                    float subAvail = avail - ToolboxForm.TW(g, infoText, this.FFooter) - gap;
+                    if (subAvail > 30f)
+                    {
+                        subText = this.Fit(g, subText, this.FFooter, subAvail);
+                        // If the sub text shrinks to nothing, the main status may still overflow
+                        // and is fitted to the full width.
+                        if (subText.Length == 0)
+                        {
+                            infoText = this.Fit(g, infoText, this.FFooter, avail);
+                        }
+                    }
+                    else
+                    {
+                        subText = "";
+                        infoText = this.Fit(g, infoText, this.FFooter, avail);
+                    }
+                }
+            }
+            else
+            {
+                infoText = this.Fit(g, infoText, this.FFooter, avail);
+            }
+            ToolboxForm.TxtMid(g, infoText, this.FFooter,
+                fr ? ToolboxForm.C(240, 232, 255, 250) : ToolboxForm.C(240, 255, 242, 218), infoX, textY, avail, bar.Height);
+            if (subText.Length > 0)
+            {
+                ToolboxForm.TxtMid(g, subText, this.FFooter,
+                    fr ? ToolboxForm.C(145, 170, 232, 222) : ToolboxForm.C(145, 218, 190, 132), infoX + ToolboxForm.TW(g, infoText, this.FFooter) + gap, textY,
+                    Math.Max(4f, avail - ToolboxForm.TW(g, infoText, this.FFooter) - gap), bar.Height);
+            }
+        }
+
+        private void DrawButtons(System.Drawing.Graphics g)
+        {
+            float cy = ToolboxForm.BTN_CY, xMin = ToolboxForm.BTN_MIN_X, xClose = ToolboxForm.BTN_CLOSE_X;
+            bool fr = this.UiTheme == 1;
+            System.Drawing.Color accent = fr ? ToolboxForm.C(255, 110, 236, 224) : ToolboxForm.C(255, 255, 196, 88);
+            if (this.hoverBtnGear > 0.02f)
+            {
+                ToolboxForm.Radial(g, new System.Drawing.RectangleF(799f, cy - 25f, 50f, 50f), ToolboxForm.C((int)(125f * this.hoverBtnGear), accent.R, accent.G, accent.B), 0);
+            }
+            if (this.hoverBtnMin > 0.02f)
+            {
+                ToolboxForm.Radial(g, new System.Drawing.RectangleF(xMin - 25f, cy - 25f, 50f, 50f), ToolboxForm.C((int)(125f * this.hoverBtnMin), accent.R, accent.G, accent.B), 0);
+            }
+            if (this.hoverBtnClose > 0.02f)
+            {
+                ToolboxForm.Radial(g, new System.Drawing.RectangleF(xClose - ToolboxForm.P_WAVE_CY, cy - ToolboxForm.P_WAVE_CY, 54f, 54f), ToolboxForm.C((int)(140f * this.hoverBtnClose), accent.R, accent.G, accent.B), 0);
+            }
+            this.DrawGear(g, ToolboxForm.BTN_GEAR_X, cy, this.hoverBtnGear);
+            // Both underdraws of the cross come before either painted arm. If each arm were
+            // finished alone, the second arm's dark ink would cover the first arm's paint where
+            // they cross.
+            this.BrushArm(g, xClose - 11.8f, cy - 11.8f, xClose + 11.8f, cy + 11.8f, 4.2f, 17, true, this.hoverBtnClose);   // ink underdraw
+            this.BrushArm(g, xClose + 11.8f, cy - 11.8f, xClose - 11.8f, cy + 11.8f, 4.2f, 71, true, this.hoverBtnClose);   // ink underdraw
+            this.BrushArm(g, xClose - 11.8f, cy - 11.8f, xClose + 11.8f, cy + 11.8f, 4.2f, 17, false, this.hoverBtnClose);  // paint on top
+            this.BrushArm(g, xClose + 11.8f, cy - 11.8f, xClose - 11.8f, cy + 11.8f, 4.2f, 71, false, this.hoverBtnClose);
+            this.BrushArm(g, xMin - 9.8f, cy + 0.4f, xMin + 9.8f, cy + 0.4f, 3.8f, 33, true, this.hoverBtnMin);
+            this.BrushArm(g, xMin - 9.8f, cy + 0.4f, xMin + 9.8f, cy + 0.4f, 3.8f, 33, false, this.hoverBtnMin);
+        }
+
+        private void DrawGear(System.Drawing.Graphics g, float cx, float cy, float bright)
+        {
+            // Antialiasing is switched on only for the gear and the previous mode is restored
+            // afterwards, so later drawing keeps whatever mode the caller set.
+            System.Drawing.Drawing2D.SmoothingMode old = g.SmoothingMode;
+            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            bool fr = this.UiTheme == 1;
+            System.Drawing.Color ink = fr ? ToolboxForm.C(205, 4, 28, 32) : ToolboxForm.C(205, 22, 44, 46);
+            System.Drawing.Color haloA = fr ?
+                ToolboxForm.LerpC(ToolboxForm.C(255, 74, 206, 190), System.Drawing.Color.White, 0.02f + 0.22f * bright) :
+                ToolboxForm.LerpC(ToolboxForm.C(255, 214, 138, 52), System.Drawing.Color.White, 0.02f + 0.22f * bright);
+            System.Drawing.Color haloB = fr ?
+                ToolboxForm.LerpC(ToolboxForm.C(255, 186, 255, 242), System.Drawing.Color.White, 0.04f + 0.32f * bright) :
+                ToolboxForm.LerpC(ToolboxForm.C(255, 244, 190, 124), System.Drawing.Color.White, 0.04f + 0.32f * bright);
+            using (System.Drawing.SolidBrush sh = new System.Drawing.SolidBrush(ink))
+            using (System.Drawing.SolidBrush ha = new System.Drawing.SolidBrush(haloA))
+            using (System.Drawing.SolidBrush hb = new System.Drawing.SolidBrush(haloB))
+            {
+                // Eight teeth 45 degrees apart at radius 11.2. Even teeth use the lighter halo, so
+                // the highlights alternate around the ring.
+                for (int i = 0; i < 8; i++)
+                {
+                    float ang = i * (float)Math.PI / 4f;
+                    float qx = cx + (float)Math.Cos(ang) * 11.2f;
+                    float qy = cy + (float)Math.Sin(ang) * 11.2f;
+                    g.FillRectangle(sh, qx - 2.7f, qy - 2.7f, 5.4f, 5.4f);
+                    g.FillRectangle(i % 2 == 0 ? hb : ha, qx - 1.45f, qy - 1.45f, 2.9f, 2.9f);
+                }
+                g.FillEllipse(sh, cx - 9.4f, cy - 9.4f, 18.8f, 18.8f);
+                g.FillEllipse(ha, cx - 7.2f, cy - 7.2f, 14.4f, 14.4f);
+                g.FillEllipse(sh, cx - ToolboxForm.SCROLL_W, cy - ToolboxForm.SCROLL_W, 6.8f, 6.8f);
+                g.FillEllipse(hb, cx - 2.1f, cy - 2.1f, 4.2f, 4.2f);
+            }
+            g.SmoothingMode = old;
+        }
+
+        private void DrawToggle(System.Drawing.Graphics g, float x, float y, bool on, float hov)
+        {
+            bool fr = this.theme == 1;
+            System.Drawing.Drawing2D.SmoothingMode old = g.SmoothingMode;
+            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            using (System.Drawing.Drawing2D.GraphicsPath pill = ToolboxForm.RP(x, y, 44f, 20f, 10f))
+            {
+                if (on)
+                {
+                    using (System.Drawing.Drawing2D.LinearGradientBrush a = new System.Drawing.Drawing2D.LinearGradientBrush(new System.Drawing.RectangleF(x, y, 44f, 20f),
+                        fr ? ToolboxForm.C(245, 120, 247, 236) : ToolboxForm.C(245, 255, 205, 104),
+                        fr ? ToolboxForm.C(226, 24, 140, 136) : ToolboxForm.C(226, 150, 48, 26),
+                        System.Drawing.Drawing2D.LinearGradientMode.Vertical))
+                    {
+                        g.FillPath(a, pill);
+                    }
+                }
+                else
+                {
+                    using (System.Drawing.SolidBrush off = new System.Drawing.SolidBrush(fr ? ToolboxForm.C(210, 10, 38, 42) : ToolboxForm.C(210, 56, 34, 13)))
+                    {
+                        g.FillPath(off, pill);
+                    }
+                }
+                ToolboxForm.Stroke(g, pill, on ? (fr ? ToolboxForm.C(235, 170, 255, 246) : ToolboxForm.C(235, 255, 230, 158)) : (fr ? ToolboxForm.C(170, 96, 176, 180) : ToolboxForm.C(170, 168, 116, 64)), 1.15f);
+                float wave = ToolboxForm.PLAY_R;
+                // The knob sits at the right end when on and the left end when off, with a 2 px
+                // inset inside the 44 px pill.
+                float wx = on ? x + 44f - wave - 2f : x + 2f;
+                g.FillEllipse(new System.Drawing.SolidBrush(on ? (fr ? ToolboxForm.C(250, 236, 255, 254) : ToolboxForm.C(250, 255, 246, 202)) : (fr ? ToolboxForm.C(205, 34, 82, 86) : ToolboxForm.C(205, 144, 102, 46))), wx, y + 2f, wave, wave);
+                g.FillEllipse(new System.Drawing.SolidBrush(on ? ToolboxForm.C(255, 255, 255, 242) : (fr ? ToolboxForm.C(190, 94, 174, 178) : ToolboxForm.C(190, 196, 146, 82))), wx + 2.8f, y + 4.8f, 7f, 7f);
+            }
+            g.SmoothingMode = old;
+        }
+
+        private void DrawSeasonChip(System.Drawing.Graphics g, float x, float y, string text, float hv)
+        {
+            bool fr = this.theme == 1;
+            const float w = 58f, h = 24f;
+            using (System.Drawing.Drawing2D.GraphicsPath chip = ToolboxForm.RP(x, y, w, h, 8f))
+            {
+                System.Drawing.Color fillA = fr ? ToolboxForm.C(225, 12, 54, 58) : ToolboxForm.C(225, 48, 36, 22);
+                System.Drawing.Color fillB = fr ? ToolboxForm.C(225, 7, 35, 38) : ToolboxForm.C(225, 28, 20, 12);
+                if (hv > 0.02f)
+                {
+                    fillA = fr ? ToolboxForm.LerpC(fillA, ToolboxForm.C(245, 34, 96, 96), hv) : ToolboxForm.LerpC(fillA, ToolboxForm.C(245, 96, 68, 34), hv);
+                    fillB = fr ? ToolboxForm.LerpC(fillB, ToolboxForm.C(245, 18, 66, 68), hv) : ToolboxForm.LerpC(fillB, ToolboxForm.C(245, 64, 44, 24), hv);
+                }
+                using (System.Drawing.Drawing2D.LinearGradientBrush a = new System.Drawing.Drawing2D.LinearGradientBrush(new System.Drawing.RectangleF(x, y, w, h), fillA, fillB, System.Drawing.Drawing2D.LinearGradientMode.Vertical))
+                {
+                    g.FillPath(a, chip);
+                }
+                ToolboxForm.Stroke(g, chip, fr ? ToolboxForm.C(230, 150, 236, 226) : ToolboxForm.C(230, 255, 204, 112), 1.1f);
+            }
+            ToolboxForm.TxtCenter(g, text, this.FCardSub, fr ? ToolboxForm.C(255, 224, 252, 246) : ToolboxForm.C(255, 255, 238, 190), new System.Drawing.RectangleF(x, y, w, h), 4.2f);
+        }
+
+        private void DrawUpdateChip(System.Drawing.Graphics g, float x, float y, float w, float h, string text, float hv)
+        {
+            bool fr = this.theme == 1;
+            using (System.Drawing.Drawing2D.GraphicsPath chip = ToolboxForm.RP(x, y, w, h, 8f))
+            {
+                System.Drawing.Color fillA = fr ? ToolboxForm.C(225, 12, 54, 58) : ToolboxForm.C(225, 48, 36, 22);
+                System.Drawing.Color fillB = fr ? ToolboxForm.C(225, 7, 35, 38) : ToolboxForm.C(225, 28, 20, 12);
+                if (hv > 0.02f)
+                {
+                    fillA = fr ? ToolboxForm.LerpC(fillA, ToolboxForm.C(245, 34, 96, 96), hv) : ToolboxForm.LerpC(fillA, ToolboxForm.C(245, 96, 68, 34), hv);
+                    fillB = fr ? ToolboxForm.LerpC(fillB, ToolboxForm.C(245, 18, 66, 68), hv) : ToolboxForm.LerpC(fillB, ToolboxForm.C(245, 64, 44, 24), hv);
+                }
+                using (System.Drawing.Drawing2D.LinearGradientBrush a = new System.Drawing.Drawing2D.LinearGradientBrush(new System.Drawing.RectangleF(x, y, w, h), fillA, fillB, System.Drawing.Drawing2D.LinearGradientMode.Vertical))
+                {
+                    g.FillPath(a, chip);
+                }
+                ToolboxForm.Stroke(g, chip, fr ? ToolboxForm.C(230, 150, 236, 226) : ToolboxForm.C(230, 255, 204, 112), 1.1f);
+            }
+            ToolboxForm.TxtCenter(g, text, this.FCardSub, fr ? ToolboxForm.C(255, 224, 252, 246) : ToolboxForm.C(255, 255, 238, 190), new System.Drawing.RectangleF(x, y, w, h), 4.2f);
+        }
+
+        private void DrawSettings(System.Drawing.Graphics g)
+        {
+            bool fr = this.theme == 1;
+            System.Drawing.Drawing2D.SmoothingMode old = g.SmoothingMode;
+            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            using (System.Drawing.Drawing2D.GraphicsPath sh = ToolboxForm.RP(610f, ToolboxForm.SET_CHIP_Y, 294f, ToolboxForm.SET_H, 18f))
+            using (System.Drawing.SolidBrush shb = new System.Drawing.SolidBrush(fr ? ToolboxForm.C(105, 2, 10, 12) : ToolboxForm.C(105, 18, 8, 2)))
+            {
+                g.FillPath(shb, sh);
+            }
+            using (System.Drawing.Drawing2D.GraphicsPath panel = ToolboxForm.RP(ToolboxForm.SET_X, 294f, 294f, ToolboxForm.SET_H, 18f))
+            {
+                using (System.Drawing.Drawing2D.LinearGradientBrush grad = new System.Drawing.Drawing2D.LinearGradientBrush(new System.Drawing.RectangleF(ToolboxForm.SET_X, 294f, 294f, ToolboxForm.SET_H),
+                           fr ? ToolboxForm.C(249, 8, 40, 44) : ToolboxForm.C(249, 35, 27, 19),
+                           fr ? ToolboxForm.C(246, 3, 22, 26) : ToolboxForm.C(246, ToolboxForm.WL_PAD, 11, 8),
+                           System.Drawing.Drawing2D.LinearGradientMode.Vertical))
+                {
+                    g.FillPath(grad, panel);
+                }
+                ToolboxForm.Stroke(g, panel, fr ? ToolboxForm.C(226, 118, 232, 220) : ToolboxForm.C(226, 255, 198, 96), 1.35f);
+            }
+            ToolboxForm.Txt(g, "设置", this.FCard, fr ? ToolboxForm.C(255, 210, 252, 244) : ToolboxForm.C(255, 249, 213, 142), 624f, 302f);
+            // The publish chip takes the place of the subtitle text, since both occupy the header
+            // strip.
+            if (this.PublishChipVisible)
+            {
+                this.DrawUpdateChip(g, ToolboxForm.SET_PUB_X, ToolboxForm.SET_CHIP_Y, ToolboxForm.SET_PUB_W, 24f, "发布", this.hoverPublishChip);
+            }
+            else
+            {
+                ToolboxForm.Txt(g, "启动行为 / 界面 / 地区", this.FMeta, fr ? ToolboxForm.C(190, 170, 226, 216) : ToolboxForm.C(190, 226, 198, 150), 676f, 309f);
+            }
+            this.DrawUpdateChip(g, ToolboxForm.SET_CHIP_X, ToolboxForm.SET_CHIP_Y, ToolboxForm.SET_CHIP_W, 24f, this.updateChecking ? "检查中" : "检查更新", this.hoverUpdateChip);
+            using (System.Drawing.Pen dv = new System.Drawing.Pen(fr ? ToolboxForm.C(90, 120, 220, 210) : ToolboxForm.C(90, 220, 178, 92), 1f))
+            {
+                g.DrawLine(dv, 622f, 327f, 884f, 327f);
+            }
+            System.Drawing.Color title = fr ? ToolboxForm.C(240, 224, 252, 246) : ToolboxForm.C(240, 255, 242, 205);
+            System.Drawing.Color sub = fr ? ToolboxForm.C(175, 168, 220, 210) : ToolboxForm.C(175, 210, 190, 145);
+            // Five rows, 32 px apart, below the divider at y=327. Rows 0–2 get a toggle at x=840,
+            // row 3 a toggle and chip, row 4 only a chip.
+            for (int i = 0; i < 5; i++)
+            {
+                float rowY = 327f + i * 32f;
+                float hov = i == 0 ? this.hoverSet1 : (i == 1 ? this.hoverSet2 : (i == 2 ? this.hoverSet3 : (i == 3 ? this.hoverSet4 : this.hoverSet5)));
+                if (hov > 0.02f)
+                {
+                    using (System.Drawing.Drawing2D.GraphicsPath hp = ToolboxForm.RP(614f, rowY - 1f, 278f, 30f, 9f))
+                    using (System.Drawing.SolidBrush hb = new System.Drawing.SolidBrush(fr ? ToolboxForm.C((int)(40f * hov), 120, 232, 220) : ToolboxForm.C((int)(34f * hov), 255, 198, 92)))
+                    {
+                        g.FillPath(hb, hp);
+                    }
+                }
+                if (i == 0)
+                {
+                    ToolboxForm.Txt(g, "打开时自动播放音乐", this.FCardSub, title, 624f, rowY + 1f);
+                    ToolboxForm.Txt(g, "关闭后静默进入，仍可手动播放", this.FMeta, sub, 624f, rowY + ToolboxForm.PLAY_R);
+                }
+                else if (i == 1)
+                {
+                    ToolboxForm.Txt(g, "开机自动启动工具箱", this.FCardSub, title, 624f, rowY + 1f);
+                    ToolboxForm.Txt(g, "只写当前用户启动项，不弹 UAC", this.FMeta, sub, 624f, rowY + ToolboxForm.PLAY_R);
+                }
+                else if (i == 2)
+                {
+                    ToolboxForm.Txt(g, this.theme == 0 ? "切换界面：黄金麦田" : "切换界面：青汁果园", this.FCardSub, title, 624f, rowY + 1f);
+                    ToolboxForm.Txt(g, "叠加横向旋转，软件排布不变", this.FMeta, sub, 624f, rowY + ToolboxForm.PLAY_R);
+                }
+                else if (i == 3)
+                {
+                    ToolboxForm.Txt(g, this.seasonOn ? "四季特效：" + this.SeasonLabel() : "四季特效：关闭", this.FCardSub, title, 624f, rowY + 1f);
+                    ToolboxForm.Txt(g, this.seasonOn ? (this.seasonMode == 0 ? "跟电脑月份自动走，右侧循环" : "手动选择，右侧循环") : "已关闭 · 季节动画与季节歌单停用", this.FMeta, sub, 624f, rowY + ToolboxForm.PLAY_R);
+                    this.DrawToggle(g, 784f, rowY + 4f, this.seasonOn, hov);
+                    this.DrawSeasonChip(g, 832f, rowY + 4f, this.SeasonChipText(), hov);
+                }
+                else
+                {
+                    ToolboxForm.Txt(g, this.weatherPlace.Length == 0 ? "天气地区：自动识别 IP" : "天气地区：" + this.weatherPlace, this.FCardSub, title, 624f, rowY + 1f);
+                    ToolboxForm.Txt(g, this.weatherPlace.Length == 0 ? "识别失败时可手动选择城市" : "已手动指定，登录后优先播报这里", this.FMeta, sub, 624f, rowY + ToolboxForm.PLAY_R);
+                    this.DrawSeasonChip(g, 832f, rowY + 4f, "选择", hov);
+                }
+                if (i < 3)
+                {
+                    // Toggle order is row 0 autoplay music, row 1 start with Windows, row 2 theme,
+                    // which is on when theme == 1.
+                    this.DrawToggle(g, 840f, rowY + 4f,
+                        i == 2 ? (this.theme == 1) : (i == 1 ? this.autoStart : this.autoPlayMusic), hov);
+                }
+            }
+            g.SmoothingMode = old;
+        }
+
+        /// <summary>
+        /// Blends each ARGB channel linearly between a and b. t is clamped to [0,1], so hover
+        /// values that overshoot cannot push a channel outside 0..255.
+        /// </summary>
+        private static System.Drawing.Color LerpC(System.Drawing.Color a, System.Drawing.Color b, float t)
+        {
+            if (t < 0f)
+            {
+                t = 0f;
+            }
+            if (t > 1f)
+            {
+                t = 1f;
+            }
+            return System.Drawing.Color.FromArgb((int)(a.A + (b.A - a.A) * t),
+                                                 (int)(a.R + (b.R - a.R) * t),
+                                                 (int)(a.G + (b.G - a.G) * t),
+                                                 (int)(a.B + (b.B - a.B) * t));
+        }
+
+        /// <summary>
+        /// Paints one hand-brushed stroke from (x0,y0) to (x1,y1) as a row of overlapping circles.
+        /// Call it first with ink=true, then with ink=false, using the same seed. Strokes shorter
+        /// than 0.1 px are skipped to avoid dividing by len.
+        /// </summary>
+        private void BrushArm(System.Drawing.Graphics g, float x0, float y0, float x1, float y1, float w, int seed, bool ink, float bright)
+        {
+            float dx = x1 - x0, dy = y1 - y0, len = (float)Math.Sqrt(dx * dx + dy * dy);
+            if (len < 0.1f)
+            {
+                return;
+            }
+            float nx = -dy / len, ny = dx / len;
+            // Seeding with a fixed value makes the jitter the same on every repaint, so the button
+            // does not flicker. The ink and paint passes use the same seed and pattern, which
+            // keeps the dark outline aligned under the paint.
+            System.Random r = new System.Random(seed);
+            bool fr = this.UiTheme == 1;
+            System.Drawing.Color halo = fr ?
+                ToolboxForm.LerpC(ToolboxForm.C(255, 154, 250, 240), System.Drawing.Color.White, 0.08f + 0.34f * bright) :
+                ToolboxForm.LerpC(ToolboxForm.C(255, 246, 208, 128), System.Drawing.Color.White, 0.08f + 0.34f * bright);
+            System.Drawing.Color core = fr ?
+                ToolboxForm.LerpC(ToolboxForm.C(255, 42, 178, 172), System.Drawing.Color.White, 0.02f + 0.16f * bright) :
+                ToolboxForm.LerpC(ToolboxForm.C(255, 199, 130, 42), System.Drawing.Color.White, 0.02f + 0.16f * bright);
+            System.Drawing.Color inkColor = fr ? ToolboxForm.C(212, 4, 28, 32) : ToolboxForm.C(212, 22, 44, 46);
+            // The spacing of 0.46 px per dab is well below the dab radius, so the circles merge
+            // into one continuous stroke. Example: a 33.4 px diagonal gives 73 steps and 74 dabs.
+            int steps = (int)(len / 0.46f) + 1;
+            float yTop = Math.Min(y0, y1);
+            // The 0.6 minimum prevents division by zero for a horizontal stroke such as the
+            // minimize bar, which then gets the full core colour (depth clamps to 1).
+            float ySpan = Math.Max(0.6f, Math.Abs(y1 - y0));
+            for (int i = 0; i <= steps; i++)
+            {
+                float t = (float)i / steps;
+                float wob = (float)Math.Sin(t * 5.4f + seed * 0.7f) * 0.38f;
+                float j = (float)(r.NextDouble() - 0.5) * 0.34f;
+                // The taper is sqrt(sin) over 5%..95% of the stroke. The ends stay thinner than
+                // the middle but never reach zero, and the radius is then clamped to [1, 1.05*w].
+                float f = (float)Math.Pow(Math.Sin(Math.PI * (0.05f + 0.90f * t)), 0.5);
+                float rad = w * (0.46f + 0.54f * f) + j;
+                if (rad < 1f)
+                {
+                    rad = 1f;
+                }
+                if (rad > w * 1.05f)
+                {
+                    rad = w * 1.05f;
+                }
+                float cx = x0 + dx * t + nx * wob;
+                float cy = y0 + dy * t + ny * wob;
+                if (ink)
+                {
+                    // The ink pass draws each dab 1.05 px wider plus a random shake, so it shows
+                    // as a rough dark border around the painted stroke drawn later.
+                    float shake = (float)(r.NextDouble() - 0.5) * 0.55f;
+                    float rr = rad + 1.05f + shake;
+                    using (System.Drawing.SolidBrush s = new System.Drawing.SolidBrush(inkColor))
+                    {
+                        g.FillEllipse(s, cx - rr, cy - rr, rr * 2f, rr * 2f);
+                    }
+                }
+                else
+                {
+                    float depth = (cy - yTop) / ySpan;
+                    if (depth < 0f)
+                    {
+                        depth = 0f;
+                    }
+                    if (depth > 1f)
+                    {
+                        depth = 1f;
+                    }
+                    System.Drawing.Color blend = ToolboxForm.LerpC(halo, core, 0.24f + 0.76f * depth);
+                    using (System.Drawing.SolidBrush s = new System.Drawing.SolidBrush(blend))
+                    {
+                        g.FillEllipse(s, cx - rad, cy - rad, rad * 2f, rad * 2f);
+                    }
+                }
+            }
+            // The ink underdraw stops here. Lead lines and the glaze are only added on top of the
+            // painted pass.
+            if (ink)
+            {
+                return;
+            }
+            for (int k = 0; k < 4; k++)
+            {
+                float side = k % 2 == 0 ? 1f : -1f;
+                float off = side * (0.7f + 0.45f * (k / 2));
+                float ua = k < 2 ? 0.80f : 0.20f, ub = k < 2 ? 0.97f : 0.03f;
+                using (System.Drawing.Pen lead = new System.Drawing.Pen(fr ? ToolboxForm.C(105, 26, 120, 120) : ToolboxForm.C(105, 172, 104, 26), 0.8f))
+                {
+                    g.DrawLine(lead, x0 + dx * ua + nx * off, y0 + dy * ua + ny * off, x0 + dx * ub + nx * off, y0 + dy * ub + ny * off);
+                }
+            }
+            using (System.Drawing.Pen glaze = new System.Drawing.Pen(fr ? ToolboxForm.C((int)(ToolboxForm.SET_PUB_W + 70f * bright), 224, 255, 250) : ToolboxForm.C((int)(ToolboxForm.SET_PUB_W + 70f * bright), 255, 255, 240), 0.7f))
+            {
+                g.DrawLine(glaze, x0 + dx * 0.18f - nx * 1.0f, y0 + dy * 0.18f - ny * 1.0f,
+                    x0 + dx * 0.62f - nx * 1.0f, y0 + dy * 0.62f - ny * 1.0f);
+            }
+        }
+
+        /// <summary>
+        /// Returns the index of the card under p, or -1 if none. InCard is built on this, so a
+        /// point over an overlap belongs to only one card.
+        /// </summary>
+        private int IndexAt(System.Drawing.PointF p)
+        {
+            // Quick reject against the card strip's bounding box before the per-card rotated test.
+            // The right edge allows PLAY_R of slack past the visible width.
+            if (p.X < ToolboxForm.TIP_W || p.X > 440f + this.VisibleW + ToolboxForm.PLAY_R)
+            {
+                return -1;
+            }
+            if (p.Y < 286f || p.Y > 470f)
+            {
+                return -1;
+            }
+            float center = 440f + this.VisibleW * 0.5f;
+            int best = -1; float bestDist = float.MaxValue;
+            for (int i = 0; i < this.cards.Length; i++)
+            {
+                float x = this.CardX(i);
+                // A hovered card is lifted by up to 2 px. hover may be shorter than cards, so a
+                // missing entry counts as no lift.
+                float baseY = this.CardY(i) - (i < this.hover.Length ? this.hover[i] : 0f) * 2f;
+                float cx = x + 66f, cy = baseY + 74f; // 圆心（布局中心）
+                // sNorm is the card's offset from the strip center measured in card steps. It
+                // drives the tilt: each step adds 9 degrees, and the clamp to ±1.6 caps the tilt
+                // at ±14.4 degrees.
+                float sNorm = (cx - center) / this.CardStep;
+                // A card that is effectively centered snaps its center to the ToolboxForm.S grid.
+                // This keeps hit-testing in line with a centered card drawn at snapped
+                // coordinates.
+                if (Math.Abs(sNorm) < 0.004f)
+                {
+                    cx = (float)Math.Round(cx * ToolboxForm.S) / ToolboxForm.S;
+                    cy = (float)Math.Round(cy * ToolboxForm.S) / ToolboxForm.S;
+                }
+                if (sNorm < -1.6f) sNorm = -1.6f;
+                if (sNorm > 1.6f) sNorm = 1.6f;
+                float rotZ = sNorm * 9f;
+                float dx = p.X - cx, dy = p.Y - cy;
+                // The point is rotated by the opposite of the card's tilt into the card's own
+                // frame, so the card can be tested as an axis-aligned 134x150 box (half sizes 67
+                // and 75).
+                float ang = -rotZ * (float)Math.PI / 180f;
+                float cosA = (float)Math.Cos(ang), sinA = (float)Math.Sin(ang);
+                float lx = dx * cosA - dy * sinA, ly = dx * sinA + dy * cosA;
+                if (Math.Abs(lx) <= 67f && Math.Abs(ly) <= 75f)
+                {
+                    // Neighbouring tilted cards can overlap. The card whose center is closest to
+                    // the strip center wins, which matches the card drawn on top there.
+                    float dist = Math.Abs(cx - center);
+                    if (dist < bestDist)
+                    {
+                        bestDist = dist; best = i;
+                    }
+                }
+            }
+            return best;
+        }
+
+        private bool InCard(System.Drawing.PointF p, int i)
+        {
+            return this.IndexAt(p) == i;
+        }
+    }
+}
