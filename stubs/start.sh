@@ -1,0 +1,19 @@
+#!/usr/bin/env bash
+# Starts one program of the product here, on the stand-ins in stubs/:
+#   bash stubs/start.sh updater --pid N --old PATH --new PATH
+set -euo pipefail
+root=$(cd "$(dirname "$0")/.." && pwd)
+. "$root/stubs/env.sh"
+prog=${1:?usage: stubs/start.sh updater [ARGS]}
+shift
+build() { [ -f "$root/$1/bin/Debug/net48/$2" ] || dotnet build "$root/$1" -nologo -v q >&2; }
+case $prog in
+  updater)
+    # The updater deletes its own file when done, so it runs from a temporary copy, as the toolbox runs it.
+    build 003_RennoTec RennoTec.exe
+    tmp=$(mktemp -d)
+    cp "$root/003_RennoTec/bin/Debug/net48/RennoTec.exe" "$tmp/RennoTec.exe"
+    run_gui mono "$tmp/RennoTec.exe" "$@"
+    ;;
+  *) echo "unknown program: $prog" >&2; exit 2 ;;
+esac
