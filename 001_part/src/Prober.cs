@@ -156,7 +156,7 @@ public static class Prober
             // A task path such as "/Microsoft/Foo" becomes "Microsoft\Foo" under System32\Tasks. A
             // leading separator is stripped so Path.Combine does not treat the path as rooted and
             // drop winDir.
-            string norm = (path == null ? "" : path).TrimStart('\\').Replace('/', '\\');
+            string norm = (path == null ? "" : path).Replace('/', '\\').TrimStart('\\');
             // 基于系统 Windows 目录，不依赖 SystemRoot 环境变量
             string winDir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
             string file = Path.Combine(winDir, "System32", "Tasks", norm);
