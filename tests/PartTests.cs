@@ -124,7 +124,9 @@ public class PartTests : IDisposable
     public void ValueKindSurvivesSnapshotAndRestore(string vt, string d, RegistryValueKind kind, object expected)
     {
         Engine e = NewEngine(false);
-        e.Run(Set(vt, d));
+        List<OptItem> first = Set(vt, d);
+        e.Run(first);
+        Assert.True(Prober.IsOptimized(first[0]));
         e.Run(Set(vt, vt == "REG_BINARY" ? "BA==" : "7"));
         Assert.NotEqual(expected, Get(Kinds, "V"));
 
@@ -135,6 +137,30 @@ public class PartTests : IDisposable
             Assert.Equal(kind, k.GetValueKind("V"));
         Assert.Equal(expected, Get(Kinds, "V"));
         Assert.DoesNotContain(log, l => l.StartsWith("   FAIL"));
+    }
+
+    [Fact]
+    public void TaskRestoreKeepsTaskDisabledWhenOnlyItsTriggerIsEnabled()
+    {
+        // schtasks.exe for this test: it describes a disabled task with an enabled trigger and logs changes.
+        string bin = Path.Combine(dir, "bin"), calls = Path.Combine(dir, "calls");
+        Directory.CreateDirectory(bin);
+        File.WriteAllText(Path.Combine(bin, "schtasks.exe"), "#!/bin/sh\ncase \"$1\" in /query) echo '<Task><Triggers><BootTrigger>" +
+            "<Enabled>true</Enabled></BootTrigger></Triggers><Settings><Enabled>false</Enabled></Settings></Task>';; *) echo \"$*\" >> '" + calls + "';; esac\n");
+        System.Diagnostics.Process.Start("chmod", "+x " + bin + "/schtasks.exe").WaitForExit();
+        string path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            var it = new OptItem { id = "task", name = "task" };
+            it.acts.Add(new Act { t = "task", p = @"\Microsoft\Foo", a = "disable" });
+            Engine e = NewEngine(false);
+            e.Run(new List<OptItem> { it });
+            int n;
+            e.RestoreLatest(out n);
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.Equal(new[] { "/change /tn \\Microsoft\\Foo /disable", "/change /tn \\Microsoft\\Foo /disable" }, File.ReadAllLines(calls));
     }
 
     static List<OptItem> Set(string vt, string d)

@@ -231,9 +231,10 @@ public class Engine
         var r = Proc.Run("schtasks.exe", "/query /tn \"" + a.p + "\" /xml", 20000);
         if (r.ExitCode != 0) { s.existed = false; return s; }
         s.existed = true;
-        var m = Regex.Match(r.Out, @"<Enabled>(.*?)</Enabled>", RegexOptions.IgnoreCase);
-        // If the XML has no <Enabled> element, the task counts as enabled, since a task definition
+        // Enabled is read inside the Settings block, as Prober reads it, so a trigger's Enabled is not
+        // taken for the task's. If there is none, the task counts as enabled, since a task definition
         // defaults to enabled when the element is omitted.
+        var m = Regex.Match(r.Out, @"<Settings>(?:(?!</Settings>)[\s\S])*?<Enabled>(.*?)</Enabled>", RegexOptions.IgnoreCase);
         s.taskEnabled = m.Success ? m.Groups[1].Value : "true";
         return s;
     }

@@ -123,10 +123,11 @@ public static class Prober
                 // d 为字符串而非字节串：探测只校验值为二进制类型
                 return cur is byte[];
             }
-            // String-like values compare without case; any other type is compared through its
-            // ToString text.
+            // String-like values compare without case; a multi-string is joined with NUL as data.json
+            // writes it; any other type is compared through its ToString text.
             string cs = cur as string;
-            if (cs == null) cs = cur.ToString();
+            if (cur is string[]) cs = string.Join("\0", (string[])cur);
+            else if (cs == null) cs = cur.ToString();
             return string.Equals(cs, a.d == null ? "" : a.d, StringComparison.OrdinalIgnoreCase);
         }
         catch (Exception) { return false; }
