@@ -46,13 +46,20 @@ public class UpdaterTests : IDisposable
         return cond();
     }
 
+    static string Out(string file, string args)
+    {
+        Process x = Run(file, args);
+        string s = x.StandardOutput.ReadToEnd();
+        x.WaitForExit();
+        return s;
+    }
+
     // The updater's MessageBox, found by its title; returns the X window id or null.
     static string Dialog()
     {
-        Process x = Run("xdotool", "search --name Sylva");
-        string id = x.StandardOutput.ReadToEnd().Trim();
-        x.WaitForExit();
-        return id.Length > 0 ? id.Split('\n')[0] : null;
+        foreach (string id in Out("xdotool", "search --name Sylva").Split('\n'))
+            if (id.Length > 0 && Out("xdotool", "getwindowname " + id).Trim() == "Sylva工具箱更新") return id;
+        return null;
     }
 
     static void End(Process p)
@@ -119,14 +126,14 @@ public class UpdaterTests : IDisposable
         try
         {
             string placed = Path.Combine(desktop, "Sylva工具箱_新版.exe");
-            Assert.True(WaitFor(() => Dialog() != null, 25000), "dialog");
+            Assert.True(WaitFor(() => File.Exists(placed), 40000));
+            Assert.True(WaitFor(() => Dialog() != null, 10000));
             Assert.Contains("new-started", File.ReadAllText(placed));
             // OK on the notice starts the new version from the Desktop.
-            Process geo = Run("xdotool", "getwindowgeometry --shell " + Dialog());
-            string g = geo.StandardOutput.ReadToEnd();
+            string g = Out("xdotool", "getwindowgeometry --shell " + Dialog());
             Func<string, int> v = k => int.Parse(System.Text.RegularExpressions.Regex.Match(g, k + "=(\\d+)").Groups[1].Value);
             Run("xdotool", "mousemove " + (v("X") + v("WIDTH") / 2) + " " + (v("Y") + v("HEIGHT") - 20) + " click 1").WaitForExit();
-            Assert.True(WaitFor(() => File.Exists(Path.Combine(desktop, "new-started")), 10000), g);
+            Assert.True(WaitFor(() => File.Exists(Path.Combine(desktop, "new-started")), 10000));
             Assert.True(p.WaitForExit(10000));
             Assert.False(File.Exists(newExe));
         }
