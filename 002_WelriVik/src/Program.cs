@@ -97,6 +97,8 @@ namespace WelriVik
         public const string AppVersion = "2.0.2";
         // 自动更新清单地址（仅 https）
         public const string UpdateManifestUrl = "https://updates.example/updates/update.json";
+        // 登录/授权服务器地址（仅 https），其下 login / register / refresh
+        public const string AuthServerUrl = "https://auth.example/api/";
         [DllImport("user32.dll")] static extern bool SetProcessDPIAware();
         /// <summary>
         /// Changing this name lets an older build run alongside the new one.

@@ -291,7 +291,7 @@ internal class WeatherPlaceForm : Form
       if (fSub != null) fSub.Dispose();
       if (fInput != null) fInput.Dispose();
   }
-  private static GraphicsPath RoundPath(float x, float y, float w, float h, float r)
+  internal static GraphicsPath RoundPath(float x, float y, float w, float h, float r)
   {
       var path = new GraphicsPath();
       path.AddArc(x, y, r, r, 180, 90);
