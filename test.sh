@@ -5,6 +5,8 @@ cd "$(dirname "$0")"
 . stubs/env.sh
 dotnet build Program.sln -nologo -v q
 export MONO_REGISTRY_PATH=$(mktemp -d)
+start_outside >/dev/null
+trap stop_outside EXIT
 runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 log=$(mktemp)
 status=0

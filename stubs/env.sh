@@ -7,3 +7,14 @@ export MONO_CONFIG="$stubs_dir/mono.config"
 export LD_LIBRARY_PATH="$stubs_dir/win32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 # runs under Xvfb when there is no display
 run_gui() { if [ -n "${DISPLAY:-}" ]; then "$@"; else xvfb-run -a -s "-screen 0 1280x900x24" "$@"; fi; }
+# starts stubs/outside.py (the outside servers) in the background, trusts its certificate for Mono and
+# exports http_proxy to it; stop_outside ends it
+start_outside() {
+  local ready; ready=$(mktemp -u)
+  python3 "$stubs_dir/outside.py" --ready "$ready" "$@" & outside_pid=$!
+  for _ in $(seq 100); do [ -s "$ready" ] && break; sleep 0.1; done
+  local port cert; read -r port cert < "$ready"; rm -f "$ready"
+  cert-sync --user --quiet "$cert" >/dev/null
+  export http_proxy=http://127.0.0.1:$port
+}
+stop_outside() { kill "$outside_pid" 2>/dev/null || true; }

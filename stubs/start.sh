@@ -1,10 +1,11 @@
 #!/usr/bin/env bash
 # Starts one program of the product here, on the stand-ins in stubs/:
 #   bash stubs/start.sh updater --pid N --old PATH --new PATH
+#   bash stubs/start.sh toolbox
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 . "$root/stubs/env.sh"
-prog=${1:?usage: stubs/start.sh updater [ARGS]}
+prog=${1:?usage: stubs/start.sh toolbox|updater [ARGS]}
 shift
 build() { [ -f "$root/$1/bin/Debug/net48/$2" ] || dotnet build "$root/$1" -nologo -v q >&2; }
 case $prog in
@@ -14,6 +15,13 @@ case $prog in
     tmp=$(mktemp -d)
     cp "$root/003_RennoTec/bin/Debug/net48/RennoTec.exe" "$tmp/RennoTec.exe"
     run_gui mono "$tmp/RennoTec.exe" "$@"
+    ;;
+  toolbox)
+    # The toolbox's web requests go through the outside servers' stand-in (http_proxy).
+    build 002_WelriVik WelriVik.exe
+    start_outside
+    trap stop_outside EXIT
+    run_gui mono "$root/002_WelriVik/bin/Debug/net48/WelriVik.exe" "$@"
     ;;
   *) echo "unknown program: $prog" >&2; exit 2 ;;
 esac
