@@ -8,7 +8,8 @@ export LD_LIBRARY_PATH="$stubs_dir/win32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 # runs under Xvfb when there is no display
 run_gui() { if [ -n "${DISPLAY:-}" ]; then "$@"; else xvfb-run -a -s "-screen 0 1280x900x24" "$@"; fi; }
 # starts stubs/outside.py (the outside servers) in the background, trusts its certificate for Mono and
-# exports http_proxy to it; stop_outside ends it
+# exports http_proxy to it; stop_outside ends it. Its options go to outside.py: --updates DIR (the update host's
+# folder), --weather FILE (the IP look-up's place and the weather host's table)
 start_outside() {
   local ready; ready=$(mktemp -u)
   python3 "$stubs_dir/outside.py" --ready "$ready" "$@" & outside_pid=$!

@@ -7,13 +7,20 @@ certificate made by openssl for all those host names (the start script trusts it
 the request as that host. Hosts served:
   auth.example   the sign-in/licence server (Program.AuthServerUrl): refuses every login, registration
                  and refresh, with a message saying what it refused.
+  updates.example  the update server (Program.UpdateManifestUrl): the files of the folder given with
+                 --updates (update.json and the new exe it names).
+  myip.ipip.net  the IP look-up (WelcomeWeather): the place of the weather table given with --weather.
+  wttr.in        the weather service (WelcomeWeather): a city's row of that table; other cities not found.
 A new host is one function (request, body) -> (status, content type, bytes) added to HOSTS, with its
 start options added to the argument parser.
 
-Usage: outside.py [--port N] [--ready FILE]
+Usage: outside.py [--port N] [--ready FILE] [--updates DIR] [--weather FILE]
+The weather table FILE: its first line is the place the IP look-up reports for this machine (for example
+"中国 河南 郑州"); each further line is "city,temperature in °C,description" (the description in the weather
+service's English words, for example "郑州,21,Partly cloudy"); lines starting with # are skipped.
 Writes "PORT CERTFILE" to FILE once it listens (port 0, the default, takes a free port).
 """
-import argparse, hashlib, http.server, json, os, ssl, subprocess
+import argparse, hashlib, http.server, json, os, ssl, subprocess, urllib.parse
 
 
 def reply_json(obj, status=200):
@@ -40,10 +47,58 @@ def auth_host(req, body):
     return reply_json({"Ok": False, "Message": msg})
 
 
+def not_found(what):
+    return 404, "text/plain; charset=utf-8", ("not found: " + what).encode("utf-8")
+
+
+def updates_host(req, body):
+    """GET /updates/NAME: the file NAME of the --updates folder, read when asked (UpdateChecker asks for
+    update.json?t=..., UpdateProgressForm for the exe its url names)."""
+    name = urllib.parse.unquote(req.path.split("?")[0].rsplit("/", 1)[-1])
+    path = os.path.join(ARGS.updates or "", name)
+    if not ARGS.updates or not name or not os.path.isfile(path):
+        return not_found(req.path)
+    with open(path, "rb") as f:
+        data = f.read()
+    return 200, "application/json; charset=utf-8" if name.endswith(".json") else "application/octet-stream", data
+
+
+def ip_host(req, body):
+    """GET / : the caller's address and the table's place, in the text line WelcomeWeather.ParseLocation reads."""
+    if not WEATHER:
+        return not_found(req.path)
+    return 200, "text/plain; charset=utf-8", ("当前 IP：%s  来自于：%s\n" % (req.client_address[0], WEATHER[0])).encode("utf-8")
+
+
+def weather_host(req, body):
+    """GET /CITY?format=j1 : the city's row in the JSON shape WelcomeWeather reads (current_condition temp_C and
+    weatherDesc, nearest_area areaName). No city means the place's city, as the service locates the caller."""
+    city = urllib.parse.unquote(req.path.split("?")[0].strip("/")) or (WEATHER[0].split(" ")[-1] if WEATHER else "")
+    row = WEATHER[1].get(city) if WEATHER else None
+    if row is None:
+        return not_found("Unknown location: " + city)
+    return reply_json({"current_condition": [{"temp_C": row[0], "weatherDesc": [{"value": row[1]}]}],
+                       "nearest_area": [{"areaName": [{"value": city}]}]})
+
+
+def load_weather(path):
+    """(place, {city: (temperature, description)}) from the --weather table."""
+    lines = [l.strip() for l in open(path, encoding="utf-8") if l.strip() and not l.startswith("#")]
+    rows = {}
+    for l in lines[1:]:
+        city, temp, desc = [x.strip() for x in l.split(",", 2)]
+        rows[city] = (str(int(temp)), desc)
+    return lines[0], rows
+
+
 HOSTS = {
     "auth.example": auth_host,
+    "updates.example": updates_host,
+    "myip.ipip.net": ip_host,
+    "wttr.in": weather_host,
 }
 ARGS = None  # the parsed start options, for hosts that take some
+WEATHER = None  # the --weather table
 
 
 class Host(http.server.BaseHTTPRequestHandler):
@@ -94,14 +149,17 @@ class Proxy(http.server.BaseHTTPRequestHandler):
 
 
 def certificate(names):
-    """A self-signed certificate for the served host names, made once per set of names."""
+    """A self-signed certificate for the served host names, made once per set of names. Its subject names the set:
+    Mono's trust store files a certificate under its subject, so one subject for all sets lets a stand-in with
+    other hosts, started meanwhile on this machine, replace this one's trust."""
     d = os.path.join(os.path.expanduser("~"), ".cache", "outside-stub")
     os.makedirs(d, exist_ok=True)
-    base = os.path.join(d, hashlib.sha1(" ".join(sorted(names)).encode()).hexdigest()[:12])
+    key = hashlib.sha1(" ".join(sorted(names)).encode()).hexdigest()[:12]
+    base = os.path.join(d, "stand-in-" + key)
     if not os.path.exists(base + ".crt"):
         san = ",".join("DNS:" + n for n in sorted(names))
         subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
-                        "-subj", "/CN=outside stand-in", "-keyout", base + ".key", "-out", base + ".crt",
+                        "-subj", "/CN=outside stand-in " + key, "-keyout", base + ".key", "-out", base + ".crt",
                         "-addext", "subjectAltName=" + san, "-addext", "basicConstraints=critical,CA:TRUE"],
                        check=True, capture_output=True)
     return base + ".crt", base + ".key"
@@ -111,8 +169,12 @@ def main():
     ap = argparse.ArgumentParser(description="outside servers stand-in (HTTP proxy)")
     ap.add_argument("--port", type=int, default=0)
     ap.add_argument("--ready", help='file that gets "PORT CERTFILE" once listening')
-    global ARGS
+    ap.add_argument("--updates", help="folder served by the update host")
+    ap.add_argument("--weather", help="weather table file (see above)")
+    global ARGS, WEATHER
     args = ARGS = ap.parse_args()
+    if args.weather:
+        WEATHER = load_weather(args.weather)
     crt, key = certificate(HOSTS)
     server = http.server.ThreadingHTTPServer(("127.0.0.1", args.port), Proxy)
     server.daemon_threads = True
