@@ -82,7 +82,7 @@ namespace WelriVik
         List<SeasonP> seasonFx = new List<SeasonP>(); Random srnd = new Random(); float seasonSpawn;
 
         // —— 欢迎卡、更新检查（由欢迎/更新流程填写）与状态栏 ——
-        bool welcomeVisible, welcomeClearPending; int welcomeStart; Bitmap welcomeBmp; int welcomeBmpW = -1, welcomeBmpH = -1;
+        bool welcomeVisible, welcomeClearPending; int welcomeStart; Bitmap welcomeBmp; int welcomeBmpW = -1, welcomeBmpH = -1; string welcomeText = "";
         bool updateChecking;
         string status = "就绪 · 点击卡片启动工具", statusSub = ""; int statusKind; DateTime statusAt = DateTime.Now;
 
@@ -152,6 +152,37 @@ namespace WelriVik
             if (season >= 0) { musicSeason = season; SelectSeasonTrack(season, autoPlayMusic); }
             if (!musicOpen && autoPlayMusic) OpenCurrent(true);
             timer.Start();
+            StartWelcome();
+            CheckForUpdates(false);   // 进入后静默检查一次
+        }
+
+        // 新进首页欢迎卡：后台取天气（登录账号 + 手动地区，空则按 IP 识别；最长约 10 秒，失败为通用问候），取到后显示 5 秒（OnTick 计时收起）
+        void StartWelcome()
+        {
+            string user = AuthGate.UserName, place = weatherPlace;
+            System.Threading.ThreadPool.QueueUserWorkItem(delegate
+            {
+                string text = WelcomeWeather.Fetch(user, place);
+                try { BeginInvoke((MethodInvoker)delegate { welcomeText = text; welcomeVisible = true; welcomeStart = Environment.TickCount; }); } catch { }
+            });
+        }
+
+        // 欢迎卡位图：气泡底图上写 4 行问候（首行加粗），按 S 缓存
+        void BuildWelcome()
+        {
+            welcomeBmpW = (int)Math.Ceiling(300f * S); welcomeBmpH = (int)Math.Ceiling(140f * S);
+            welcomeBmp = new Bitmap(welcomeBmpW, welcomeBmpH, PixelFormat.Format32bppPArgb);
+            using (Graphics g = Graphics.FromImage(welcomeBmp))
+            {
+                g.SmoothingMode = SmoothingMode.AntiAlias;
+                g.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
+                g.ScaleTransform(S, S);
+                if (Res.Bubble != null) g.DrawImage(Res.Bubble, 0f, 0f, 300f, 140f);
+                string[] lines = welcomeText.Split('\n');
+                for (int i = 0; i < lines.Length; i++)
+                    Txt(g, lines[i], i == 0 ? FCard : FCardSub, theme == 1 ? C(255, 12, 62, 64) : C(255, 86, 50, 16), 26f, 22f + i * 24f);
+            }
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)
@@ -248,6 +279,11 @@ namespace WelriVik
                     DrawPixelShovel(g, 410f, 470f + 50f * dig, -30f + 40f * dig, 1f, (int)(255f * Math.Min(1f, Math.Min(k * 8f, (1f - k) * 5f))));
                 }
                 else DrawCharTransition(g);   // 不在切换时 themeAnimT 为 0 或 1：即静止站立、随 lastBob 浮动的小人
+                if (welcomeVisible)           // 欢迎卡在小人头部右侧，随小人浮动
+                {
+                    if (welcomeBmp == null) BuildWelcome();
+                    g.DrawImageUnscaled(welcomeBmp, (int)Math.Round(118f * S), (int)Math.Round((78f + lastBob) * S));
+                }
                 if (settingsOpen)
                 {
                     if (settingsDirty || setLayer == null) { using (Graphics sg = Canvas(ref setLayer)) DrawSettings(sg); settingsDirty = false; }
@@ -365,8 +401,48 @@ namespace WelriVik
             statusAt = DateTime.Now; glassDirty = true;
         }
 
-        // 检查更新（由更新流程实现）
-        void CheckForUpdates(bool manual) { }
+        // 检查更新：后台取清单，有新版弹窗（立即更新 / 稍后 / 跳过此版本），下载并校验后交给内置更新器，本窗口关闭由它替换并重启。
+        // manual 为设置里的“检查更新”；静默检查只在有新版时出声，跳过的版本不再提示（强制更新除外）
+        void CheckForUpdates(bool manual)
+        {
+            if (updateChecking) return;
+            updateChecking = true; glassDirty = true;
+            if (manual) UpdateStatus("正在检查更新…", "", 1);
+            System.Threading.ThreadPool.QueueUserWorkItem(delegate
+            {
+                UpdateInfo info = null; Exception error = null;
+                try { info = UpdateChecker.Fetch(Program.UpdateManifestUrl); } catch (Exception ex) { error = ex; }
+                try { BeginInvoke((MethodInvoker)delegate { updateChecking = false; glassDirty = true; UpdateChecked(info, error, manual); }); } catch { }
+            });
+        }
+
+        void UpdateChecked(UpdateInfo info, Exception error, bool manual)
+        {
+            if (error != null) { if (manual) UpdateStatus("检查更新失败", "· " + error.Message, 3); return; }
+            if (!UpdateChecker.IsNewer(info.Version, Program.AppVersion)) { if (manual) UpdateStatus("已是最新版本 · v" + Program.AppVersion, "", 2); return; }
+            if (!manual && !info.Force && info.Version == skipUpdateVersion) return;
+            UpdateChoice choice;
+            using (UpdatePromptForm dlg = new UpdatePromptForm(info, Program.AppVersion)) { dlg.ShowDialog(this); choice = dlg.Choice; }
+            if (choice == UpdateChoice.Skip) { skipUpdateVersion = info.Version; SaveSettings(); UpdateStatus("已跳过 v" + info.Version + " · 不再自动提示", "", 2); return; }
+            if (choice != UpdateChoice.Update) { UpdateStatus("发现新版本 v" + info.Version + " · 稍后更新", "", 0); return; }
+            try
+            {
+                using (UpdateProgressForm pf = new UpdateProgressForm(info))
+                {
+                    pf.ShowDialog(this);
+                    if (!pf.Success) { UpdateStatus("更新下载失败", "· " + pf.Error, 3); return; }
+                    // 下载只管传输：大小与 SHA-256 不符的文件删掉，不交给更新器
+                    if (!UpdateChecker.Verify(pf.SavedPath, info)) { try { File.Delete(pf.SavedPath); } catch { } UpdateStatus("更新文件校验失败 · 已删除", "", 3); return; }
+                    UpdateInstaller.Apply(pf.SavedPath);
+                }
+            }
+            catch (Exception ex) { UpdateStatus("更新失败", "· " + ex.Message, 3); return; }
+            UpdateStatus("正在更新到 v" + info.Version, "", 1);
+            Close();   // 更新器等本进程退出后替换主程序并重新打开
+        }
+
+        void UpdateStatus(string text, string sub, int kind) { status = text; statusSub = sub; statusKind = kind; statusAt = DateTime.Now; glassDirty = true; }
+
         // 发布入口：PublishChipVisible 恒为 false，到不了这里
         void OpenPublisher() { }
 
