@@ -5,7 +5,9 @@ cd "$(dirname "$0")"
 . stubs/env.sh
 dotnet build Program.sln -nologo -v q
 export MONO_REGISTRY_PATH=$(mktemp -d)
-start_outside >/dev/null
+# the update host serves this folder (UpdateTests put update.json and the new exe there); the weather hosts the table
+export OUTSIDE_UPDATES=$(mktemp -d)
+start_outside --updates "$OUTSIDE_UPDATES" --weather tests/weather.txt >/dev/null
 trap stop_outside EXIT
 runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 log=$(mktemp)
