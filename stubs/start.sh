@@ -1,10 +1,11 @@
 #!/usr/bin/env bash
 # Starts one program of the product here, on the stand-ins in stubs/:
 #   bash stubs/start.sh updater --pid N --old PATH --new PATH
+#   bash stubs/start.sh atelier
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 . "$root/stubs/env.sh"
-prog=${1:?usage: stubs/start.sh updater [ARGS]}
+prog=${1:?usage: stubs/start.sh updater|atelier [ARGS]}
 shift
 build() { [ -f "$root/$1/bin/Debug/net48/$2" ] || dotnet build "$root/$1" -nologo -v q >&2; }
 case $prog in
@@ -14,6 +15,17 @@ case $prog in
     tmp=$(mktemp -d)
     cp "$root/003_RennoTec/bin/Debug/net48/RennoTec.exe" "$tmp/RennoTec.exe"
     run_gui mono "$tmp/RennoTec.exe" "$@"
+    ;;
+  atelier)
+    # The power-plan tool in a working folder holding the powercfg/reg stand-ins, on a registry seeded
+    # like a fresh Windows (a new one unless MONO_REGISTRY_PATH names one).
+    build 004_Atelier Atelier.exe
+    . "$root/stubs/atelier/setup.sh"
+    export MONO_REGISTRY_PATH=${MONO_REGISTRY_PATH:-$(mktemp -d)}
+    work=$(mktemp -d)
+    atelier_setup "$work"
+    cd "$work"
+    run_gui mono "$root/004_Atelier/bin/Debug/net48/Atelier.exe" "$@"
     ;;
   *) echo "unknown program: $prog" >&2; exit 2 ;;
 esac

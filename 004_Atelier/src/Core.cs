@@ -722,6 +722,13 @@ namespace Atelier
                 rep.Ok = true;
                 rep.Mode = "原生导入";
                 rep.Message = "已用 powercfg /import 原生导入，设置与原文件完全一致。";
+                // 原生导入沿用文件里的方案名，这里改成用户输入的名字。
+                Cfg("/changename " + guid + " \"" + name + "\"", out code, out output);
+                if (code != 0)
+                {
+                    rep.RenameFailed = true;
+                    rep.RenameError = output == null ? "" : output.Trim();
+                }
                 // Native import is still checked against the parsed tree. A null skipped set means
                 // every value is compared.
                 Verify(guid, tree, rep, null);

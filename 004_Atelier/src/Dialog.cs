@@ -117,7 +117,7 @@ namespace Atelier {
 
     internal void SetItems(List<string> items) {
       Items = items;
-      if (list != null) { list.Items.Clear(); foreach (var it in items) list.Items.Add(it); }
+      if (list != null) { list.Items.Clear(); foreach (var it in items) list.Items.Add(it); list.Visible = items.Count > 0; }
     }
 
     private string HitId(Point p) {
