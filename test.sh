@@ -5,6 +5,10 @@ cd "$(dirname "$0")"
 . stubs/env.sh
 dotnet build Program.sln -nologo -v q
 export MONO_REGISTRY_PATH=$(mktemp -d)
+# The power-plan tool's tests run in a working folder holding the powercfg/reg stand-ins.
+. stubs/atelier/setup.sh
+export ATELIER_WORK=$(mktemp -d)
+atelier_setup "$ATELIER_WORK"
 runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 log=$(mktemp)
 status=0
