@@ -97,6 +97,7 @@ namespace Atelier
             Shown += (s, e) =>
             {
                 tick.Start();
+                canvas.Focus();
                 if (cursor != null) cursor.Start();
                 PlaceCursor(true);
                 Work("正在读取本机电源方案…", "读取失败", () => Core.ListPlans(), SetPlans);
@@ -125,6 +126,9 @@ namespace Atelier
 
         public void Act(string id)
         {
+            // A click takes focus from the search box, so the wheel reaches Canvas where the system sends
+            // it to the focused control.
+            if (id != "search") canvas.Focus();
             int colon = id.IndexOf(':');
             string arg = colon > 0 ? id.Substring(colon + 1) : "";
             switch (id)
