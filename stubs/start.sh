@@ -2,10 +2,11 @@
 # Starts one program of the product here, on the stand-ins in stubs/:
 #   bash stubs/start.sh updater --pid N --old PATH --new PATH
 #   bash stubs/start.sh toolbox
+#   bash stubs/start.sh atelier
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 . "$root/stubs/env.sh"
-prog=${1:?usage: stubs/start.sh toolbox|updater [ARGS]}
+prog=${1:?usage: stubs/start.sh updater|toolbox|atelier [ARGS]}
 shift
 build() { [ -f "$root/$1/bin/Debug/net48/$2" ] || dotnet build "$root/$1" -nologo -v q >&2; }
 case $prog in
@@ -22,6 +23,17 @@ case $prog in
     start_outside
     trap stop_outside EXIT
     run_gui mono "$root/002_WelriVik/bin/Debug/net48/WelriVik.exe" "$@"
+    ;;
+  atelier)
+    # The power-plan tool in a working folder holding the powercfg/reg stand-ins, on a registry seeded
+    # like a fresh Windows (a new one unless MONO_REGISTRY_PATH names one).
+    build 004_Atelier Atelier.exe
+    . "$root/stubs/atelier/setup.sh"
+    export MONO_REGISTRY_PATH=${MONO_REGISTRY_PATH:-$(mktemp -d)}
+    work=$(mktemp -d)
+    atelier_setup "$work"
+    cd "$work"
+    run_gui mono "$root/004_Atelier/bin/Debug/net48/Atelier.exe" "$@"
     ;;
   *) echo "unknown program: $prog" >&2; exit 2 ;;
 esac
