@@ -56,7 +56,7 @@ public class AuthTests : IDisposable
                 }
             };
             t.Start();
-            Program.Main();
+            WelriVik.Program.Main();
         }
         if (failed != null) ExceptionDispatchInfo.Capture(failed).Throw();
         return seen;

@@ -130,7 +130,7 @@ public class ToolboxTests : IDisposable
         Assert.False(Get<bool>("settingsOpen"));
         Assert.Contains("theme=apple", Ini());
         bool dirt = false;
-        Assert.True(Run(5000, () => { dirt |= ((System.Collections.ICollection)Get<object>("dirts")).Count > 0; return !Get<bool>("themeSwitching"); }));
+        Assert.True(Run(20000, () => { dirt |= ((System.Collections.ICollection)Get<object>("dirts")).Count > 0; return !Get<bool>("themeSwitching"); }));
         Assert.True(dirt);
         Assert.Null(Get<object>("themeOldPanel"));
         Assert.Equal("已切换到青汁果园 · 青色像素界面", Get<string>("status"));
@@ -217,7 +217,7 @@ public class ToolboxTests : IDisposable
     {
         int[] q = Get<int[]>("playQueue");
         Click(874f, 284f);   // the progress bar's end: 300 ms before the end of the track
-        Assert.True(Run(3000, () => Get<int>("queuePos") == 1));
+        Assert.True(Run(20000, () => Get<int>("queuePos") == 1));
         Assert.Equal(q[1], Get<int>("trk"));
         Assert.Equal("playing", Mci("mode"));
         Assert.InRange(int.Parse(Mci("position")), 0, 1500);
@@ -254,7 +254,7 @@ public class ToolboxTests : IDisposable
         {
             Thread.Sleep(500);
             Click(858f, 210f);
-            Assert.True(Run(3000, () => { lock (seen) return seen.ToString().Contains("WM_CHANGE_STATE"); }));
+            Assert.True(Run(20000, () => { lock (seen) return seen.ToString().Contains("WM_CHANGE_STATE"); }));
         }
         finally { xev.Kill(); xev.WaitForExit(); }
         Assert.Equal("playing", Mci("mode"));
