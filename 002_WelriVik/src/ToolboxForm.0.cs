@@ -377,14 +377,7 @@ namespace WelriVik
         // 圆弧圆角矩形
         static GraphicsPath RP(float x, float y, float w, float h, float r)
         {
-            float d = Math.Min(r * 2f, Math.Min(w, h));
-            GraphicsPath p = new GraphicsPath();
-            p.AddArc(x, y, d, d, 180, 90);
-            p.AddArc(x + w - d, y, d, d, 270, 90);
-            p.AddArc(x + w - d, y + h - d, d, d, 0, 90);
-            p.AddArc(x, y + h - d, d, d, 90, 90);
-            p.CloseFigure();
-            return p;
+            return WeatherPlaceForm.RoundPath(x, y, w, h, Math.Min(r * 2f, Math.Min(w, h)));
         }
         // 像素风圆角：每个角切成两级台阶
         static GraphicsPath PP(float x, float y, float w, float h, float r)
