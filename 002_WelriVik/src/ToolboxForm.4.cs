@@ -640,8 +640,8 @@ namespace WelriVik
                 float baseY = this.CardY(i) - (i < this.hover.Length ? this.hover[i] : 0f) * 2f;
                 float cx = x + 66f, cy = baseY + 74f; // 圆心（布局中心）
                 // sNorm is the card's offset from the strip center measured in card steps. It
-                // drives the tilt: each step adds 9 degrees, and the clamp to ±1.6 caps the tilt
-                // at ±14.4 degrees.
+                // drives the tilt: each step adds 7 degrees, as DrawList tilts the card, and the
+                // clamp to ±1.6 caps the tilt at ±11.2 degrees.
                 float sNorm = (cx - center) / this.CardStep;
                 // A card that is effectively centered snaps its center to the ToolboxForm.S grid.
                 // This keeps hit-testing in line with a centered card drawn at snapped
@@ -653,7 +653,7 @@ namespace WelriVik
                 }
                 if (sNorm < -1.6f) sNorm = -1.6f;
                 if (sNorm > 1.6f) sNorm = 1.6f;
-                float rotZ = sNorm * 9f;
+                float rotZ = sNorm * 7f;
                 float dx = p.X - cx, dy = p.Y - cy;
                 // The point is rotated by the opposite of the card's tilt into the card's own
                 // frame, so the card can be tested as an axis-aligned 134x150 box (half sizes 67

@@ -495,7 +495,7 @@ namespace WelriVik {
         {
             // Environment.TickCount wraps, but int subtraction still gives the right elapsed time
             // across the wrap.
-            if (WindowState == FormWindowState.Minimized || Width <= 0 || Height <= 0) return;   // 最小化不渲染，省 CPU/GPU
+            if (WindowState == FormWindowState.Minimized || Width <= 0 || Height <= 0) { MusicTick(); return; }   // 最小化不渲染，省 CPU/GPU；音乐照常切下一首
             int now = Environment.TickCount;
             float dt = (now - lastMs) / 1000f;
             // dt is clamped to between 2 and 120 ms, so a stalled frame advances animations by at
@@ -531,7 +531,7 @@ namespace WelriVik {
             float mm = (InButton(cur.X, cur.Y, BTN_MIN_X)) ? 1f : 0f;
             float mc = (InButton(cur.X, cur.Y, BTN_CLOSE_X)) ? 1f : 0f;
             float mg = (InButton(cur.X, cur.Y, BTN_GEAR_X)) ? 1f : 0f;
-            float ms1 = InSettingsRow(cur.X, cur.Y, 0) ? 1f : 0f, ms2 = InSettingsRow(cur.X, cur.Y, 1) ? 1f : 0f, ms3 = InSettingsRow(cur.X, cur.Y, 2) ? 1f : 0f, ms4 = InSettingsRow(cur.X, cur.Y, 3) ? 1f : 0f, msp = InSettingsChip(cur) ? 1f : 0f;
+            float ms1 = InSettingsRow(cur.X, cur.Y, 0) ? 1f : 0f, ms2 = InSettingsRow(cur.X, cur.Y, 1) ? 1f : 0f, ms3 = InSettingsRow(cur.X, cur.Y, 2) ? 1f : 0f, ms4 = InSettingsRow(cur.X, cur.Y, 3) ? 1f : 0f, msp = InSettingsChip(cur) ? 1f : 0f, ms5 = InSettingsRow(cur.X, cur.Y, 4) || InSettingsPublishChip(cur) ? 1f : 0f;
             if (mm != hoverBtnMin || mc != hoverBtnClose || mg != hoverBtnGear || ms1 != hoverSet1 || ms2 != hoverSet2 || ms3 != hoverSet3 || ms4 != hoverSet4 || msp != hoverUpdateChip) { hoverBtnMin = mm; hoverBtnClose = mc; hoverBtnGear = mg; hoverSet1 = ms1; hoverSet2 = ms2; hoverSet3 = ms3; hoverSet4 = ms4; hoverUpdateChip = msp; glassDirty = true; if (mc > 0f || mm > 0f || mg > 0f || (ms1 + ms2 + ms3 + ms4 + msp) > 0f) ApplyCursor(curHand); }   // 最小化/关闭/设置按钮：手型
             int newPHov = InPlayer(cur) ? PlayHit(cur) : -1;     // 播放按钮悬停
             if (newPHov != playHoverIdx) { playHoverIdx = newPHov; playerDirty = true; playerDynDirty = true; }
@@ -572,7 +572,7 @@ namespace WelriVik {
             if (dragScroll) ApplyCursor(curSizeNS);                 // 拖动中：持续保持拖动光标
             else if (playHoverIdx >= 0) ApplyCursor(curHand);      // 播放按钮悬停：手型
             else if (InProgress(cur)) ApplyCursor(curSizeWE);       // 进度条定位：悬停/拖动中
-            else if (newHov >= 0 || (mm + mc + mg + ms1 + ms2 + ms3 + ms4 + msp) > 0f) ApplyCursor(curHand);   // 卡片/按钮悬停：手型
+            else if (newHov >= 0 || (mm + mc + mg + ms1 + ms2 + ms3 + ms4 + ms5 + msp) > 0f) ApplyCursor(curHand);   // 卡片/按钮悬停：手型
             else if (inside) ApplyCursor(curNormal);                // 透明区域：箭头
 
             // Scrolling eases 22% of the gap per tick and snaps once within 0.35 units, so it

@@ -68,12 +68,13 @@ namespace WelriVik {
             // The key match ignores case and takes the first occurrence anywhere in the text, at
             // any nesting level. Only quoted string values match; a number or true/false for this
             // key gives "".
-            Match m = Regex.Match(json, "\"" + name + "\"\\s*:\\s*\"([^\"]*)\"", RegexOptions.IgnoreCase);
+            Match m = Regex.Match(json, "\"" + name + "\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"", RegexOptions.IgnoreCase);
             if (!m.Success) return "";
             return JsonUnescape(m.Groups[1].Value);
         }
         private static string JsonUnescape(string s) {
-            return s.Replace("\\r", "\r").Replace("\\n", "\n").Replace("\\\"", "\"").Replace("\\\\", "\\");
+            // One pass, so an escaped backslash before "n" stays a backslash and an "n".
+            return Regex.Replace(s, "\\\\(.)", m => m.Groups[1].Value == "r" ? "\r" : m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value);
         }
 
         private static string HttpGet(string url) {

@@ -278,10 +278,9 @@ namespace Atelier
                     {
                         if (sk == null) continue;
                         string n = ResolveIndirect(GetStr(sk, "FriendlyName"));
-                        // Group and setting GUIDs share one map. Keys come straight from registry
-                        // subkey names, so they keep the registry's casing, while callers look up
-                        // lower-case GUIDs.
-                        if (n.Length > 0) map[sub] = n;
+                        // Group and setting GUIDs share one map, keyed in lower case as callers look
+                        // them up, whatever the registry's casing of the subkey names.
+                        if (n.Length > 0) map[sub.ToLowerInvariant()] = n;
 
                         foreach (string set in sk.GetSubKeyNames())
                         {
@@ -289,9 +288,9 @@ namespace Atelier
                             {
                                 if (st == null) continue;
                                 string fn = ResolveIndirect(GetStr(st, "FriendlyName"));
-                                if (fn.Length > 0) map[set] = fn;
+                                if (fn.Length > 0) map[set.ToLowerInvariant()] = fn;
                                 string u = ResolveIndirect(GetStr(st, "ValueUnits"));
-                                if (u.Length > 0) units[set] = u;
+                                if (u.Length > 0) units[set.ToLowerInvariant()] = u;
                             }
                         }
                     }
