@@ -147,7 +147,7 @@ namespace Atelier
                 case "tree": if (activeGuid.Length == 0) Toast("没有读到当前启用的方案"); else ViewPlan(activeGuid); return;
                 case "back": GoHero(); return;
                 case "import": ImportFile(); return;
-                case "use:disabled": Toast("这个方案已经启用"); return;
+                case "use:disabled":
                 case "use": UsePlan(view.Guid); return;
                 case "export": ExportPlan(view.Guid); return;
                 case "delete": DeletePlan(view.Guid); return;
@@ -225,7 +225,6 @@ namespace Atelier
         {
             view = null;
             viewKind = "hero";
-            currentFilePath = "";
             setScroll = 0;
             canvas.Invalidate();
         }
@@ -241,7 +240,7 @@ namespace Atelier
             }, r =>
             {
                 SetPlans(r.Item1);
-                if (guid.Length > 0 && view != null && view.Guid == guid)
+                if (guid.Length > 0)
                 {
                     if (r.Item2 == null) GoHero();
                     else { view = r.Item2; canvas.Invalidate(); }
@@ -257,7 +256,6 @@ namespace Atelier
             {
                 // The tree view does not show Subtitle, where LoadPlan says why it read nothing.
                 if (t.Count == 0) Toast(t.Subtitle);
-                currentFilePath = "";
                 ShowTree(t, "plan");
             });
         }
@@ -338,14 +336,12 @@ namespace Atelier
 
         void ImportFile()
         {
-            if (view == null || currentFilePath.Length == 0) return;
             bool activate, ok;
             string name = DialogRunner.Input("导入为新方案", Path.GetFileName(currentFilePath), view.Title, "导入后立即启用", out activate, out ok);
             if (!ok) return;
             string path = currentFilePath;
             PlanTree tree = view;
             importBusy = true;
-            cancelling = false;
             Work("正在导入 " + Path.GetFileName(path) + " …", "导入失败", () =>
             {
                 ImportReport rep = Core.ImportFile(path, tree, name, activate,
@@ -398,7 +394,6 @@ namespace Atelier
                     if (run != auditRun) return;
                     if (r == null) { auditOpen = false; DialogRunner.Info("评估失败", name, err); }
                     else audit = r;
-                    setScroll = 0;
                     canvas.Invalidate();
                 });
             });
