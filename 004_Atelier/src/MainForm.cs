@@ -387,7 +387,7 @@ namespace Atelier
             {
                 AuditResult r = null;
                 string err = "";
-                try { r = AuditEngine.Evaluate(t ?? Core.LoadPlan(guid, name), name, isActive); }
+                try { r = AuditEngine.Evaluate(t ?? Core.LoadPlan(guid, name), isActive, CpuInfo.Read()); }
                 catch (Exception ex) { err = ex.Message; }
                 Ui(delegate
                 {
