@@ -12,12 +12,9 @@ atelier_setup() {
   # fresh.reg: the Balanced plan (active), High performance, a few PowerSettings, and this machine's
   # processor as Windows describes it under HARDWARE\DESCRIPTION.
   { cat "$src/fresh.reg"
-    awk -F': *' '/^vendor_id/ && !v {v=$2} /^cpu family/ && !f {f=$2} /^model\t/ && !m {m=$2} /^model name/ && !n {n=$2}
-      /^stepping/ && !s {s=$2}
-      END { a = v == "GenuineIntel" ? "Intel64" : v == "AuthenticAMD" ? "AMD64" : v
-        printf "\r\n[HKEY_LOCAL_MACHINE\\HARDWARE\\DESCRIPTION\\System\\CentralProcessor\\0]\r\n"
-        printf "\"ProcessorNameString\"=\"%s\"\r\n\"VendorIdentifier\"=\"%s\"\r\n", n, v
-        printf "\"Identifier\"=\"%s Family %s Model %s Stepping %s\"\r\n", a, f, m, s }' /proc/cpuinfo
+    awk -F': *' '/^vendor_id/ && !v {v=$2} /^model name/ && !n {n=$2}
+      END { printf "\r\n[HKEY_LOCAL_MACHINE\\HARDWARE\\DESCRIPTION\\System\\CentralProcessor\\0]\r\n"
+        printf "\"ProcessorNameString\"=\"%s\"\r\n\"VendorIdentifier\"=\"%s\"\r\n", n, v }' /proc/cpuinfo
   } > "$dir/fresh.reg"
   (cd "$dir" && mono 'System32\reg.exe' import fresh.reg >/dev/null)
 }

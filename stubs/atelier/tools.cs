@@ -39,25 +39,27 @@ static class Tools
         string active = (root.GetValue("ActivePowerScheme") as string) ?? "";
         if (cmd == "/list")
         {
-            Out.WriteLine("Existing Power Schemes (* Active)\n-----------------------------------");
             foreach (string g in root.GetSubKeyNames()) Out.WriteLine(Line("Power Scheme GUID", g, root, g) + (g == active ? " *" : ""));
             return 0;
         }
-        if (cmd == "/getactivescheme") return Has(root, active) ? Done(Line("Power Scheme GUID", active, root, active)) : Fail("No active power scheme.");
-        if (cmd == "/duplicatescheme" && a.Length > 1 && Has(root, a[1]))
+        if (cmd == "/getactivescheme")
         {
-            string g = a.Length > 2 ? a[2].ToLowerInvariant() : Guid.NewGuid().ToString();
-            using (RegistryKey src = root.OpenSubKey(a[1])) using (RegistryKey dst = root.CreateSubKey(g)) Copy(src, dst);
-            return Done(Line("Power Scheme GUID", g, root, g));
+            if (!Has(root, active)) return Fail("No active power scheme.");
+            Out.WriteLine(Line("Power Scheme GUID", active, root, active));
+            return 0;
         }
-        if (cmd == "/import" && a.Length > 1)
+        if (cmd == "/duplicatescheme" && Has(root, a[1]))
         {
-            string g = a.Length > 2 ? a[2].ToLowerInvariant() : Guid.NewGuid().ToString();
-            if (Has(root, g)) return Fail("A power scheme with this GUID already exists.");
+            using (RegistryKey src = root.OpenSubKey(a[1])) using (RegistryKey dst = root.CreateSubKey(a[2].ToLowerInvariant())) Copy(src, dst);
+            return 0;
+        }
+        if (cmd == "/import")
+        {
+            string g = a[2].ToLowerInvariant();
             bool ok;
             using (RegistryKey dst = root.CreateSubKey(g)) ok = File.Exists(a[1]) && Read(a[1], dst, null);
             if (!ok) { root.DeleteSubKeyTree(g); return Fail("The file is not a valid power scheme file."); }
-            return Done("Imported Power Scheme Successfully. GUID: " + g);
+            return 0;
         }
         int gi = cmd == "/export" ? 2 : 1;
         if (a.Length <= gi || !Has(root, a[gi])) return Fail("Invalid Parameters -- the power scheme does not exist.");
@@ -79,12 +81,7 @@ static class Tools
                         {
                             Out.WriteLine(Line("  Subgroup GUID", sub, LM, Settings + "\\" + sub));
                             foreach (string set in sk.GetSubKeyNames())
-                                using (RegistryKey st = sk.OpenSubKey(set))
-                                {
-                                    Out.WriteLine(Line("    Power Setting GUID", set, LM, Settings + "\\" + sub + "\\" + set));
-                                    foreach (string v in new[] { "AC", "DC" })
-                                        if (st.GetValue(v + "SettingIndex") is int) Out.WriteLine("      Current " + v + " Power Setting Index: 0x" + ((int)st.GetValue(v + "SettingIndex")).ToString("x8"));
-                                }
+                                Out.WriteLine(Line("    Power Setting GUID", set, LM, Settings + "\\" + sub + "\\" + set));
                         }
                     return 0;
                 case "/setactive":
@@ -97,17 +94,15 @@ static class Tools
                     File.WriteAllText(a[1], sb.ToString());
                     return 0;
                 case "/changename":
-                    if (a.Length < 3) break;
                     k.SetValue("FriendlyName", a[2]);
                     if (a.Length > 3) k.SetValue("Description", a[3]);
                     k.Flush();
                     return 0;
                 case "/setacvalueindex":
                 case "/setdcvalueindex":
-                    if (a.Length < 5) break;
                     using (RegistryKey known = LM.OpenSubKey(Settings + "\\" + a[2] + "\\" + a[3]))
                         if (known == null) return Fail("The power setting " + a[3] + " does not exist on this system.");
-                    int v2 = a[4].StartsWith("0x") ? Convert.ToInt32(a[4].Substring(2), 16) : int.Parse(a[4]);
+                    int v2 = int.Parse(a[4]);
                     using (RegistryKey st = k.CreateSubKey(a[2].ToLowerInvariant() + "\\" + a[3].ToLowerInvariant()))
                     {
                         st.SetValue(cmd == "/setacvalueindex" ? "ACSettingIndex" : "DCSettingIndex", v2, RegistryValueKind.DWord);
@@ -123,28 +118,21 @@ static class Tools
     {
         // Mono splits a command line as a shell does, so an unquoted "HKLM\KEY" arrives as "HKLMKEY".
         string name = a.Length > 1 ? System.Text.RegularExpressions.Regex.Replace(a[1], @"^(HKLM|HKEY_LOCAL_MACHINE)\\?", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase) : "";
-        if (cmd == "import" && a.Length > 1) return Read(a[1], LM, Hklm) ? Done("The operation completed successfully.") : Fail("ERROR: Error accessing the registry.");
+        if (cmd == "import") return Read(a[1], LM, Hklm) ? 0 : Fail("ERROR: Error accessing the registry.");
         if (cmd == "unload" && name.Length > 0)
         {
             LM.DeleteSubKeyTree(name, false);
-            return Done("The operation completed successfully.");
+            return 0;
         }
-        if (cmd == "load" && a.Length > 2 && name.Length > 0)
+        if (cmd == "load" && name.Length > 0)
         {
-            using (RegistryKey old = LM.OpenSubKey(name)) if (old != null) return Fail("ERROR: The process cannot access the file because it is being used by another process.");
             bool ok;
             using (RegistryKey k = LM.CreateSubKey(name)) ok = Read(a[2], k, null);
-            if (ok) return Done("The operation completed successfully.");
+            if (ok) return 0;
             LM.DeleteSubKeyTree(name, false);
             return Fail("ERROR: The system was unable to load the hive.");
         }
         return Fail("ERROR: Invalid syntax.");
-    }
-
-    static int Done(string text)
-    {
-        Out.WriteLine(text);
-        return 0;
     }
 
     static bool Has(RegistryKey root, string g)
@@ -153,13 +141,11 @@ static class Tools
         using (RegistryKey k = root.OpenSubKey(g.ToLowerInvariant())) return k != null;
     }
 
-    // "Label: GUID  (name)", the name being the FriendlyName of key path under root; an indirect
-    // "@file,-id,Text" string shows its trailing text, as Windows does when the resource is missing.
+    // "Label: GUID  (name)", the name being the FriendlyName of key path under root.
     static string Line(string label, string g, RegistryKey root, string path)
     {
         string n = "";
         using (RegistryKey k = root.OpenSubKey(path)) if (k != null) n = (k.GetValue("FriendlyName") as string) ?? "";
-        if (n.StartsWith("@")) { n = n.Substring(n.LastIndexOf(',') + 1); int x; if (int.TryParse(n, out x)) n = ""; }
         return label + ": " + g + "  (" + n + ")";
     }
 
