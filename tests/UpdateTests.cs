@@ -33,7 +33,7 @@ public class UpdateTests : IDisposable
     {
         // LocalApplicationData (settings.ini) is $XDG_DATA_HOME under Mono.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
-        AuthApi.AcceptedUser = "sylva";
+        AuthGate.UserName = "sylva";
         // UpdateInstaller gives the updater Application.ExecutablePath, here the test runner: a folder in the place
         // of this process's updater file makes Apply fail, so no flow in this process can replace the runner (the
         // install test runs the toolbox in a child process whose program file is a copy).
@@ -51,7 +51,7 @@ public class UpdateTests : IDisposable
     {
         user.Dispose();
         if (f != null && !f.IsDisposed) f.Close();
-        AuthApi.AcceptedUser = "";
+        AuthGate.UserName = "";
         File.Delete(Path.Combine(Served, "update.json"));
         Directory.Delete(guard);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", xdg);
