@@ -395,10 +395,9 @@ namespace WelriVik
                 psi.WorkingDirectory = CfgDir;
                 if (!c.NoAdmin) psi.Verb = "runas";
                 Process.Start(psi);
-                status = "已启动 · " + c.Name; statusSub = ""; statusKind = 2;
+                SetStatus("已启动 · " + c.Name, "", 2);
             }
-            catch (Exception ex) { status = "启动失败 · " + c.Name; statusSub = "· " + ex.Message; statusKind = 3; }
-            statusAt = DateTime.Now; glassDirty = true;
+            catch (Exception ex) { SetStatus("启动失败 · " + c.Name, "· " + ex.Message, 3); }
         }
 
         // 检查更新：后台取清单，有新版弹窗（立即更新 / 稍后 / 跳过此版本），下载并校验后交给内置更新器，本窗口关闭由它替换并重启。
@@ -407,7 +406,7 @@ namespace WelriVik
         {
             if (updateChecking) return;
             updateChecking = true; glassDirty = true;
-            if (manual) UpdateStatus("正在检查更新…", "", 1);
+            if (manual) SetStatus("正在检查更新…", "", 1);
             System.Threading.ThreadPool.QueueUserWorkItem(delegate
             {
                 UpdateInfo info = null; Exception error = null;
@@ -418,30 +417,29 @@ namespace WelriVik
 
         void UpdateChecked(UpdateInfo info, Exception error, bool manual)
         {
-            if (error != null) { if (manual) UpdateStatus("检查更新失败", "· " + error.Message, 3); return; }
-            if (!UpdateChecker.IsNewer(info.Version, Program.AppVersion)) { if (manual) UpdateStatus("已是最新版本 · v" + Program.AppVersion, "", 2); return; }
+            if (error != null) { if (manual) SetStatus("检查更新失败", "· " + error.Message, 3); return; }
+            if (!UpdateChecker.IsNewer(info.Version, Program.AppVersion)) { if (manual) SetStatus("已是最新版本 · v" + Program.AppVersion, "", 2); return; }
             if (!manual && !info.Force && info.Version == skipUpdateVersion) return;
             UpdateChoice choice;
             using (UpdatePromptForm dlg = new UpdatePromptForm(info, Program.AppVersion)) { dlg.ShowDialog(this); choice = dlg.Choice; }
-            if (choice == UpdateChoice.Skip) { skipUpdateVersion = info.Version; SaveSettings(); UpdateStatus("已跳过 v" + info.Version + " · 不再自动提示", "", 2); return; }
-            if (choice != UpdateChoice.Update) { UpdateStatus("发现新版本 v" + info.Version + " · 稍后更新", "", 0); return; }
+            if (choice == UpdateChoice.Skip) { skipUpdateVersion = info.Version; SaveSettings(); SetStatus("已跳过 v" + info.Version + " · 不再自动提示", "", 2); return; }
+            if (choice != UpdateChoice.Update) { SetStatus("发现新版本 v" + info.Version + " · 稍后更新", "", 0); return; }
             try
             {
                 using (UpdateProgressForm pf = new UpdateProgressForm(info))
                 {
                     pf.ShowDialog(this);
-                    if (!pf.Success) { UpdateStatus("更新下载失败", "· " + pf.Error, 3); return; }
+                    if (!pf.Success) { SetStatus("更新下载失败", "· " + pf.Error, 3); return; }
                     // 下载只管传输：大小与 SHA-256 不符的文件删掉，不交给更新器
-                    if (!UpdateChecker.Verify(pf.SavedPath, info)) { try { File.Delete(pf.SavedPath); } catch { } UpdateStatus("更新文件校验失败 · 已删除", "", 3); return; }
+                    if (!UpdateChecker.Verify(pf.SavedPath, info)) { try { File.Delete(pf.SavedPath); } catch { } SetStatus("更新文件校验失败 · 已删除", "", 3); return; }
                     UpdateInstaller.Apply(pf.SavedPath);
                 }
             }
-            catch (Exception ex) { UpdateStatus("更新失败", "· " + ex.Message, 3); return; }
-            UpdateStatus("正在更新到 v" + info.Version, "", 1);
+            catch (Exception ex) { SetStatus("更新失败", "· " + ex.Message, 3); return; }
             Close();   // 更新器等本进程退出后替换主程序并重新打开
         }
 
-        void UpdateStatus(string text, string sub, int kind) { status = text; statusSub = sub; statusKind = kind; statusAt = DateTime.Now; glassDirty = true; }
+        void SetStatus(string text, string sub, int kind) { status = text; statusSub = sub; statusKind = kind; statusAt = DateTime.Now; glassDirty = true; }
 
         // 发布入口：PublishChipVisible 恒为 false，到不了这里
         void OpenPublisher() { }
