@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -44,17 +43,19 @@ public class ToolboxTests : IDisposable
     void Call(string name, params object[] args) { typeof(ToolboxForm).GetMethod(name, BF).Invoke(f, args); }
     string Ini() { return File.ReadAllText(Path.Combine(home, "Sylva工具箱", "settings.ini")); }
 
-    void Click(float x, float y)
+    // A left click at a logical point, through the window's own mouse handlers (UpdateTests uses it too).
+    internal static void Click(ToolboxForm f, float x, float y)
     {
         float s = (float)typeof(ToolboxForm).GetField("S", BF).GetValue(null);
         MouseEventArgs e = new MouseEventArgs(MouseButtons.Left, 1, (int)Math.Round(x * s), (int)Math.Round(y * s), 0);
-        Call("OnMouseDown", e);
-        Call("OnMouseUp", e);
+        typeof(ToolboxForm).GetMethod("OnMouseDown", BF).Invoke(f, new object[] { e });
+        typeof(ToolboxForm).GetMethod("OnMouseUp", BF).Invoke(f, new object[] { e });
     }
+    void Click(float x, float y) { Click(f, x, y); }
     void Key(Keys k) { Call("OnKeyDown", new KeyEventArgs(k)); }
 
     // Pumps messages (the window's timer) for ms, or until cond holds.
-    static bool Run(int ms, Func<bool> cond = null)
+    internal static bool Run(int ms, Func<bool> cond = null)
     {
         for (Stopwatch w = Stopwatch.StartNew(); w.ElapsedMilliseconds < ms; Thread.Sleep(10))
         {
@@ -72,7 +73,7 @@ public class ToolboxTests : IDisposable
         return er != 0 ? "error " + er : sb.ToString();
     }
 
-    static string Output(string file, string args)
+    internal static string Output(string file, string args)
     {
         ProcessStartInfo psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true };
         using (Process p = Process.Start(psi)) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o; }
@@ -155,27 +156,6 @@ public class ToolboxTests : IDisposable
     {
         object ti = ((Array)Get<object>("tracks")).GetValue(Get<int>("trk"));
         return (int)ti.GetType().GetField("Season").GetValue(ti);
-    }
-
-    [Fact]
-    public void WeatherRowSavesThePlaceChosenInItsDialog()
-    {
-        System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 200 };
-        t.Tick += delegate
-        {
-            WeatherPlaceForm d = Application.OpenForms.OfType<WeatherPlaceForm>().FirstOrDefault();
-            if (d == null) return;
-            // The choice first, the save on a later tick, as a user does: the dialog repaints in between.
-            ComboBox place = d.Controls.OfType<ComboBox>().First();
-            if (!"郑州".Equals(place.SelectedItem)) { place.SelectedItem = "郑州"; return; }
-            t.Stop();
-            d.Controls.OfType<Button>().First(b => b.Text == "保存").PerformClick();
-        };
-        t.Start();
-        Click(824f, 210f);
-        Click(700f, Row(4));
-        Assert.Equal("郑州", Get<string>("weatherPlace"));
-        Assert.Contains("weatherplace=郑州", Ini());
     }
 
     [Fact]

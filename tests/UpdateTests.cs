@@ -6,10 +6,10 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
-using System.Threading;
 using System.Windows.Forms;
 using WelriVik;
 using Xunit;
+using static ToolboxTests;
 
 // The toolbox's update check and install, and its welcome greeting, behind the licence (the test creates
 // ToolboxForm, as Program.Main does once sign-in succeeds, for the session's user), against the outside servers'
@@ -61,31 +61,7 @@ public class UpdateTests : IDisposable
     void Open() { f = new ToolboxForm(); f.Show(); }
     T Get<T>(string name) { return (T)typeof(ToolboxForm).GetField(name, BF).GetValue(f); }
     string Ini() { return File.ReadAllText(Path.Combine(home, "Sylva工具箱", "settings.ini")); }
-    void Click(float x, float y)
-    {
-        float s = (float)typeof(ToolboxForm).GetField("S", BF).GetValue(null);
-        MouseEventArgs e = new MouseEventArgs(MouseButtons.Left, 1, (int)Math.Round(x * s), (int)Math.Round(y * s), 0);
-        typeof(ToolboxForm).GetMethod("OnMouseDown", BF).Invoke(f, new object[] { e });
-        typeof(ToolboxForm).GetMethod("OnMouseUp", BF).Invoke(f, new object[] { e });
-    }
     static void Press(Form d, string button) { d.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick(); }
-
-    // Pumps messages for ms, or until cond holds.
-    static bool Run(int ms, Func<bool> cond)
-    {
-        for (Stopwatch w = Stopwatch.StartNew(); w.ElapsedMilliseconds < ms; Thread.Sleep(10))
-        {
-            Application.DoEvents();
-            if (cond()) return true;
-        }
-        return cond();
-    }
-
-    static string Output(string file, string args)
-    {
-        ProcessStartInfo psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true };
-        using (Process p = Process.Start(psi)) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o; }
-    }
 
     // The update host's folder: the new program (the toolbox's own build) and the update.json naming it.
     static byte[] Serve(string version, string sha256)
@@ -105,8 +81,8 @@ public class UpdateTests : IDisposable
         Open();
         Assert.True(Run(15000, () => !Get<bool>("updateChecking")));   // the silent check at start stays quiet
         Assert.Equal("就绪 · 点击卡片启动工具", Get<string>("status"));
-        Click(824f, 210f);
-        Click(850f, 312f);
+        Click(f, 824f, 210f);
+        Click(f, 850f, 312f);
         Assert.True(Get<bool>("updateChecking"));
         Assert.True(Run(15000, () => !Get<bool>("updateChecking")));
         Assert.Equal("已是最新版本 · v2.0.2", Get<string>("status"));
@@ -206,8 +182,8 @@ public class UpdateTests : IDisposable
     {
         answer = d => { d.Controls.OfType<ComboBox>().Single().SelectedItem = "北京"; Press(d, "保存"); };
         Open();
-        Click(824f, 210f);
-        Click(700f, 327f + 4 * 32f + 15f);
+        Click(f, 824f, 210f);
+        Click(f, 700f, 327f + 4 * 32f + 15f);
         Assert.IsType<WeatherPlaceForm>(Assert.Single(dialogs));
         Assert.Contains("weatherplace=北京", Ini());
         f.Close();
