@@ -130,8 +130,10 @@ public class ToolboxTests : IDisposable
         Assert.True(Get<bool>("themeSwitching"));
         Assert.False(Get<bool>("settingsOpen"));
         Assert.Contains("theme=apple", Ini());
+        // Looked at after each of the window's ticks: under load one DoEvents can run the whole animation.
         bool dirt = false;
-        Assert.True(Run(20000, () => { dirt |= ((System.Collections.ICollection)Get<object>("dirts")).Count > 0; return !Get<bool>("themeSwitching"); }));
+        Get<System.Windows.Forms.Timer>("timer").Tick += delegate { dirt |= ((System.Collections.ICollection)Get<object>("dirts")).Count > 0; };
+        Assert.True(Run(20000, () => !Get<bool>("themeSwitching")));
         Assert.True(dirt);
         Assert.Null(Get<object>("themeOldPanel"));
         Assert.Equal("已切换到青汁果园 · 青色像素界面", Get<string>("status"));
