@@ -14,36 +14,31 @@ the request as that host. Hosts served:
 A new host is one function (request, body) -> (status, content type, bytes) added to HOSTS, with its
 start options added to the argument parser.
 
-Usage: outside.py [--port N] [--ready FILE] [--updates DIR] [--weather FILE]
+Usage: outside.py [--ready FILE] [--updates DIR] [--weather FILE]
 The weather table FILE: its first line is the place the IP look-up reports for this machine (for example
 "中国 河南 郑州"); each further line is "city,temperature in °C,description" (the description in the weather
 service's English words, for example "郑州,21,Partly cloudy"); lines starting with # are skipped.
-Writes "PORT CERTFILE" to FILE once it listens (port 0, the default, takes a free port).
+Writes "PORT CERTFILE" to FILE once it listens on a free port.
 """
 import argparse, hashlib, http.server, json, os, ssl, subprocess, urllib.parse
 
 
-def reply_json(obj, status=200):
-    return status, "application/json; charset=utf-8", json.dumps(obj, ensure_ascii=False).encode("utf-8")
+def reply_json(obj):
+    return 200, "application/json; charset=utf-8", json.dumps(obj, ensure_ascii=False).encode("utf-8")
 
 
 def auth_host(req, body):
     """POST /api/login | /api/register | /api/refresh with a JSON body (AuthApi). It holds no accounts,
-    card keys or tokens, so whatever it is sent, the answer is Ok false with the reason."""
-    try:
-        data = json.loads(body.decode("utf-8") or "{}")
-    except ValueError:
-        return reply_json({"Ok": False, "Message": "请求格式错误"}, 400)
-    action = req.path.split("?")[0].rstrip("/").rsplit("/", 1)[-1]
+    card keys or tokens, so every answer is Ok false with the reason."""
+    data = json.loads(body.decode("utf-8"))
+    action = req.path.rsplit("/", 1)[-1]
     user = data.get("username") or "（空）"
-    if req.command != "POST" or action not in ("login", "register", "refresh"):
-        return reply_json({"Ok": False, "Message": "未知接口：" + req.command + " " + req.path}, 404)
-    if action == "login":
-        msg = "账号 %s 登录被拒绝：授权服务器没有该账号的有效授权" % user
-    elif action == "register":
+    if action == "register":
         msg = "卡密 %s 无效或已被使用，账号 %s 注册被拒绝" % (data.get("card") or "（空）", user)
-    else:
+    elif action == "refresh":
         msg = "账号 %s 的登录凭证已失效，请重新登录" % user
+    else:
+        msg = "账号 %s 登录被拒绝：授权服务器没有该账号的有效授权" % user
     return reply_json({"Ok": False, "Message": msg})
 
 
@@ -117,10 +112,9 @@ class Host(http.server.BaseHTTPRequestHandler):
         self.send_header("Content-Type", ctype)
         self.send_header("Content-Length", str(len(data)))
         self.end_headers()
-        if self.command != "HEAD":
-            self.wfile.write(data)
+        self.wfile.write(data)
 
-    do_GET = do_POST = do_HEAD = serve
+    do_GET = do_POST = serve
 
     def log_message(self, fmt, *a):
         print("outside: %s %s" % (self.host_name, fmt % a), flush=True)
@@ -167,7 +161,6 @@ def certificate(names):
 
 def main():
     ap = argparse.ArgumentParser(description="outside servers stand-in (HTTP proxy)")
-    ap.add_argument("--port", type=int, default=0)
     ap.add_argument("--ready", help='file that gets "PORT CERTFILE" once listening')
     ap.add_argument("--updates", help="folder served by the update host")
     ap.add_argument("--weather", help="weather table file (see above)")
@@ -176,7 +169,7 @@ def main():
     if args.weather:
         WEATHER = load_weather(args.weather)
     crt, key = certificate(HOSTS)
-    server = http.server.ThreadingHTTPServer(("127.0.0.1", args.port), Proxy)
+    server = http.server.ThreadingHTTPServer(("127.0.0.1", 0), Proxy)
     server.daemon_threads = True
     server.tls = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     server.tls.load_cert_chain(crt, key)
