@@ -29,7 +29,7 @@ namespace WelriVik
         const int WL_PAD = 14;
         static float S = 1f;
 
-        // 歌单一行：资源名、时长、季节（-1 常规，0..3 春夏秋冬）、标题、可选波形包络
+        // 歌单一行：资源名、时长、季节（-1 常规，0..3 春夏秋冬）、标题；Env 波形包络，占位曲没有（null，波形画成平的）
         class TrackInfo { public string Res, Cn; public int Ms, Season; public byte[] Env; }
         // 一张工具卡片；Res 为 exe 内嵌的工具资源名，File 为释放出的文件名
         class Card { public string Name, Version, Tag, Desc, Res, File; public Bitmap Icon; public bool NoAdmin; }
@@ -344,7 +344,7 @@ namespace WelriVik
             }
         }
 
-        // playlist.txt 每行一首：资源名|时长ms|季节(-1 常规，0..3 春夏秋冬)|标题[|波形包络 base64]；空行跳过
+        // playlist.txt 每行一首：资源名|时长ms|季节(-1 常规，0..3 春夏秋冬)|标题；空行跳过
         static TrackInfo[] ParsePlaylist(string[] lines)
         {
             List<TrackInfo> list = new List<TrackInfo>();
@@ -355,7 +355,6 @@ namespace WelriVik
                     if (f.Length < 4) continue;
                     TrackInfo ti = new TrackInfo();
                     ti.Res = f[0].Trim(); ti.Ms = int.Parse(f[1]); ti.Season = int.Parse(f[2]); ti.Cn = f[3].Trim();
-                    if (f.Length > 4 && f[4].Trim().Length > 0) ti.Env = Convert.FromBase64String(f[4].Trim());
                     list.Add(ti);
                 }
             return list.ToArray();
