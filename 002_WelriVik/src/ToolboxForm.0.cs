@@ -50,7 +50,6 @@ namespace WelriVik
         // —— 渲染：玻璃层 → 背景缓存 → 每帧合成 ——
         Bitmap glass, bgCache, setLayer, frame;
         bool glassDirty = true, bgDirty = true, settingsDirty = true, layered = true;
-        byte[] frameBits; int frameStride;
         Bitmap playerBmp, playerDynBmp; int playerBmpW, playerBmpH, playerDynW, playerDynH;
         bool playerDirty = true, playerDynDirty = true;
         Bitmap[] charPhases;
@@ -300,14 +299,9 @@ namespace WelriVik
             Present();
         }
 
-        // 交给分层窗口显示，并留一份像素供 AlphaAt（WM_NCHITTEST）查询
+        // 交给分层窗口显示
         void Present()
         {
-            BitmapData d = frame.LockBits(new Rectangle(0, 0, frame.Width, frame.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppPArgb);
-            frameStride = d.Stride;
-            if (frameBits == null) frameBits = new byte[d.Stride * frame.Height];
-            Marshal.Copy(d.Scan0, frameBits, 0, frameBits.Length);
-            frame.UnlockBits(d);
             if (layered && IsHandleCreated)
             {
                 IntPtr screen = GetDC(IntPtr.Zero), mem = CreateCompatibleDC(screen), hbmp = frame.GetHbitmap(Color.FromArgb(0)), old = SelectObject(mem, hbmp);
@@ -320,10 +314,11 @@ namespace WelriVik
             if (!layered) Invalidate();
         }
 
+        // 当前帧该像素的 alpha（WM_NCHITTEST 用）
         int AlphaAt(int x, int y)
         {
-            if (frameBits == null || x < 0 || y < 0 || x >= frame.Width || y >= frame.Height) return 0;
-            return frameBits[y * frameStride + x * 4 + 3];
+            if (frame == null || x < 0 || y < 0 || x >= frame.Width || y >= frame.Height) return 0;
+            return frame.GetPixel(x, y).A;
         }
 
         // 小人 8 个亚像素相位：按 S 缩放，第 k 张下移 k/8 像素
