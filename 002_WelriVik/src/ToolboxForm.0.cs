@@ -29,7 +29,7 @@ namespace WelriVik
         const int WL_PAD = 14;
         static float S = 1f;
 
-        // 歌单一行：资源名、时长、季节（-1 常规，0..3 春夏秋冬）、标题、可选波形包络
+        // 歌单一行：资源名、时长、季节（-1 常规，0..3 春夏秋冬）、标题；Env 波形包络，占位曲没有（null，波形画成平的）
         class TrackInfo { public string Res, Cn; public int Ms, Season; public byte[] Env; }
         // 一张工具卡片；Res 为 exe 内嵌的工具资源名，File 为释放出的文件名
         class Card { public string Name, Version, Tag, Desc, Res, File; public Bitmap Icon; public bool NoAdmin; }
@@ -50,7 +50,6 @@ namespace WelriVik
         // —— 渲染：玻璃层 → 背景缓存 → 每帧合成 ——
         Bitmap glass, bgCache, setLayer, frame;
         bool glassDirty = true, bgDirty = true, settingsDirty = true, layered = true;
-        byte[] frameBits; int frameStride;
         Bitmap playerBmp, playerDynBmp; int playerBmpW, playerBmpH, playerDynW, playerDynH;
         bool playerDirty = true, playerDynDirty = true;
         Bitmap[] charPhases;
@@ -300,14 +299,9 @@ namespace WelriVik
             Present();
         }
 
-        // 交给分层窗口显示，并留一份像素供 AlphaAt（WM_NCHITTEST）查询
+        // 交给分层窗口显示
         void Present()
         {
-            BitmapData d = frame.LockBits(new Rectangle(0, 0, frame.Width, frame.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppPArgb);
-            frameStride = d.Stride;
-            if (frameBits == null) frameBits = new byte[d.Stride * frame.Height];
-            Marshal.Copy(d.Scan0, frameBits, 0, frameBits.Length);
-            frame.UnlockBits(d);
             if (layered && IsHandleCreated)
             {
                 IntPtr screen = GetDC(IntPtr.Zero), mem = CreateCompatibleDC(screen), hbmp = frame.GetHbitmap(Color.FromArgb(0)), old = SelectObject(mem, hbmp);
@@ -320,10 +314,11 @@ namespace WelriVik
             if (!layered) Invalidate();
         }
 
+        // 当前帧该像素的 alpha（WM_NCHITTEST 用）
         int AlphaAt(int x, int y)
         {
-            if (frameBits == null || x < 0 || y < 0 || x >= frame.Width || y >= frame.Height) return 0;
-            return frameBits[y * frameStride + x * 4 + 3];
+            if (frame == null || x < 0 || y < 0 || x >= frame.Width || y >= frame.Height) return 0;
+            return frame.GetPixel(x, y).A;
         }
 
         // 小人 8 个亚像素相位：按 S 缩放，第 k 张下移 k/8 像素
@@ -344,7 +339,7 @@ namespace WelriVik
             }
         }
 
-        // playlist.txt 每行一首：资源名|时长ms|季节(-1 常规，0..3 春夏秋冬)|标题[|波形包络 base64]；空行跳过
+        // playlist.txt 每行一首：资源名|时长ms|季节(-1 常规，0..3 春夏秋冬)|标题；空行跳过
         static TrackInfo[] ParsePlaylist(string[] lines)
         {
             List<TrackInfo> list = new List<TrackInfo>();
@@ -355,7 +350,6 @@ namespace WelriVik
                     if (f.Length < 4) continue;
                     TrackInfo ti = new TrackInfo();
                     ti.Res = f[0].Trim(); ti.Ms = int.Parse(f[1]); ti.Season = int.Parse(f[2]); ti.Cn = f[3].Trim();
-                    if (f.Length > 4 && f[4].Trim().Length > 0) ti.Env = Convert.FromBase64String(f[4].Trim());
                     list.Add(ti);
                 }
             return list.ToArray();
@@ -395,10 +389,9 @@ namespace WelriVik
                 psi.WorkingDirectory = CfgDir;
                 if (!c.NoAdmin) psi.Verb = "runas";
                 Process.Start(psi);
-                status = "已启动 · " + c.Name; statusSub = ""; statusKind = 2;
+                SetStatus("已启动 · " + c.Name, "", 2);
             }
-            catch (Exception ex) { status = "启动失败 · " + c.Name; statusSub = "· " + ex.Message; statusKind = 3; }
-            statusAt = DateTime.Now; glassDirty = true;
+            catch (Exception ex) { SetStatus("启动失败 · " + c.Name, "· " + ex.Message, 3); }
         }
 
         // 检查更新：后台取清单，有新版弹窗（立即更新 / 稍后 / 跳过此版本），下载并校验后交给内置更新器，本窗口关闭由它替换并重启。
@@ -407,7 +400,7 @@ namespace WelriVik
         {
             if (updateChecking) return;
             updateChecking = true; glassDirty = true;
-            if (manual) UpdateStatus("正在检查更新…", "", 1);
+            if (manual) SetStatus("正在检查更新…", "", 1);
             System.Threading.ThreadPool.QueueUserWorkItem(delegate
             {
                 UpdateInfo info = null; Exception error = null;
@@ -418,30 +411,29 @@ namespace WelriVik
 
         void UpdateChecked(UpdateInfo info, Exception error, bool manual)
         {
-            if (error != null) { if (manual) UpdateStatus("检查更新失败", "· " + error.Message, 3); return; }
-            if (!UpdateChecker.IsNewer(info.Version, Program.AppVersion)) { if (manual) UpdateStatus("已是最新版本 · v" + Program.AppVersion, "", 2); return; }
+            if (error != null) { if (manual) SetStatus("检查更新失败", "· " + error.Message, 3); return; }
+            if (!UpdateChecker.IsNewer(info.Version, Program.AppVersion)) { if (manual) SetStatus("已是最新版本 · v" + Program.AppVersion, "", 2); return; }
             if (!manual && !info.Force && info.Version == skipUpdateVersion) return;
             UpdateChoice choice;
             using (UpdatePromptForm dlg = new UpdatePromptForm(info, Program.AppVersion)) { dlg.ShowDialog(this); choice = dlg.Choice; }
-            if (choice == UpdateChoice.Skip) { skipUpdateVersion = info.Version; SaveSettings(); UpdateStatus("已跳过 v" + info.Version + " · 不再自动提示", "", 2); return; }
-            if (choice != UpdateChoice.Update) { UpdateStatus("发现新版本 v" + info.Version + " · 稍后更新", "", 0); return; }
+            if (choice == UpdateChoice.Skip) { skipUpdateVersion = info.Version; SaveSettings(); SetStatus("已跳过 v" + info.Version + " · 不再自动提示", "", 2); return; }
+            if (choice != UpdateChoice.Update) { SetStatus("发现新版本 v" + info.Version + " · 稍后更新", "", 0); return; }
             try
             {
                 using (UpdateProgressForm pf = new UpdateProgressForm(info))
                 {
                     pf.ShowDialog(this);
-                    if (!pf.Success) { UpdateStatus("更新下载失败", "· " + pf.Error, 3); return; }
+                    if (!pf.Success) { SetStatus("更新下载失败", "· " + pf.Error, 3); return; }
                     // 下载只管传输：大小与 SHA-256 不符的文件删掉，不交给更新器
-                    if (!UpdateChecker.Verify(pf.SavedPath, info)) { try { File.Delete(pf.SavedPath); } catch { } UpdateStatus("更新文件校验失败 · 已删除", "", 3); return; }
+                    if (!UpdateChecker.Verify(pf.SavedPath, info)) { try { File.Delete(pf.SavedPath); } catch { } SetStatus("更新文件校验失败 · 已删除", "", 3); return; }
                     UpdateInstaller.Apply(pf.SavedPath);
                 }
             }
-            catch (Exception ex) { UpdateStatus("更新失败", "· " + ex.Message, 3); return; }
-            UpdateStatus("正在更新到 v" + info.Version, "", 1);
+            catch (Exception ex) { SetStatus("更新失败", "· " + ex.Message, 3); return; }
             Close();   // 更新器等本进程退出后替换主程序并重新打开
         }
 
-        void UpdateStatus(string text, string sub, int kind) { status = text; statusSub = sub; statusKind = kind; statusAt = DateTime.Now; glassDirty = true; }
+        void SetStatus(string text, string sub, int kind) { status = text; statusSub = sub; statusKind = kind; statusAt = DateTime.Now; glassDirty = true; }
 
         // 发布入口：PublishChipVisible 恒为 false，到不了这里
         void OpenPublisher() { }
