@@ -375,14 +375,14 @@ namespace WelriVik
             {
                 string path = Path.Combine(CfgDir, c.File);
                 using (Stream src = typeof(ToolboxForm).Assembly.GetManifestResourceStream(c.Res))
+                using (MemoryStream ms = new MemoryStream())
                 {
                     if (src == null) throw new Exception("内置工具缺失");
                     Directory.CreateDirectory(CfgDir);
-                    if (!File.Exists(path) || new FileInfo(path).Length != src.Length)
-                    {
-                        using (FileStream dst = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
-                            src.CopyTo(dst);
-                    }
+                    // 内容不同才重写：更新后的工具可能与旧版大小相同
+                    src.CopyTo(ms);
+                    byte[] data = ms.ToArray();
+                    if (!File.Exists(path) || !System.Linq.Enumerable.SequenceEqual(data, File.ReadAllBytes(path))) File.WriteAllBytes(path, data);
                 }
                 ProcessStartInfo psi = new ProcessStartInfo(path);
                 psi.UseShellExecute = true;

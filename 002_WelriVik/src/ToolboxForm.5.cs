@@ -531,7 +531,7 @@ namespace WelriVik {
             float mm = (InButton(cur.X, cur.Y, BTN_MIN_X)) ? 1f : 0f;
             float mc = (InButton(cur.X, cur.Y, BTN_CLOSE_X)) ? 1f : 0f;
             float mg = (InButton(cur.X, cur.Y, BTN_GEAR_X)) ? 1f : 0f;
-            float ms1 = InSettingsRow(cur.X, cur.Y, 0) ? 1f : 0f, ms2 = InSettingsRow(cur.X, cur.Y, 1) ? 1f : 0f, ms3 = InSettingsRow(cur.X, cur.Y, 2) ? 1f : 0f, ms4 = InSettingsRow(cur.X, cur.Y, 3) ? 1f : 0f, msp = InSettingsChip(cur) ? 1f : 0f, ms5 = InSettingsRow(cur.X, cur.Y, 4) || InSettingsPublishChip(cur) ? 1f : 0f;
+            float ms1 = InSettingsRow(cur.X, cur.Y, 0) ? 1f : 0f, ms2 = InSettingsRow(cur.X, cur.Y, 1) ? 1f : 0f, ms3 = InSettingsRow(cur.X, cur.Y, 2) ? 1f : 0f, ms4 = InSettingsRow(cur.X, cur.Y, 3) ? 1f : 0f, msp = InSettingsChip(cur) ? 1f : 0f, ms5 = InSettingsRow(cur.X, cur.Y, 4) ? 1f : 0f;
             if (mm != hoverBtnMin || mc != hoverBtnClose || mg != hoverBtnGear || ms1 != hoverSet1 || ms2 != hoverSet2 || ms3 != hoverSet3 || ms4 != hoverSet4 || msp != hoverUpdateChip) { hoverBtnMin = mm; hoverBtnClose = mc; hoverBtnGear = mg; hoverSet1 = ms1; hoverSet2 = ms2; hoverSet3 = ms3; hoverSet4 = ms4; hoverUpdateChip = msp; glassDirty = true; if (mc > 0f || mm > 0f || mg > 0f || (ms1 + ms2 + ms3 + ms4 + msp) > 0f) ApplyCursor(curHand); }   // 最小化/关闭/设置按钮：手型
             int newPHov = InPlayer(cur) ? PlayHit(cur) : -1;     // 播放按钮悬停
             if (newPHov != playHoverIdx) { playHoverIdx = newPHov; playerDirty = true; playerDynDirty = true; }
