@@ -18,7 +18,7 @@ namespace WelriVik {
         bool InButton(float x, float y, float cx) { float dx = x - cx, dy = y - BTN_CY; return dx * dx + dy * dy <= 225f;    /* 半径15px */ }
 
         // ---------- 本地设置持久化 ----------
-        static string CfgDir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Sylva工具箱"); } }
+        internal static string CfgDir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Sylva工具箱"); } }
         /// <summary>
         /// The file holds key=value lines. Keys are trimmed and compared case-insensitively. Lines
         /// with no '=' or with '=' first are skipped, and unknown keys are ignored. Any read error
