@@ -46,19 +46,11 @@ public class UpdaterTests : IDisposable
         return cond();
     }
 
-    static string Out(string file, string args)
-    {
-        Process x = Run(file, args);
-        string s = x.StandardOutput.ReadToEnd();
-        x.WaitForExit();
-        return s;
-    }
-
     // The updater's MessageBox, found by its title; returns the X window id or null.
     static string Dialog()
     {
-        foreach (string id in Out("xdotool", "search --name Sylva").Split('\n'))
-            if (id.Length > 0 && Out("xdotool", "getwindowname " + id).Trim() == "Sylva工具箱更新") return id;
+        foreach (string id in ToolboxTests.Output("xdotool", "search --name Sylva").Split('\n'))
+            if (id.Length > 0 && ToolboxTests.Output("xdotool", "getwindowname " + id).Trim() == "Sylva工具箱更新") return id;
         return null;
     }
 
@@ -130,7 +122,7 @@ public class UpdaterTests : IDisposable
             Assert.True(WaitFor(() => Dialog() != null, 10000));
             Assert.Contains("new-started", File.ReadAllText(placed));
             // OK on the notice starts the new version from the Desktop.
-            string g = Out("xdotool", "getwindowgeometry --shell " + Dialog());
+            string g = ToolboxTests.Output("xdotool", "getwindowgeometry --shell " + Dialog());
             Func<string, int> v = k => int.Parse(System.Text.RegularExpressions.Regex.Match(g, k + "=(\\d+)").Groups[1].Value);
             Run("xdotool", "mousemove " + (v("X") + v("WIDTH") / 2) + " " + (v("Y") + v("HEIGHT") - 20) + " click 1").WaitForExit();
             Assert.True(WaitFor(() => File.Exists(Path.Combine(desktop, "new-started")), 10000));
