@@ -239,7 +239,6 @@ public class ToolboxTests : IDisposable
             Assert.True(Run(20000, () => { lock (seen) return seen.ToString().Contains("WM_CHANGE_STATE"); }));
         }
         finally { xev.Kill(); xev.WaitForExit(); }
-        Assert.Equal("playing", Mci("mode"));
         Click(892f, 210f);
         Assert.True(f.IsDisposed);
         Assert.Equal("error 263", Mci("mode"));

@@ -93,8 +93,8 @@ public class UpdateTests : IDisposable
     public void ManifestValuesKeepEscapedQuotesAndBackslashes()
     {
         File.WriteAllText(Path.Combine(Served, "update.json"), "{\"version\":\"2.1.0\",\"url\":\"https://updates.example/updates/WelriVik.exe\",\"sha256\":\""
-            + new string('0', 64) + "\",\"notes\":\"修复 \\\"A\\\" 问题\\n路径 C:\\\\new\"}");
-        Assert.Equal("修复 \"A\" 问题\n路径 C:\\new", UpdateChecker.Fetch(WelriVik.Program.UpdateManifestUrl).Notes);
+            + new string('0', 64) + "\",\"notes\":\"修复 \\\"A\\\" 问题\\n路径 C:\\\\new\\t\"}");
+        Assert.Equal("修复 \"A\" 问题\n路径 C:\\new\\t", UpdateChecker.Fetch(WelriVik.Program.UpdateManifestUrl).Notes);
     }
 
     [Fact]

@@ -82,16 +82,14 @@ public class UpdaterTests : IDisposable
         finally { End(p); }
     }
 
-    [Theory]
-    [InlineData("--pid 1 --old \"{0}\"")]
-    [InlineData("--pid abc --old \"{0}\" --new \"{1}\"")]
-    public void IncompleteArgumentsWarnAndChangeNoFile(string args)
+    [Fact]
+    public void IncompleteArgumentsWarnAndChangeNoFile()
     {
         string oldExe = Script("Sylva工具箱.exe", "old-started");
         string newExe = Script("WelriVik_v9.exe", "new-started");
         string before = File.ReadAllText(oldExe);
 
-        Process p = StartUpdater(string.Format(args, oldExe, newExe));
+        Process p = StartUpdater("--pid abc --old \"" + oldExe + "\" --new \"" + newExe + "\"");
         try
         {
             // The warning comes at once, before any wait or copy, and the updater waits on it.

@@ -74,7 +74,7 @@ namespace WelriVik {
         }
         private static string JsonUnescape(string s) {
             // One pass, so an escaped backslash before "n" stays a backslash and an "n".
-            return Regex.Replace(s, "\\\\(.)", m => m.Groups[1].Value == "r" ? "\r" : m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value);
+            return Regex.Replace(s, "\\\\([rn\"\\\\])", m => m.Groups[1].Value == "r" ? "\r" : m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value);
         }
 
         private static string HttpGet(string url) {

@@ -14,12 +14,10 @@ typedef uint16_t wchar16;
 
 /* ---- user32 ---- */
 int SetProcessDPIAware(void) { return 1; }
-void *FindWindow(const wchar16 *cls, const wchar16 *title) { return 0; }
 void *FindWindowW(const wchar16 *cls, const wchar16 *title) { return 0; }
 int ShowWindow(void *h, int cmd) { return 0; }
 int SetForegroundWindow(void *h) { return 0; }
 void *SetCursor(void *cursor) { return 0; }
-void *LoadCursorFromFile(const wchar16 *file) { return 0; }
 void *LoadCursorFromFileW(const wchar16 *file) { return 0; }
 int UpdateLayeredWindow(void *hwnd, void *dst, void *ptDst, void *size, void *src, void *ptSrc,
                         int key, void *blend, int flags) { return 0; }
