@@ -89,11 +89,11 @@ public class ToolboxTests : IDisposable
         Click(506f, 378f);
         string exe = Path.Combine(home, "Sylva工具箱", "Atelier.exe");
         Assert.True(File.Exists(exe));
+        Assert.Equal("已启动 · 电源计划工坊", Get<string>("status"));
+        Assert.True(Get<bool>("rippling"));
         string pids = "";
         Assert.True(Run(10000, () => (pids = Output("pgrep", "-f \"" + exe + "\"").Trim()).Length > 0), "process of " + exe);
         foreach (string pid in pids.Split('\n')) try { Process.GetProcessById(int.Parse(pid)).Kill(); } catch (ArgumentException) { }
-        Assert.Equal("已启动 · 电源计划工坊", Get<string>("status"));
-        Assert.True(Get<bool>("rippling"));
     }
 
     [Fact]
