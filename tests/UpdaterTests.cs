@@ -119,11 +119,19 @@ public class UpdaterTests : IDisposable
             Assert.True(WaitFor(() => File.Exists(placed), 40000));
             Assert.True(WaitFor(() => Dialog() != null, 10000));
             Assert.Contains("new-started", File.ReadAllText(placed));
-            // OK on the notice starts the new version from the Desktop.
-            string g = ToolboxTests.Output("xdotool", "getwindowgeometry --shell " + Dialog());
-            Func<string, int> v = k => int.Parse(System.Text.RegularExpressions.Regex.Match(g, k + "=(\\d+)").Groups[1].Value);
-            Run("xdotool", "mousemove " + (v("X") + v("WIDTH") / 2) + " " + (v("Y") + v("HEIGHT") - 20) + " click 1").WaitForExit();
-            Assert.True(WaitFor(() => File.Exists(Path.Combine(desktop, "new-started")), 10000));
+            // OK on the notice starts the new version from the Desktop; clicked again while the notice stays, as
+            // it may not be laid out yet when it is first found.
+            Assert.True(WaitFor(() =>
+            {
+                string d = Dialog(), g = d == null ? "" : ToolboxTests.Output("xdotool", "getwindowgeometry --shell " + d);
+                if (g.Contains("HEIGHT="))
+                {
+                    Func<string, int> v = k => int.Parse(System.Text.RegularExpressions.Regex.Match(g, k + "=(\\d+)").Groups[1].Value);
+                    Run("xdotool", "mousemove " + (v("X") + v("WIDTH") / 2) + " " + (v("Y") + v("HEIGHT") - 20) + " click 1").WaitForExit();
+                    Thread.Sleep(500);
+                }
+                return File.Exists(Path.Combine(desktop, "new-started"));
+            }, 10000));
             Assert.True(p.WaitForExit(10000));
             Assert.False(File.Exists(newExe));
         }
