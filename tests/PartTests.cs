@@ -161,6 +161,15 @@ public class PartTests : IDisposable
         }
         finally { Environment.SetEnvironmentVariable("PATH", path); }
         Assert.Equal(new[] { "/change /tn \\Microsoft\\Foo /disable", "/change /tn \\Microsoft\\Foo /disable" }, File.ReadAllLines(calls));
+
+        // Prober reads the task's file under System32\Tasks (the Windows folder is "" under Mono) for a path
+        // written with '/' as for one with '\'.
+        Directory.CreateDirectory(Path.Combine(dir, "System32", "Tasks"));
+        File.WriteAllText(Path.Combine(dir, "System32", "Tasks", "Microsoft\\Foo"), "<Task><Settings><Enabled>false</Enabled></Settings></Task>");
+        string cwd = Directory.GetCurrentDirectory();
+        Directory.SetCurrentDirectory(dir);
+        try { Assert.True(Prober.IsOptimized(new OptItem { acts = { new Act { t = "task", p = "/Microsoft/Foo", a = "disable" } } })); }
+        finally { Directory.SetCurrentDirectory(cwd); }
     }
 
     static List<OptItem> Set(string vt, string d)

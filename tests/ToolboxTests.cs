@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -120,6 +121,17 @@ public class ToolboxTests : IDisposable
         using (RegistryKey run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
             Assert.Null(run.GetValue("Sylva工具箱"));
         Assert.Contains("autostart=0", Ini());
+    }
+
+    // The title's sprig: a leaf turns about its stem end, where it is drawn from; at 90 degrees it hangs below it.
+    [Fact]
+    public void LeafTurnsAboutThePointItIsDrawnFrom()
+    {
+        using (Bitmap b = new Bitmap(80, 80))
+        {
+            using (Graphics g = Graphics.FromImage(b)) Call("DrawLeaf", g, 40f, 20f, 40f, 8f, 90f, 255);
+            Assert.Equal(255, b.GetPixel(40, 40).A);
+        }
     }
 
     [Fact]

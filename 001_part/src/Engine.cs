@@ -173,8 +173,8 @@ public class Engine
             // whatever key the run created.
             if (k == null) { s.existed = false; return s; }
             s.existed = true;
-            s.tree = new JavaScriptSerializer().Serialize(SnapNode(k));
-            k.Close();
+            try { s.tree = new JavaScriptSerializer().Serialize(SnapNode(k)); }
+            finally { k.Close(); }
             return s;
         }
         string name;
@@ -591,7 +591,8 @@ public class Engine
     static string EncodeValue(RegistryValueKind kind, object val)
     {
         if (val == null) return "";
-        if (kind == RegistryValueKind.Binary) return Convert.ToBase64String((byte[])val);
+        // REG_NONE and kinds unknown to .NET read back as bytes, kept as Base64 like REG_BINARY.
+        if (kind == RegistryValueKind.Binary || val is byte[]) return Convert.ToBase64String((byte[])val);
         if (kind == RegistryValueKind.MultiString)
         {
             string[] arr = (string[])val;
@@ -609,7 +610,7 @@ public class Engine
         // saved as uint text would fail to parse.
         if (kind == RegistryValueKind.DWord) return int.Parse(string.IsNullOrEmpty(d) ? "0" : d);
         if (kind == RegistryValueKind.QWord) return long.Parse(string.IsNullOrEmpty(d) ? "0" : d);
-        if (kind == RegistryValueKind.Binary) return Convert.FromBase64String(d);
+        if (kind == RegistryValueKind.Binary || kind == RegistryValueKind.None || kind == RegistryValueKind.Unknown) return Convert.FromBase64String(d);
         if (kind == RegistryValueKind.MultiString)
         {
             if (string.IsNullOrEmpty(d)) return new string[0];

@@ -176,15 +176,17 @@ public static class Proc
             try { psi.StandardErrorEncoding = Encoding.GetEncoding(936); } catch { }
             Process p = Process.Start(psi);
             if (p == null) { r.ExitCode = -1; r.Err = "进程启动失败"; return r; }
-            // Both streams are read to the end before the timeout wait starts, so WaitForExit only
-            // bounds the time after output closes. A child that keeps its pipes open blocks here
-            // past timeoutMs. Stdout is read fully before stderr, so a child that fills the stderr
-            // pipe first can stall both sides.
-            r.Out = p.StandardOutput.ReadToEnd();
-            r.Err = p.StandardError.ReadToEnd();
-            if (!p.WaitForExit(timeoutMs))
+            // Both streams are read in the background while WaitForExit bounds the run, so a child
+            // that fills either pipe cannot stall the other side, and one that runs past timeoutMs is
+            // killed, which closes its pipes.
+            var outRead = p.StandardOutput.ReadToEndAsync();
+            var errRead = p.StandardError.ReadToEndAsync();
+            bool exited = p.WaitForExit(timeoutMs);
+            if (!exited) { try { p.Kill(); } catch { } }
+            r.Out = outRead.Result;
+            r.Err = errRead.Result;
+            if (!exited)
             {
-                try { p.Kill(); } catch { }
                 r.ExitCode = -2;
                 // On timeout, the marker is appended to whatever stderr was already captured, so
                 // partial error text is kept.

@@ -294,9 +294,20 @@ public static class Theme
         "            <Track.IncreaseRepeatButton><RepeatButton Command='ScrollBar.PageDownCommand' Opacity='0'/></Track.IncreaseRepeatButton>" +
         "          </Track>" +
         "        </Grid>" +
+        "        <ControlTemplate.Triggers>" +
+        "          <Trigger Property='Orientation' Value='Horizontal'>" +
+        "            <Setter TargetName='PART_Track' Property='IsDirectionReversed' Value='False'/>" +
+        "          </Trigger>" +
+        "        </ControlTemplate.Triggers>" +
         "      </ControlTemplate>" +
         "    </Setter.Value>" +
         "  </Setter>" +
+        "  <Style.Triggers>" +
+        "    <Trigger Property='Orientation' Value='Horizontal'>" +
+        "      <Setter Property='Width' Value='Auto'/>" +
+        "      <Setter Property='Height' Value='7'/>" +
+        "    </Trigger>" +
+        "  </Style.Triggers>" +
         "</Style>" +
         "<Style TargetType='{x:Type ToolTip}'>" +
         "  <Setter Property='Background' Value='" + ttBg + "'/>" +

@@ -23,10 +23,10 @@ namespace WelriVik
                 // Size picks one of three earth shades, largest darkest: above 6 the dark brown,
                 // above 4 the middle, otherwise the light one.
                 Color dirtCol = p.Size > 6f ? C(a, 92, 58, 22) : (p.Size > 4f ? C(a, 139, 91, 34) : C(a, 190, 138, 62));
-                g.FillRectangle(new SolidBrush(dirtCol), p.X, p.Y, p.Size, p.Size);
+                using (SolidBrush b = new SolidBrush(dirtCol)) g.FillRectangle(b, p.X, p.Y, p.Size, p.Size);
                 // A thin highlight strip along the top of each particle, at least one pixel wide
                 // even when Size is below 3.
-                g.FillRectangle(new SolidBrush(C(a, 238, 192, 94)), p.X + 1, p.Y + 1, Math.Max(1f, p.Size - 2f), 1.4f);
+                using (SolidBrush b = new SolidBrush(C(a, 238, 192, 94))) g.FillRectangle(b, p.X + 1, p.Y + 1, Math.Max(1f, p.Size - 2f), 1.4f);
             }
             g.SmoothingMode = ssm;
         }
@@ -275,7 +275,7 @@ namespace WelriVik
             gp.AddBezier(len, 0, len * 0.72f, wid, len * 0.34f, wid, 0, 0);
             // Rotate is applied before Translate, so the leaf turns about its stem end at the
             // origin and then moves to (x, y).
-            using (Matrix mv = new Matrix()) { mv.Rotate(ang); mv.Translate(x, y); gp.Transform(mv); }
+            using (Matrix mv = new Matrix()) { mv.Rotate(ang); mv.Translate(x, y, MatrixOrder.Append); gp.Transform(mv); }
             Fill(g, gp, C(a, 255, 214, 118));
             Stroke(g, gp, C((int)(a * 0.62f), 150, 96, 30), 0.9f);
             gp.Dispose();
@@ -442,7 +442,7 @@ namespace WelriVik
             Color txtSub = light ? C(228, 178, 224, 208) : C(228, 232, 220, 182);
             Color btnGlow = light ? C((int)(40f + 110f * h), 112, 234, 210) : C((int)(40f + 110f * h), 255, 215, 132);
 
-            Fill(g, PP(x + 2, y + 4, CARD_W, 148f, 8), shadowCol);
+            using (GraphicsPath sp = PP(x + 2, y + 4, CARD_W, 148f, 8)) Fill(g, sp, shadowCol);
             if (h > 0.02f) { GraphicsPath gp = PP(x - 2f, y - 2f, 136f, 152f, 10f); Stroke(g, gp, edgeGlowCol, 1.2f); gp.Dispose(); }
             GraphicsPath gp2 = PP(x, y, CARD_W, 148f, 8);
             using (LinearGradientBrush gf = new LinearGradientBrush(r, glassFillTop, glassFillBot, LinearGradientMode.Vertical))
@@ -456,7 +456,7 @@ namespace WelriVik
                 for (int xx = 8; xx < 126; xx += 12) g.FillRectangle(sb2, x + xx, y + 4, 1f, 140f);
             }
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            Stroke(g, gp2, borderBase, 1.0f);
+            Stroke(g, gp2, borderBase, 1.0f); gp2.Dispose();
             using (Pen pen = new Pen(edgeH1, 1f))
                 g.DrawLine(pen, x + 10f, y + 2.6f, x + CARD_W - 10f, y + 2.6f);
             using (Pen pen2 = new Pen(edgeH2, 1f))

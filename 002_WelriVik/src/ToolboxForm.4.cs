@@ -202,7 +202,7 @@ namespace WelriVik
                     (this.statusKind == 1 ? (fr ? ToolboxForm.C(255, 190, 250, 242) : ToolboxForm.C(255, 255, 205, 126)) :
                     (this.statusKind == 2 ? (fr ? ToolboxForm.C(255, 120, 240, 215) : ToolboxForm.C(255, 190, 222, 142)) : ToolboxForm.C(255, 245, 151, 94))));
             ToolboxForm.Radial(g, new System.Drawing.RectangleF(436f, by - 1f, 22f, 22f), ToolboxForm.C(70, sc.R, sc.G, sc.B), 0);
-            ToolboxForm.Fill(g, ToolboxForm.RP(443f, by + 2f, 7f, 7f, 3.5f), sc);
+            using (System.Drawing.Drawing2D.GraphicsPath dot = ToolboxForm.RP(443f, by + 2f, 7f, 7f, 3.5f)) ToolboxForm.Fill(g, dot, sc);
 
             float textY = bar.Y + 3f;
             string vs = "WelriVik · v2.0.2 · " + ToolboxForm.SeasonName(this.season);
@@ -350,8 +350,8 @@ namespace WelriVik
                 // The knob sits at the right end when on and the left end when off, with a 2 px
                 // inset inside the 44 px pill.
                 float wx = on ? x + 44f - wave - 2f : x + 2f;
-                g.FillEllipse(new System.Drawing.SolidBrush(on ? (fr ? ToolboxForm.C(250, 236, 255, 254) : ToolboxForm.C(250, 255, 246, 202)) : (fr ? ToolboxForm.C(205, 34, 82, 86) : ToolboxForm.C(205, 144, 102, 46))), wx, y + 2f, wave, wave);
-                g.FillEllipse(new System.Drawing.SolidBrush(on ? ToolboxForm.C(255, 255, 255, 242) : (fr ? ToolboxForm.C(190, 94, 174, 178) : ToolboxForm.C(190, 196, 146, 82))), wx + 2.8f, y + 4.8f, 7f, 7f);
+                using (System.Drawing.SolidBrush knob = new System.Drawing.SolidBrush(on ? (fr ? ToolboxForm.C(250, 236, 255, 254) : ToolboxForm.C(250, 255, 246, 202)) : (fr ? ToolboxForm.C(205, 34, 82, 86) : ToolboxForm.C(205, 144, 102, 46)))) g.FillEllipse(knob, wx, y + 2f, wave, wave);
+                using (System.Drawing.SolidBrush dot = new System.Drawing.SolidBrush(on ? ToolboxForm.C(255, 255, 255, 242) : (fr ? ToolboxForm.C(190, 94, 174, 178) : ToolboxForm.C(190, 196, 146, 82)))) g.FillEllipse(dot, wx + 2.8f, y + 4.8f, 7f, 7f);
             }
             g.SmoothingMode = old;
         }

@@ -569,7 +569,7 @@ namespace WelriVik {
             }
             if (UpdateSeasonFx(dt)) anim = true;                   // 季节粒子（春樱/夏萤/秋叶/冬雪）
             if (playerDirty || playerDynDirty) anim = true;        // 播放控制面板需重绘
-            if (dragScroll) ApplyCursor(curSizeNS);                 // 拖动中：持续保持拖动光标
+            if (dragScroll) ApplyCursor(curSizeWE);                 // 拖动中：持续保持拖动光标
             else if (playHoverIdx >= 0) ApplyCursor(curHand);      // 播放按钮悬停：手型
             else if (InProgress(cur)) ApplyCursor(curSizeWE);       // 进度条定位：悬停/拖动中
             else if (newHov >= 0 || (mm + mc + mg + ms1 + ms2 + ms3 + ms4 + ms5 + msp) > 0f) ApplyCursor(curHand);   // 卡片/按钮悬停：手型

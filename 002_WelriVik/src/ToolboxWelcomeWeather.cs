@@ -210,7 +210,7 @@ internal class WeatherPlaceForm : Form
           // is painted then.
           if (e.Index < 0) return;
           bool sel = (e.State & DrawItemState.Selected) == DrawItemState.Selected;
-          e.Graphics.FillRectangle(new SolidBrush(sel ? Color.FromArgb(62, 82, 78) : Color.FromArgb(30, 38, 40)), e.Bounds);
+          using (var bg = new SolidBrush(sel ? Color.FromArgb(62, 82, 78) : Color.FromArgb(30, 38, 40))) e.Graphics.FillRectangle(bg, e.Bounds);
           string txt = cmb.Items[e.Index].ToString();
           TextRenderer.DrawText(e.Graphics, txt, e.Font, e.Bounds, Color.FromArgb(240, 245, 242), TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
           if ((e.State & DrawItemState.Focus) == DrawItemState.Focus) e.DrawFocusRectangle();
@@ -279,8 +279,8 @@ internal class WeatherPlaceForm : Form
       using (var bg = new LinearGradientBrush(this.ClientRectangle, Color.FromArgb(28, 39, 40), Color.FromArgb(11, 16, 18), LinearGradientMode.Vertical)) e.Graphics.FillRectangle(bg, this.ClientRectangle);
       using (var pen = new Pen(Color.FromArgb(150, 226, 185, 96), 1.2f)) e.Graphics.DrawRectangle(pen, 0.5f, 0.5f, ClientSize.Width - 1f, ClientSize.Height - 1f);
       e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-      e.Graphics.DrawString("选择天气地区", fTitle, new SolidBrush(Color.FromArgb(249, 240, 218, 168)), 22f * S, 14f * S);
-      e.Graphics.DrawString("用于登录后的天气欢迎气泡；不影响工具箱其他功能。", fSub, new SolidBrush(Color.FromArgb(172, 202, 192, 168)), 22f * S, 45f * S);
+      using (var title = new SolidBrush(Color.FromArgb(249, 240, 218, 168))) e.Graphics.DrawString("选择天气地区", fTitle, title, 22f * S, 14f * S);
+      using (var sub = new SolidBrush(Color.FromArgb(172, 202, 192, 168))) e.Graphics.DrawString("用于登录后的天气欢迎气泡；不影响工具箱其他功能。", fSub, sub, 22f * S, 45f * S);
   }
   protected override void OnFormClosed(FormClosedEventArgs e)
   {
@@ -290,6 +290,7 @@ internal class WeatherPlaceForm : Form
       if (fTitle != null) fTitle.Dispose();
       if (fSub != null) fSub.Dispose();
       if (fInput != null) fInput.Dispose();
+      if (close != null) close.Font.Dispose();
   }
   internal static GraphicsPath RoundPath(float x, float y, float w, float h, float r)
   {

@@ -557,9 +557,10 @@ namespace Atelier
             foreach (SetRow rr in F.setRows)
             {
                 Rectangle r = rr.R;
-                // Rows more than 4px outside the list area are skipped even though clipping would
-                // hide them, saving text draws for off-screen rows.
-                if (r.Y < arow.Y - 4 || r.Bottom > arow.Bottom + 4) continue;
+                // Rows lying more than 4px outside the list area are skipped even though clipping
+                // would hide them, saving text draws for off-screen rows; rows cut by an edge are
+                // drawn and clipped.
+                if (r.Bottom < arow.Y - 4 || r.Y > arow.Bottom + 4) continue;
                 if (rr.IsGroup)
                 {
                     T.Txt(g, rr.Group.Name, new Rectangle(r.X + 4, r.Y + 8, r.Width - 200, 24), T.FB(15f), Color.FromArgb(210, 228, 245), TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);

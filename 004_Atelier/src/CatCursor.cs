@@ -357,7 +357,7 @@ namespace Atelier
                 if (!roles.TryGetValue(rn, out role)) { rn = FirstKey(); role = roles[rn]; }
                 if (rn != roleNow)
                 {
-                    role.Index = 0; role.Next = DateTime.MinValue; // restart animation
+                    role.Index = 0; role.Next = DateTime.Now.AddMilliseconds(role.Rate); // restart animation at frame 0
                     roleNow = rn;
                 }
                 if (role.Frames.Length == 0) return;
