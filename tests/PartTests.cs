@@ -164,8 +164,9 @@ public class PartTests : IDisposable
 
         // Prober reads the task's file under System32\Tasks (the Windows folder is "" under Mono) for a path
         // written with '/' as for one with '\'.
-        Directory.CreateDirectory(Path.Combine(dir, "System32", "Tasks"));
-        File.WriteAllText(Path.Combine(dir, "System32", "Tasks", "Microsoft\\Foo"), "<Task><Settings><Enabled>false</Enabled></Settings></Task>");
+        string tasks = Path.Combine(dir, "System32", "Tasks");
+        Directory.CreateDirectory(tasks);
+        File.WriteAllText(Path.Combine(tasks, "Microsoft\\Foo"), "<Task><Settings><Enabled>false</Enabled></Settings></Task>");
         string cwd = Directory.GetCurrentDirectory();
         Directory.SetCurrentDirectory(dir);
         try { Assert.True(Prober.IsOptimized(new OptItem { acts = { new Act { t = "task", p = "/Microsoft/Foo", a = "disable" } } })); }

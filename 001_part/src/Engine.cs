@@ -591,8 +591,8 @@ public class Engine
     static string EncodeValue(RegistryValueKind kind, object val)
     {
         if (val == null) return "";
-        // REG_NONE and kinds unknown to .NET read back as bytes, kept as Base64 like REG_BINARY.
-        if (kind == RegistryValueKind.Binary || val is byte[]) return Convert.ToBase64String((byte[])val);
+        // Bytes (REG_BINARY, REG_NONE and kinds unknown to .NET) are kept as Base64.
+        if (val is byte[]) return Convert.ToBase64String((byte[])val);
         if (kind == RegistryValueKind.MultiString)
         {
             string[] arr = (string[])val;
