@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the outside servers the toolbox (002_WelriVik) talks to; it is not those servers.
+"""Stand-in for the outside servers the toolbox (WelriVik) talks to; it is not those servers.
 
 One HTTP proxy on 127.0.0.1. Mono sends every web request through the proxy named in http_proxy, so the
 program keeps its own addresses. For a CONNECT to a host named in HOSTS it answers TLS itself, with one

@@ -4,7 +4,7 @@ using System.IO;
 using System.Threading;
 using Xunit;
 
-// The updater (003_RennoTec) started as the toolbox's UpdateInstaller starts it: a copy of RennoTec.exe
+// The updater (RennoTec) started as the toolbox's UpdateInstaller starts it: a copy of RennoTec.exe
 // (it deletes its own file when done) with --pid --old --new, on files the test makes.
 public class UpdaterTests : IDisposable
 {

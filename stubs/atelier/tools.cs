@@ -1,4 +1,4 @@
-// Stand-in for Windows' powercfg.exe and reg.exe (not the real tools), so the power-plan tool (004_Atelier)
+// Stand-in for Windows' powercfg.exe and reg.exe (not the real tools), so the power-plan tool (Atelier)
 // runs under Mono. stubs/atelier/setup.sh builds it with mcs and copies it under both names into a working
 // folder; the name it runs under picks the tool. Plans are kept in Mono's registry (MONO_REGISTRY_PATH)
 // under the PowerSchemes key that Core reads directly, and the output is the lines Core's parsers read.

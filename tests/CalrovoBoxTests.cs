@@ -4,21 +4,21 @@ using System.IO;
 using Microsoft.Win32;
 using Xunit;
 
-// The tweak tool (001_part) without its window, which is WPF and does not run under Mono: AppData's
+// The tweak tool (CalrovoBox) without its window, which is WPF and does not run under Mono: AppData's
 // items handed to Engine and Prober as MainWindow hands them. Only HKLM items are used: Mono keeps HKLM
 // under the scratch MONO_REGISTRY_PATH (HKCU would go to the user's home), and no item runs a program.
 // Nothing here may touch a WPF type.
-public class PartTests : IDisposable
+public class CalrovoBoxTests : IDisposable
 {
     const string Telemetry = @"SOFTWARE\Policies\Microsoft\Windows\DataCollection";
     const string AdId = @"SOFTWARE\Policies\Microsoft\Windows\AdvertisingInfo";
     const string Objects3D = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\MyComputer\NameSpace\{0DB7E03F-FC29-4DC6-9020-FF41B59E513A}";
     const string Objects3DWow = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Explorer\MyComputer\NameSpace\{0DB7E03F-FC29-4DC6-9020-FF41B59E513A}";
     const string Kinds = @"SOFTWARE\CalrovoBoxTest";
-    readonly string dir = Path.Combine(Path.GetTempPath(), "part-" + Guid.NewGuid().ToString("N"));
+    readonly string dir = Path.Combine(Path.GetTempPath(), "calrovobox-" + Guid.NewGuid().ToString("N"));
     readonly List<string> log = new List<string>();
 
-    public PartTests()
+    public CalrovoBoxTests()
     {
         Assert.False(string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")), "MONO_REGISTRY_PATH must point at a scratch registry");
         Engine.RootDir = dir;
