@@ -370,8 +370,7 @@ public class Engine
             else
             {
                 RegistryValueKind kind = ParseKind(a.vt);
-                object val = DecodeValue(kind, a.d);
-                k.SetValue(a.n, val, kind);
+                k.SetValue(a.n, DecodeValue(kind, a.d), kind);
             }
         }
         finally { k.Close(); }
@@ -546,7 +545,7 @@ public class Engine
                 {
                     // JavaScriptSerializer turns the JSON numbers into ints, so each one is
                     // compared through its string form.
-                    bool original = System.Convert.ToString(arr[i]) == "1";
+                    bool original = Convert.ToString(arr[i]) == "1";
                     if (!original)
                     {
                         // 原先没防火墙规则，删除脚本创建的规则
@@ -623,8 +622,7 @@ public class Engine
     {
         var n = new RegNode();
         n.Name = key.Name;
-        string[] vs = key.GetValueNames();
-        foreach (string v in vs)
+        foreach (string v in key.GetValueNames())
         {
             var vv = new RegVal();
             vv.Name = v;
@@ -638,8 +636,7 @@ public class Engine
             catch (Exception) { vv.Kind = "String"; vv.Data = ""; }
             n.Values.Add(vv);
         }
-        string[] ks = key.GetSubKeyNames();
-        foreach (string sn in ks)
+        foreach (string sn in key.GetSubKeyNames())
         {
             RegistryKey sk = null;
             try

@@ -339,7 +339,7 @@ public static class Theme
         "</ResourceDictionary>";
 
         // Parsing happens before the clear, so a parse error leaves the current styles in place.
-        ResourceDictionary rd = (ResourceDictionary)System.Windows.Markup.XamlReader.Parse(x);
+        ResourceDictionary rd = (ResourceDictionary)XamlReader.Parse(x);
         // Clearing first keeps one generated dictionary; without it, each theme switch would add
         // another dictionary and the older styles would pile up.
         app.Resources.MergedDictionaries.Clear();

@@ -140,8 +140,7 @@ namespace RennoTec
         private static string CopyToFolder(string folder, string newExe)
         {
             if (string.IsNullOrEmpty(folder)) return null;
-            string name = "Sylva工具箱.exe";
-            string path = Path.Combine(folder, name);
+            string path = Path.Combine(folder, "Sylva工具箱.exe");
 
             // 若桌面已有同名文件且被占用，换个名字再试
             for (int i = 0; i < 4; i++)
