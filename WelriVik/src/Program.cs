@@ -42,8 +42,7 @@ namespace WelriVik
             // 窗口图标：取 app.ico 里 256x256 一档
             try
             {
-                Assembly asm = typeof(Res).Assembly;
-                using (Stream ico = asm.GetManifestResourceStream("Calrovo.app.ico"))
+                using (Stream ico = Asm.GetManifestResourceStream("Calrovo.app.ico"))
                 {
                     // Loads the size nearest 256x256 from the icon. On any failure AppIcon stays
                     // null.
@@ -55,8 +54,7 @@ namespace WelriVik
             try
             {
                 // playlist.txt：逐行一个条目
-                Assembly asm = typeof(Res).Assembly;
-                using (Stream ms = asm.GetManifestResourceStream("Calrovo.playlist.txt"))
+                using (Stream ms = Asm.GetManifestResourceStream("Calrovo.playlist.txt"))
                 {
                     if (ms != null)
                     using (StreamReader sr = new StreamReader(ms, Encoding.UTF8))

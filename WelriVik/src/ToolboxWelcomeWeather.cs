@@ -17,18 +17,16 @@ internal static class WelcomeWeather
   {
       // The trimmed manual place decides everything below: any non-empty value skips the network
       // lookup, and its last space-separated word becomes the city sent to the weather service.
-      string _Where = (manualPlace ?? "").Trim();
-      string _City = LastPlace(_Where);
-      bool _Manual = _Where.Length > 0;
-      if (!_Manual)
+      string place = (manualPlace ?? "").Trim();
+      string city = LastPlace(place);
+      if (place.Length == 0)
       {
           try
           {
-              // Any failure here is swallowed, leaving _Where and _City empty, so the weather
+              // Any failure here is swallowed, leaving place and city empty, so the weather
               // request below is still attempted with no place in its path.
-              string _IP = GetText("https://myip.ipip.net/", 4500);
-              _Where = ParseLocation(_IP);
-              _City = LastPlace(_Where);
+              place = ParseLocation(GetText("https://myip.ipip.net/", 4500));
+              city = LastPlace(place);
           }
           catch { }
       }
@@ -36,27 +34,26 @@ internal static class WelcomeWeather
       {
           // With an empty city the path carries no place, so the service picks the location
           // itself; in that case the area name is read back from the reply.
-          string _Url = "https://wttr.in/" + (_City.Length > 0 ? Uri.EscapeDataString(_City) : "") + "?format=j1";
-          string _Text = GetText(_Url, 5500);
-          var _Temp = Regex.Match(_Text, "\"temp_C\"\\s*:\\s*\"(-?\\d+)\"");
+          string url = "https://wttr.in/" + (city.Length > 0 ? Uri.EscapeDataString(city) : "") + "?format=j1";
+          string reply = GetText(url, 5500);
+          var mTemp = Regex.Match(reply, "\"temp_C\"\\s*:\\s*\"(-?\\d+)\"");
           // Thrown on purpose so that a reply without a temperature ends in the catch below and
           // shows the fallback greeting.
-          if (!_Temp.Success) throw new Exception("weather temp missing");
-          int _T = int.Parse(_Temp.Groups[1].Value);
-          var _Desc = Regex.Match(_Text, "\"weatherDesc\"\\s*:\\s*\\[\\s*\\{\\s*\"value\"\\s*:\\s*\"([^\"]*)\"");
-          string _W = WeatherCn(_Desc.Success ? _Desc.Groups[1].Value : "");
+          if (!mTemp.Success) throw new Exception("weather temp missing");
+          int temp = int.Parse(mTemp.Groups[1].Value);
+          var mDesc = Regex.Match(reply, "\"weatherDesc\"\\s*:\\s*\\[\\s*\\{\\s*\"value\"\\s*:\\s*\"([^\"]*)\"");
+          string weather = WeatherCn(mDesc.Success ? mDesc.Groups[1].Value : "");
           // The reported area name is used only when neither the manual place nor the address
           // lookup produced a name, so a known place is never replaced.
-          if (_Where.Length == 0)
+          if (place.Length == 0)
           {
-              var _Area = Regex.Match(_Text, "\"areaName\"\\s*:\\s*\\[\\s*\\{\\s*\"value\"\\s*:\\s*\"([^\"]*)\"");
-              if (_Area.Success) _Where = _Area.Groups[1].Value.Trim();
+              var mArea = Regex.Match(reply, "\"areaName\"\\s*:\\s*\\[\\s*\\{\\s*\"value\"\\s*:\\s*\"([^\"]*)\"");
+              if (mArea.Success) place = mArea.Groups[1].Value.Trim();
           }
           // Without any place name a partial greeting is never shown; the generic fallback is used
           // instead.
-          if (_Where.Length == 0) return Fallback(username);
-          string _User = Short(username, 10);
-          return "欢迎 " + _User + " 用户～\n当前天气：" + _Where + " " + _T + "°C\n" + _W + "\n" + Advice(_T, _W);
+          if (place.Length == 0) return Fallback(username);
+          return "欢迎 " + Short(username, 10) + " 用户～\n当前天气：" + place + " " + temp + "°C\n" + weather + "\n" + Advice(temp, weather);
       }
       catch { return Fallback(username); }
   }
@@ -180,19 +177,19 @@ internal class WeatherPlaceForm : Form
       StartPosition = FormStartPosition.CenterParent;
       ShowInTaskbar = false;
       KeyPreview = true;
-      this.DoubleBuffered = true;
-      this.BackColor = Color.FromArgb(12, 17, 19);
-      this.SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+      DoubleBuffered = true;
+      BackColor = Color.FromArgb(12, 17, 19);
+      SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
       // Screen DPI over 96 gives the scale factor; 144 DPI gives 1.5, and every size and position
       // below is multiplied by it.
-      using (var g = System.Drawing.Graphics.FromHwnd(System.IntPtr.Zero)) S = g.DpiX / 96f;
+      using (var g = Graphics.FromHwnd(IntPtr.Zero)) S = g.DpiX / 96f;
       // The scale is never below 1, so the layout never shrinks under its 96-DPI size.
       if (S < 1f) S = 1f;
       int w = (int)Math.Round(420f * S), h = (int)Math.Round(234f * S);
       ClientSize = new Size(w, h);
       // The same 16-unit radius gives rounded window corners. RoundPath passes r as the arc's
       // bounding size, so each corner curve spans r.
-      try { this.Region = new Region(RoundPath(0, 0, w, h, (int)Math.Round(16f * S))); } catch { }
+      try { Region = new Region(RoundPath(0, 0, w, h, (int)Math.Round(16f * S))); } catch { }
       fTitle = new Font("Microsoft YaHei UI", 12f, FontStyle.Bold);
       fSub = new Font("Microsoft YaHei UI", 8.8f, FontStyle.Regular);
       fInput = new Font("Microsoft YaHei UI", 10.2f, FontStyle.Regular);
@@ -228,7 +225,7 @@ internal class WeatherPlaceForm : Form
           cmb.Text = cur;
       }
       else cmb.Text = "自动识别（推荐）";
-      this.Controls.Add(cmb);
+      Controls.Add(cmb);
       var desc = new Label();
       desc.Text = "自动识别失败时，可在这里选择城市；选第一项恢复自动识别。";
       desc.ForeColor = Color.FromArgb(150, 175, 168, 152);
@@ -236,11 +233,11 @@ internal class WeatherPlaceForm : Form
       desc.Font = fSub;
       desc.AutoSize = false;
       desc.Bounds = new Rectangle((int)Math.Round(22f * S), (int)Math.Round(112f * S), w - (int)Math.Round(44f * S), (int)Math.Round(34f * S));
-      this.Controls.Add(desc);
+      Controls.Add(desc);
       var b1 = MakeButton("取消", false);
       b1.Bounds = new Rectangle((int)Math.Round(206f * S), (int)Math.Round(174f * S), (int)Math.Round(86f * S), (int)Math.Round(34f * S));
       b1.DialogResult = DialogResult.Cancel;
-      this.Controls.Add(b1);
+      Controls.Add(b1);
       var b2 = MakeButton("保存", true);
       b2.Bounds = new Rectangle((int)Math.Round(302f * S), (int)Math.Round(174f * S), (int)Math.Round(96f * S), (int)Math.Round(34f * S));
       // This runs before the dialog closes through DialogResult.OK. The first "auto" item, or an
@@ -251,7 +248,7 @@ internal class WeatherPlaceForm : Form
           else picked = v;
       };
       b2.DialogResult = DialogResult.OK;
-      this.Controls.Add(b2);
+      Controls.Add(b2);
       AcceptButton = b2;
       CancelButton = b1;
       close = MakeButton("×", false);
@@ -262,12 +259,12 @@ internal class WeatherPlaceForm : Form
       close.ForeColor = Color.FromArgb(210, 190, 184, 166);
       close.Text = "×";
       close.DialogResult = DialogResult.Cancel;
-      this.Controls.Add(close);
+      Controls.Add(close);
       // The window has no border, so dragging with the left button over its own surface moves it,
       // keeping the press offset from the corner.
-      this.MouseDown += delegate (object sender, MouseEventArgs e) { if (e.Button == MouseButtons.Left) { dragging = true; dragAt = e.Location; } };
-      this.MouseMove += delegate (object sender, MouseEventArgs e) { if (dragging) { Point p = PointToScreen(e.Location); Location = new Point(p.X - dragAt.X, p.Y - dragAt.Y); } };
-      this.MouseUp += delegate { dragging = false; };
+      MouseDown += delegate (object sender, MouseEventArgs e) { if (e.Button == MouseButtons.Left) { dragging = true; dragAt = e.Location; } };
+      MouseMove += delegate (object sender, MouseEventArgs e) { if (dragging) { Point p = PointToScreen(e.Location); Location = new Point(p.X - dragAt.X, p.Y - dragAt.Y); } };
+      MouseUp += delegate { dragging = false; };
   }
   private Button MakeButton(string text, bool primary)
   {
@@ -276,7 +273,7 @@ internal class WeatherPlaceForm : Form
   protected override void OnPaint(PaintEventArgs e)
   {
       base.OnPaint(e);
-      using (var bg = new LinearGradientBrush(this.ClientRectangle, Color.FromArgb(28, 39, 40), Color.FromArgb(11, 16, 18), LinearGradientMode.Vertical)) e.Graphics.FillRectangle(bg, this.ClientRectangle);
+      using (var bg = new LinearGradientBrush(ClientRectangle, Color.FromArgb(28, 39, 40), Color.FromArgb(11, 16, 18), LinearGradientMode.Vertical)) e.Graphics.FillRectangle(bg, ClientRectangle);
       using (var pen = new Pen(Color.FromArgb(150, 226, 185, 96), 1.2f)) e.Graphics.DrawRectangle(pen, 0.5f, 0.5f, ClientSize.Width - 1f, ClientSize.Height - 1f);
       e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
       using (var title = new SolidBrush(Color.FromArgb(249, 240, 218, 168))) e.Graphics.DrawString("选择天气地区", fTitle, title, 22f * S, 14f * S);

@@ -232,7 +232,7 @@ namespace WelriVik {
 
         protected override void OnFormClosing(FormClosingEventArgs e) {
             // A close without a button result, such as Alt+F4, is treated as Later.
-            if (DialogResult == System.Windows.Forms.DialogResult.None) Choice = UpdateChoice.Later;
+            if (DialogResult == DialogResult.None) Choice = UpdateChoice.Later;
             base.OnFormClosing(e);
         }
     }
