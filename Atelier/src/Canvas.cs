@@ -68,11 +68,11 @@ namespace Atelier
 
             int w = Width, h = Height;
             F.headerR = new Rectangle(M, M, w - M * 2, HeaderH);
-            Rectangle h1 = F.headerR; int bw = 34, bh = 30; Rectangle h2 = h1;
-            F.btnClose = new Rectangle(h2.Right - Gap - bw, h2.Y + (HeaderH - bh) / 2, bw, bh);
+            Rectangle h1 = F.headerR; int bw = 34, bh = 30;
+            F.btnClose = new Rectangle(h1.Right - Gap - bw, h1.Y + (HeaderH - bh) / 2, bw, bh);
             F.btnMax = new Rectangle(F.btnClose.X - bw - 2, F.btnClose.Y, bw, bh);
             F.btnMin = new Rectangle(F.btnMax.X - bw - 2, F.btnMax.Y, bw, bh);
-            F.btnRefresh = new Rectangle(F.btnMin.X - 46, h2.Y + 21, 34, 34);
+            F.btnRefresh = new Rectangle(F.btnMin.X - 46, h1.Y + 21, 34, 34);
             int top = h1.Bottom + Gap;
             int bottom = h - M;
             F.dropCard = new Rectangle(M, top, LeftW, 236);
@@ -185,9 +185,9 @@ namespace Atelier
 
             // The real TextBox is repositioned only when its bounds differ, since setting Bounds
             // on a child control on every layout would cause extra child repaints.
-            if (!F.search.Visible || F.search.Bounds != new Rectangle(F.searchR.X + 38, F.searchR.Y + 9, F.searchR.Width - 52, M))
+            if (!F.search.Visible || F.search.Bounds != new Rectangle(F.searchR.X + 38, F.searchR.Y + 9, F.searchR.Width - 52, 20))
             {
-                F.search.Bounds = new Rectangle(F.searchR.X + 38, F.searchR.Y + 9, F.searchR.Width - 52, M);
+                F.search.Bounds = new Rectangle(F.searchR.X + 38, F.searchR.Y + 9, F.searchR.Width - 52, 20);
                 F.search.Visible = true;
             }
         }
@@ -258,7 +258,7 @@ namespace Atelier
             T.Txt(g, "管理员权限", new Rectangle(pa.X + 26, pa.Y, 68, 28), T.F(12f), Color.FromArgb(190, 240, 232));
             Rectangle pc = new Rectangle(pa.Right + 8, pa.Y, 96, 28);
             T.FillRound(g, pc, 14, Color.FromArgb(28, 36, 58));
-            T.Txt(g, F.plans.Count + " 个方案", new Rectangle(pc.X, pc.Y, pc.Width, pc.Height), T.F(12f), T.InkDim, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            T.Txt(g, F.plans.Count + " 个方案", pc, T.F(12f), T.InkDim, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             // icon buttons
             DrawIconBtn(g, F.btnRefresh, "refresh", "header:refresh", Color.FromArgb(60, 20, 27, 44));
             DrawIconBtn(g, F.btnMin, "min", "header:min", Color.Empty);
@@ -275,7 +275,7 @@ namespace Atelier
                 T.StrokeRound(g, r, 10, Color.FromArgb(56, 120, 180, 235), 1f);
             }
             else if (hot) T.FillRound(g, r, 8, Color.FromArgb(46, 90, 130, 190));
-            Color cl = (id == "header:close" && hot) ? Color.FromArgb(255, 140, 150) : T.InkDim;
+            Color cl = (id == "header:close" && hot) ? T.Danger : T.InkDim;
             T.Icon(g, icon, Rectangle.Inflate(r, -8, -8), cl);
         }
 
@@ -364,7 +364,7 @@ namespace Atelier
 
         void DrawHero(Graphics g)
         {
-            Rectangle c = F.rightCard; T.Glass(g, c, M, 10);
+            Rectangle c = F.rightCard; T.Glass(g, c, 20, 10);
             // Mascot first, then the text drawn over it.
             if (F.mascot != null)
             {
@@ -443,7 +443,7 @@ namespace Atelier
 
         void DrawAudit(Graphics g)
         {
-            Rectangle c = F.rightCard; T.Glass(g, c, M, 10);
+            Rectangle c = F.rightCard; T.Glass(g, c, 20, 10);
             DrawIconBtn(g, F.btnBack, "back", "auditback", Color.FromArgb(60, 20, 27, 44));
             T.TxtS(g, "电源评估", new Rectangle(c.X + 68, c.Y + 16, 220, 34), T.FB(23f), T.Ink, StringAlignment.Near);
             AuditResult a = F.audit;
@@ -478,8 +478,8 @@ namespace Atelier
         int DrawAuditCpu(Graphics g, int x, int y, int w, AuditResult a)
         {
             Rectangle card = new Rectangle(x, y, w, 78);
-            T.FillRound(g, card, Gap, Color.FromArgb(24, 255, 255, 255));
-            T.StrokeRound(g, card, Gap, Color.FromArgb(46, 130, 190, 235), 1f);
+            T.FillRound(g, card, 14, Color.FromArgb(24, 255, 255, 255));
+            T.StrokeRound(g, card, 14, Color.FromArgb(46, 130, 190, 235), 1f);
             T.TxtS(g, AuditEngine.ShortName(a.Cpu), new Rectangle(x + 18, y + 10, w - 210, 30), T.FB(17f), T.Ink, StringAlignment.Near, true, false);
             T.TxtS(g, a.Cpu.Platform() + " · " + a.Cpu.Logical + " 个逻辑处理器", new Rectangle(x + 18, y + 44, w - 210, 22), T.F(11f), Color.FromArgb(130, 148, 178), StringAlignment.Near, true, false);
             Color tag = a.Cpu.IsIntel ? Color.FromArgb(255, 104, 160, 245) : a.Cpu.IsAmd ? Color.FromArgb(255, 232, 106, 118) : Color.FromArgb(150, 150, 165, 190);
@@ -527,7 +527,7 @@ namespace Atelier
 
         void DrawTree(Graphics g)
         {
-            Rectangle c = F.rightCard; T.Glass(g, c, M, 10);
+            Rectangle c = F.rightCard; T.Glass(g, c, 20, 10);
             if (F.view == null) return;
             DrawIconBtn(g, F.btnBack, "back", "back", Color.FromArgb(60, 20, 27, 44));
             int textRight = F.btnAudit.IsEmpty ? c.Right - 40 : F.btnAudit.X - 12;
@@ -685,11 +685,11 @@ namespace Atelier
                 g.DrawArc(ringPen, cx - rad - 1, cy - rad - 1, rad * 2 + 2, rad * 2 + 2, ang, 260f);
             // Reassigned on every busy paint, so callers reading busyRect see the latest box
             // position.
-            F.busyRect = new Rectangle(box.X + 16, box.Y + 2, 46, PlanRowH);
+            F.busyRect = new Rectangle(box.X + 16, box.Y + 2, 46, 56);
             if (imp)
             {
                 F.busyCancelR = new Rectangle(box.X + (box.Width - 100) / 2, box.Bottom - 44, 100, 32);
-                bool hotC = !F.cancelling && F.busyCancelR.Contains(PointToClient(System.Windows.Forms.Cursor.Position));
+                bool hotC = !F.cancelling && F.busyCancelR.Contains(PointToClient(Cursor.Position));
                 Color bd = F.cancelling ? Color.FromArgb(96, 150, 162, 186) : hotC ? Color.FromArgb(230, 255, 150, 180) : Color.FromArgb(150, 255, 140, 175);
                 Color bgC = F.cancelling ? Color.FromArgb(16, 150, 162, 186) : hotC ? Color.FromArgb(70, 240, 120, 160) : Color.FromArgb(28, 240, 120, 160);
                 T.FillRound(g, F.busyCancelR, 9, bgC);

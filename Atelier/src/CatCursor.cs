@@ -3,7 +3,9 @@ using System.IO;
 using System.IO.Compression;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
@@ -12,18 +14,18 @@ namespace Atelier
 {
     internal class LayeredWindow : Form
     {
-        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        [DllImport("gdi32.dll")]
         private static extern IntPtr CreateCompatibleDC(IntPtr hdc);
-        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        [DllImport("gdi32.dll")]
         private static extern bool DeleteDC(IntPtr hdc);
-        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        [DllImport("gdi32.dll")]
         private static extern IntPtr SelectObject(IntPtr hdc, IntPtr obj);
-        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        [DllImport("gdi32.dll")]
         private static extern bool DeleteObject(IntPtr obj);
-        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        [DllImport("user32.dll")]
         private static extern bool UpdateLayeredWindow(IntPtr hwnd, IntPtr hdcDst, ref POINT pptDst, ref SIZE psize, IntPtr hdcSrc, ref POINT pprSrc, int crKey, ref BLENDFUNCTION pblend, int dwFlags);
 
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
         private struct BLENDFUNCTION
         {
             public byte BlendOp, BlendFlags, SourceConstantAlpha, AlphaFormat;
@@ -159,9 +161,9 @@ namespace Atelier
 
     internal class CatCursor : IDisposable
     {
-        [System.Runtime.InteropServices.DllImport("winmm.dll", SetLastError=false)]
+        [DllImport("winmm.dll", SetLastError=false)]
         private static extern uint timeBeginPeriod(uint ms);
-        [System.Runtime.InteropServices.DllImport("winmm.dll", SetLastError=false)]
+        [DllImport("winmm.dll", SetLastError=false)]
         private static extern uint timeEndPeriod(uint ms);
 
         private LayeredWindow win;
@@ -189,7 +191,7 @@ namespace Atelier
         public bool Alive { get { Thread t = th; return t != null && t.IsAlive; } }
 
         // Load every role from the theme zip: manifest.json plus each role's PNG frames from its folder.
-        public CatCursor(System.IO.Stream zipStream)
+        public CatCursor(Stream zipStream)
         {
             try
             {
@@ -240,7 +242,7 @@ namespace Atelier
                                     Bitmap bmp = new Bitmap(img.Width, img.Height, PixelFormat.Format32bppPArgb);
                                     using (Graphics g = Graphics.FromImage(bmp))
                                     {
-                                        g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
+                                        g.CompositingMode = CompositingMode.SourceCopy;
                                         g.DrawImage(img, 0, 0, img.Width, img.Height);
                                     }
                                     list.Add(bmp);
@@ -288,7 +290,7 @@ namespace Atelier
                     while (!stop)
                     {
                         Step();
-                        System.Threading.Thread.Sleep(2);
+                        Thread.Sleep(2);
                         // The window lives on this thread, so its messages must be pumped here.
                         Application.DoEvents();
                     }
@@ -298,7 +300,7 @@ namespace Atelier
                 }
                 catch (Exception ex)
                 {
-                    string logPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PowAtelier2\\cursor.log");
+                    string logPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PowAtelier2\\cursor.log");
                     LogFile.Append(logPath, DateTime.Now.ToString("HH:mm:ss") + " thread: " + ex.GetType().Name + " " + ex.Message + "\r\n");
                 }
             });
@@ -380,7 +382,7 @@ namespace Atelier
 
         private static void CLog(string msg)
         {
-            string logPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PowAtelier2\\cursor.log");
+            string logPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PowAtelier2\\cursor.log");
             LogFile.Append(logPath, DateTime.Now.ToString("HH:mm:ss.fff") + " " + msg + "\r\n");
         }
 

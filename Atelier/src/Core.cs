@@ -448,8 +448,7 @@ namespace Atelier
         {
             // An unknown GUID returns an empty string, and the caller builds a short label from
             // the first 8 characters.
-            string v = map.ContainsKey(guid) ? map[guid] : "";
-            return v;
+            return map.ContainsKey(guid) ? map[guid] : "";
         }
 
         // ------------------------------------------------------------------
@@ -1002,9 +1001,7 @@ namespace Atelier
                 string[] files = Directory.GetFiles(dir, "*.pow");
                 for (int i = 0; i < files.Length; i++)
                 {
-                    // Despite its name, StartsWith tests for a case-insensitive exact match in the
-                    // list.
-                    if (!StartsWith(found, files[i]))
+                    if (!ContainsIgnoreCase(found, files[i]))
                     {
                         found.Add(files[i]);
                         if (found.Count >= 60) return;
@@ -1030,7 +1027,7 @@ namespace Atelier
             catch { /* 无权读取或路径过长，跳过这一支，别让一个坏目录炸掉整个枚举 */ }
         }
 
-        private static bool StartsWith(List<string> list, string s)
+        private static bool ContainsIgnoreCase(List<string> list, string s)
         {
             for (int i = 0; i < list.Count; i++)
                 if (string.Equals(list[i], s, StringComparison.OrdinalIgnoreCase)) return true;

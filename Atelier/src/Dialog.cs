@@ -55,7 +55,7 @@ namespace Atelier {
       Value = initial;
       FormBorderStyle = FormBorderStyle.None;
       StartPosition = FormStartPosition.CenterParent;
-      BackColor = Color.FromArgb(9, 13, 22);
+      BackColor = T.Deep;
       DoubleBuffered = true;
       ShowInTaskbar = false;
       KeyPreview = true;
@@ -65,11 +65,11 @@ namespace Atelier {
         list = new ListBox();
         list.BorderStyle = BorderStyle.None;
         list.BackColor = Color.FromArgb(16, 22, 36);
-        list.ForeColor = Color.FromArgb(226, 234, 250);
+        list.ForeColor = T.Ink;
         list.Font = T.F(12.5f);
         list.IntegralHeight = false;
         list.DoubleClick += (s, e) => Accept();
-        // The list fills the area between the subtitle band and the button row. That is 92 pixels
+        // The list fills the area between the subtitle band and the button row. That is 200 pixels
         // less in height than the form, for example 470 - 200 = 270 tall.
         list.Bounds = new Rectangle(28, 108, Width - 56, Height - 200);
         Controls.Add(list);
@@ -151,7 +151,7 @@ namespace Atelier {
       var g = e.Graphics;
       g.SmoothingMode = SmoothingMode.AntiAlias;
       Rectangle cr = ClientRectangle;
-      using (var bg = new SolidBrush(Color.FromArgb(9, 13, 22))) g.FillRectangle(bg, cr);
+      using (var bg = new SolidBrush(T.Deep)) g.FillRectangle(bg, cr);
       Rectangle body = Rectangle.Inflate(cr, -1, -1);
       T.FillRound(g, body, 10, Color.FromArgb(14, 19, 32));
       T.StrokeRound(g, body, 10, Color.FromArgb(120, 90, 220, 210), 1f);
@@ -177,8 +177,7 @@ namespace Atelier {
           T.Txt(g, checkText, new Rectangle(cb.X + 28, cb.Y, cb.Width - 28, 26), T.F(12.5f), T.InkDim);
         }
       } else if (kind == Kind.Info || kind == Kind.Confirm) {
-        Rectangle body2 = new Rectangle(30, 96, Width - 60, Height - 200);
-        T.TxtWrap(g, Body, body2, T.F(13), Color.FromArgb(200, 212, 236));
+        T.TxtWrap(g, Body, new Rectangle(30, 96, Width - 60, Height - 200), T.F(13), Color.FromArgb(200, 212, 236));
       } else if (kind == Kind.List && Items.Count == 0) {
         T.Txt(g, "没有找到 .pow 文件", new Rectangle(28, 200, Width - 56, 30), T.F(13), T.InkFaint, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
       }
