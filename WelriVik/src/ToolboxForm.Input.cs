@@ -12,8 +12,8 @@ using Microsoft.Win32;
 
 namespace WelriVik {
     internal partial class ToolboxForm : Form {
-        bool InListArea(PointF p) { float w = VisibleW; return p.X >= 430f && p.X <= 440f + w + 10f && p.Y >= 298f && p.Y <= 458f; }
-        bool InPanelArea(PointF p) { return p.X >= WH_H && p.X <= 892f && p.Y >= PLAY_Y && p.Y <= 526f; }
+        bool InListArea(PointF p) { return p.X >= 430f && p.X <= 440f + VisibleW + 10f && p.Y >= 298f && p.Y <= 458f; }
+        bool InPanelArea(PointF p) { return p.X >= 258f && p.X <= 892f && p.Y >= 250f && p.Y <= 526f; }
         // 圆形区域（透明按钮）
         bool InButton(float x, float y, float cx) { float dx = x - cx, dy = y - BTN_CY; return dx * dx + dy * dy <= 225f;    /* 半径15px */ }
 
@@ -154,8 +154,7 @@ namespace WelriVik {
             if (!seasonOn) { seasonOn = true; ApplySeason(ResolveSeason(), true, true); SaveSettings(); return; }
             // seasonMode cycles through 0..4, wrapping from winter (4) back to auto (0).
             seasonMode = (seasonMode + 1) % 5;   // 自动 → 春 → 夏 → 秋 → 冬 → 自动 …
-            int ns = ResolveSeason();
-            ApplySeason(ns, true, true);
+            ApplySeason(ResolveSeason(), true, true);
             SaveSettings();
         }
         void ToggleSeason()
@@ -163,8 +162,7 @@ namespace WelriVik {
             if (!seasonOn)
             {
                 seasonOn = true;
-                int ns = ResolveSeason();
-                ApplySeason(ns, true, true);
+                ApplySeason(ResolveSeason(), true, true);
                 status = "四季特效：已开启 · " + (seasonMode == 0 ? "自动跟随电脑月份" : SeasonName(season));
                 statusKind = 2; statusAt = DateTime.Now;
             }
@@ -255,8 +253,8 @@ namespace WelriVik {
                 // The panel rectangle is scaled to pixels and then clipped to bgCache. For
                 // example, px = -4 with pw = 100 becomes px = 0 with pw = 96. If the clip leaves
                 // nothing, no snapshot is taken.
-                int px = (int)Math.Round((double)(PANEL_X * S)), py = (int)Math.Round((double)(246f * S));
-                int pw = (int)Math.Round((double)(PANEL_W * S)), ph = (int)Math.Round((double)(PANEL_H * S));
+                int px = (int)Math.Round(PANEL_X * S), py = (int)Math.Round(246f * S);
+                int pw = (int)Math.Round(PANEL_W * S), ph = (int)Math.Round(PANEL_H * S);
                 if (px < 0) { pw += px; px = 0; }
                 if (py < 0) { ph += py; py = 0; }
                 if (px + pw > bgCache.Width) pw = bgCache.Width - px;
@@ -378,9 +376,9 @@ namespace WelriVik {
             int idx = IndexAt(p);
             // 仅重绘发生变化的控件，避免悬停时按钮反复重绘
             float mg = (InButton(p.X, p.Y, BTN_GEAR_X)) ? 1f : 0f;
-            float ms1 = InSettingsRow(p.X, p.Y, 0) ? 1f : 0f, ms2 = InSettingsRow(p.X, p.Y, 1) ? 1f : 0f, ms3 = InSettingsRow(p.X, p.Y, 2) ? 1f : 0f, msS = InSettingsRow(p.X, p.Y, 3) ? 1f : 0f, ms4 = InSettingsRow(p.X, p.Y, 4) ? 1f : 0f, msp = InSettingsChip(p) ? 1f : 0f, msPub = InSettingsPublishChip(p) ? 1f : 0f;
-            if (mg != hoverBtnGear || ms1 != hoverSet1 || ms2 != hoverSet2 || ms3 != hoverSet3 || msS != hoverSet4 || ms4 != hoverSet5 || msp != hoverUpdateChip || msPub != hoverPublishChip) { hoverBtnGear = mg; hoverSet1 = ms1; hoverSet2 = ms2; hoverSet3 = ms3; hoverSet4 = msS; hoverSet5 = ms4; hoverUpdateChip = msp; hoverPublishChip = msPub; glassDirty = true; }
-            if (InSettings(p)) { if (hovered != -1) { hovered = -1; glassDirty = true; } ApplyCursor(((mg + ms1 + ms2 + ms3 + msS + ms4 + msp + msPub) > 0f) ? curHand : curNormal); return; }   // 面板内仅行悬停、无需播放来源卡片悬停
+            float ms1 = InSettingsRow(p.X, p.Y, 0) ? 1f : 0f, ms2 = InSettingsRow(p.X, p.Y, 1) ? 1f : 0f, ms3 = InSettingsRow(p.X, p.Y, 2) ? 1f : 0f, ms4 = InSettingsRow(p.X, p.Y, 3) ? 1f : 0f, ms5 = InSettingsRow(p.X, p.Y, 4) ? 1f : 0f, msp = InSettingsChip(p) ? 1f : 0f, msPub = InSettingsPublishChip(p) ? 1f : 0f;
+            if (mg != hoverBtnGear || ms1 != hoverSet1 || ms2 != hoverSet2 || ms3 != hoverSet3 || ms4 != hoverSet4 || ms5 != hoverSet5 || msp != hoverUpdateChip || msPub != hoverPublishChip) { hoverBtnGear = mg; hoverSet1 = ms1; hoverSet2 = ms2; hoverSet3 = ms3; hoverSet4 = ms4; hoverSet5 = ms5; hoverUpdateChip = msp; hoverPublishChip = msPub; glassDirty = true; }
+            if (InSettings(p)) { if (hovered != -1) { hovered = -1; glassDirty = true; } ApplyCursor(((mg + ms1 + ms2 + ms3 + ms4 + ms5 + msp + msPub) > 0f) ? curHand : curNormal); return; }   // 面板内仅行悬停、无需播放来源卡片悬停
             if (idx != hovered) {
                 hovered = idx;
                 if (idx >= 0 && tipIndex != idx) { tipIndex = idx; tipAlpha = 0f; }   // 新卡片重新淡入

@@ -307,7 +307,7 @@ namespace WelriVik
             return -1;
         }
 
-        bool InPlayer(PointF p) { return p.X >= 436f && p.X <= 884f && p.Y >= PANEL_X && p.Y <= 296f; }
+        bool InPlayer(PointF p) { return p.X >= 436f && p.X <= 884f && p.Y >= 250f && p.Y <= 296f; }
         bool InProgress(PointF p) { return p.X >= 446f && p.X <= 874f && p.Y >= 279f && p.Y <= 290f; }
         // 点击/拖动进度条：先更新显示，再跳转
         void SeekToX(float clientX)
@@ -402,7 +402,7 @@ namespace WelriVik
             bool night = (UiTheme == 1);
             TrackInfo ti = (tracks != null && tracks.Length > 0) ? tracks[trk] : null;
             // 封底条
-            using (GraphicsPath pp = PP(-7f, -6f, 454f, 50f, BTN_R))
+            using (GraphicsPath pp = PP(-7f, -6f, 454f, 50f, 12f))
             using (LinearGradientBrush lg = new LinearGradientBrush(new RectangleF(-7f, -6f, 454f, 50f),
                                                                     night ? C(172, 2, 20, 22) : C(176, 32, 18, 4),
                                                                     night ? C(104, 2, 20, 22) : C(104, 32, 18, 4),

@@ -64,8 +64,8 @@ namespace WelriVik
             SmoothingMode prev = g.SmoothingMode;
             g.SmoothingMode = SmoothingMode.None;
             float[] hx = { 930f, 975f, 1025f, 1062f, 940f, 995f, 1040f, 906f, 1075f };
-            float[] hy = { 286f, WH_Y, TREE_H, 302f, 330f, 318f, 342f, 360f, 356f };
-            float[] hw = { 30f, 24f, 34f, 22f, PANEL_R, 34f, 24f, 18f, 20f };
+            float[] hy = { 286f, 282f, 294f, 302f, 330f, 318f, 342f, 360f, 356f };
+            float[] hw = { 30f, 24f, 34f, 22f, 28f, 34f, 24f, 18f, 20f };
             for (int i = 0; i < hx.Length; i++)
             {
                 float x = hx[i], y = hy[i], w = hw[i];
@@ -357,7 +357,7 @@ namespace WelriVik
                 float w = p.Size;
                 if (season == 0)
                 {
-                    Color glow = C((int)Math.Min(a, 210), 178, 86, 112);
+                    Color glow = C(Math.Min(a, 210), 178, 86, 112);
                     // Kind picks one of three petal tints. Only Kind 0 is drawn as the four-bar
                     // flower shape.
                     Color bar = p.Kind == 0 ? C(a, 255, 174, 196) : p.Kind == 1 ? C(a, 255, 218, 226) : C(a, 238, 144, 168);
@@ -391,9 +391,9 @@ namespace WelriVik
                     int al = (int)(a * (0.55f + 0.22f * (float)Math.Sin(t * 2.2f + p.Seed)));
                     // Layers go from the widest and faintest halo to the brightest core, so each
                     // one paints over the one before.
-                    g.FillRectangle(new SolidBrush(C((int)Math.Min(a, al / 3), 255, 208, 74)), p.X - w * 4, p.Y - w * 4, w * 8, w * 8);
-                    g.FillRectangle(new SolidBrush(C((int)Math.Min(a, al / 2), 247, 194, 52)), p.X - w * 2.2f, p.Y - w * 2.2f, w * 4.4f, w * 4.4f);
-                    g.FillRectangle(new SolidBrush(C((int)Math.Min(a, 190), 164, 112, 26)), p.X - w - 1.5f, p.Y - w - 1.5f, w * 2 + 3, w * 2 + 3);
+                    g.FillRectangle(new SolidBrush(C(Math.Min(a, al / 3), 255, 208, 74)), p.X - w * 4, p.Y - w * 4, w * 8, w * 8);
+                    g.FillRectangle(new SolidBrush(C(Math.Min(a, al / 2), 247, 194, 52)), p.X - w * 2.2f, p.Y - w * 2.2f, w * 4.4f, w * 4.4f);
+                    g.FillRectangle(new SolidBrush(C(Math.Min(a, 190), 164, 112, 26)), p.X - w - 1.5f, p.Y - w - 1.5f, w * 2 + 3, w * 2 + 3);
                     g.FillRectangle(new SolidBrush(C(a, 250, 212, 64)), p.X - w, p.Y - w, w * 2, w * 2);
                     g.FillRectangle(new SolidBrush(C(a, 255, 246, 158)), p.X - w * 0.4f, p.Y - w * 0.4f, w * 0.8f, w * 0.8f);
                     g.FillRectangle(new SolidBrush(C(a, 255, 255, 244)), p.X - 1, p.Y - 1, 2, 2);
@@ -401,7 +401,7 @@ namespace WelriVik
                 else if (season == 2)
                 {
                     Color orange = p.Kind == 0 ? C(a, 224, 124, 46) : p.Kind == 1 ? C(a, 244, 184, 64) : C(a, 184, 74, 50);
-                    Color dark = C((int)Math.Min(a, 205), 94, 48, 30);
+                    Color dark = C(Math.Min(a, 205), 94, 48, 30);
                     // Kind 2 is drawn as a rounded leaf. Kinds 0 and 1 are drawn as a cross-shaped
                     // leaf.
                     if (p.Kind == 2)
@@ -428,7 +428,7 @@ namespace WelriVik
                 }
                 else // WINTER
                 {
-                    Color blue = C((int)Math.Min(a, 190), 150, 184, 200);
+                    Color blue = C(Math.Min(a, 190), 150, 184, 200);
                     Color white = C(a, 246, 252, 255);
                     // Kind 0 is a square with a cross, Kind 1 is a plain square, and other values
                     // are an outlined plus sign.

@@ -167,7 +167,7 @@ namespace WelriVik
             // peaking near 0.57. It is subtracted from slideY, so the panel rises as it slides
             // away.
             float lift = 42f * (float)Math.Sin(Math.PI * Math.Max(0f, Math.Min(1f, (t - 0.28f) / 0.58f)));
-            float catnapRot = -18f * shiftK;
+            float panelRot = -18f * shiftK;
             float slideX = -310f * shiftK;
             float slideY = (100f * shiftK) - lift;
 
@@ -175,7 +175,7 @@ namespace WelriVik
             float pivotX = (PANEL_X + 325f) * S;
             float pivotY = (540f - 150f) * S;
             g.TranslateTransform(pivotX, pivotY);
-            g.RotateTransform(catnapRot);
+            g.RotateTransform(panelRot);
             g.TranslateTransform(-pivotX, -pivotY);
             g.TranslateTransform(slideX * S, slideY * S);
 
@@ -188,7 +188,7 @@ namespace WelriVik
             int ph = themeOldPanel.Height;
             // The snapshot is drawn at its own pixel size, with no S scaling, so it is assumed to
             // be captured at device resolution already.
-            g.DrawImage(themeOldPanel, new Rectangle((int)(PANEL_X * S), (int)((540f - 294f) * S), pw, ph), 0, 0, pw, ph, GraphicsUnit.Pixel, ia);
+            g.DrawImage(themeOldPanel, new Rectangle((int)(PANEL_X * S), (int)((540f - PANEL_H) * S), pw, ph), 0, 0, pw, ph, GraphicsUnit.Pixel, ia);
             ia.Dispose();
             g.Restore(st);
 
@@ -249,7 +249,7 @@ namespace WelriVik
                 Fill(g, shadow, C(88, 0, 6, 12));
             }
             Stroke(g, gp, light ? C(255, 3, 26, 32) : C(255, 12, 24, 12), 2.2f);
-            using (LinearGradientBrush gr = new LinearGradientBrush(new RectangleF(fb.X, fb.Y - 6f, fb.Width, fb.Height + BTN_R), light ? C(255, 246, 255, 255) : C(255, 255, 251, 222), light ? C(255, 8, 96, 108) : C(255, 197, 108, 34), LinearGradientMode.Vertical))
+            using (LinearGradientBrush gr = new LinearGradientBrush(new RectangleF(fb.X, fb.Y - 6f, fb.Width, fb.Height + 12f), light ? C(255, 246, 255, 255) : C(255, 255, 251, 222), light ? C(255, 8, 96, 108) : C(255, 197, 108, 34), LinearGradientMode.Vertical))
             {
                 ColorBlend cb = new ColorBlend(5);
                 cb.Colors = light ? new[]{
@@ -264,7 +264,7 @@ namespace WelriVik
             // 在标题的渐变上叠加一面极细的奶油白高光面，制造“发光”的错觉
             using (LinearGradientBrush hl = new LinearGradientBrush(new RectangleF(fb.X, fb.Y - 2f, fb.Width, fb.Height * 0.58f), C(34, 255, 255, 248), C(0, 255, 255, 248), LinearGradientMode.Vertical))
                 g.FillPath(hl, gp);
-            DrawSparkle(g, fb.X + fb.Width + PLAY_H, fb.Y + 11f, 6.5f, 160);
+            DrawSparkle(g, fb.X + fb.Width + 46f, fb.Y + 11f, 6.5f, 160);
             gp.Dispose();
         }
 
@@ -468,7 +468,7 @@ namespace WelriVik
                 g.FillRectangle(sb, x + CARD_W - 7f, y + 148f - 7f, 3f, 3f);
             }
 
-            float sz = 50f, ix = x + (CARD_W - sz) / 2f, iy = y + BTN_R; RectangleF ir = new RectangleF(ix, iy, sz, sz);
+            float sz = 50f, ix = x + (CARD_W - sz) / 2f, iy = y + 12f; RectangleF ir = new RectangleF(ix, iy, sz, sz);
             GraphicsPath btn = PP(ix, iy, sz, sz, 4f);
             Fill(g, btn, btnGlassTop);
             Stroke(g, btn, btnBorder, 1f);
@@ -476,20 +476,20 @@ namespace WelriVik
                 g.DrawLine(pen, ix + 3f, iy + 2.2f, ix + sz - 3f, iy + 2.2f);
             // Clipping to the rounded button keeps the icon's corners inside the rounded frame;
             // restoring the state lifts the clip again.
-            GraphicsState st = g.Save(); g.SetClip(btn, System.Drawing.Drawing2D.CombineMode.Intersect);
+            GraphicsState st = g.Save(); g.SetClip(btn, CombineMode.Intersect);
             if (c.Icon != null) { float pad = 4f; g.DrawImage(c.Icon, new RectangleF(ir.X + pad, ir.Y + pad, ir.Width - pad * 2, ir.Height - pad * 2)); }
             g.Restore(st); btn.Dispose();
 
             // The name, version and tag are each cut to fit 116 units and then centred on the card
             // from their measured width.
             string nameStr = Fit(g, c.Name, FCard, 116f); float ww = TW(g, nameStr, FCard);
-            Txt(g, nameStr, FCard, txtMain, x + (CARD_W - ww) / 2f, y + SET_PUB_W);
+            Txt(g, nameStr, FCard, txtMain, x + (CARD_W - ww) / 2f, y + 70f);
             string verStr = Fit(g, c.Version, FMeta, 116f); float vw = TW(g, verStr, FMeta);
             Txt(g, verStr, FMeta, txtMeta, x + (CARD_W - vw) / 2f, y + 94f);
             string tagStr = Fit(g, c.Tag, FMeta, 116f); float tw = TW(g, tagStr, FMeta);
             Txt(g, tagStr, FMeta, txtSub, x + (CARD_W - tw) / 2f, y + 111f);
             using (SolidBrush bg = new SolidBrush(btnGlow))
-                g.FillRectangle(bg, x + 66f - BTN_R, y + 148f - 14f, 24f, 2f);
+                g.FillRectangle(bg, x + 66f - 12f, y + 148f - 14f, 24f, 2f);
         }
 
         int TA(int baseA) { return (int)(baseA * tipAlpha); }

@@ -18,10 +18,10 @@ namespace WelriVik
         // —— 布局（逻辑单位 = 96 DPI 像素，乘 S 得设备像素）——
         const float WIN_W = 1170f, WIN_H = 610f;
         const float PANEL_X = 250f, PANEL_W = 650f, PANEL_H = 294f, PANEL_R = 28f;      // 主面板 y 246..540
-        const float PLAY_Y = 250f, PLAY_H = 46f, PLAY_R = 16f;                           // 播放器原点 (PANEL_X+190, PLAY_Y)
+        const float PLAY_Y = 250f;                                                       // 播放器原点 (PANEL_X+190, PLAY_Y)
         const float P_BTN_CY = 10f, P_WAVE_CY = 27f, P_BAR_Y = 34.5f, P_TEXT_W = 290f;
-        const float BTN_R = 12f, BTN_CY = 210f, BTN_GEAR_X = 824f, BTN_MIN_X = 858f, BTN_CLOSE_X = 892f;
-        const float CARD_W = 132f, LIST_Y = 304f, LIST_BOTTOM = 452f, SCROLL_W = 3.4f;
+        const float BTN_CY = 210f, BTN_GEAR_X = 824f, BTN_MIN_X = 858f, BTN_CLOSE_X = 892f;
+        const float CARD_W = 132f, LIST_Y = 304f;
         const float TIP_Y = 136f, TIP_W = 424f, TIP_H = 104f;                            // 使用说明卡：标题区上方
         const float HEADER_Y_BOTTOM = 232f, HEADER_RIGHT = 876f;
         const float SET_X = 606f, SET_H = 196f, SET_CHIP_X = 814f, SET_CHIP_Y = 300f, SET_CHIP_W = 76f, SET_PUB_X = 692f, SET_PUB_W = 70f;
